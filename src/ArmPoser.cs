@@ -126,7 +126,7 @@ namespace JujutsuCompany
             f.Target = arm.Hand;
             f.Offset = Vector3.zero;
             go.transform.position = arm.Hand.position;
-            CursedFlame.Aura(go.transform, Vector3.one * (fpShown ? 0.07f : 0.09f), visage: false, drip: true);
+            CursedFlame.Aura(go.transform, Vector3.one * (fpShown ? 0.07f : 0.09f), classic: true);
             FX.AddLight(go, CursedAura.Blue, 1400f, 2.5f);
             fistFlame = go;
         }

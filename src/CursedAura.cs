@@ -58,7 +58,7 @@ public static class CursedAura
         // Example: the same bounds give 0.5 + 0.24 = 0.74, clamped to the range 0.22 to 1.6.
         float r = Mathf.Clamp(Mathf.Max(b.size.x, b.size.z) * 0.5f + b.size.y * 0.12f, 0.22f, 1.6f);
 
-        CursedFlame.Aura(go.transform, e, smoke: false, bright: true);
+        CursedFlame.Aura(go.transform, e, classic: true);
         Layer(go.transform, Blue * 0.8f, smoke: false, 8f + vol * 4, 1.4f, 0.9f * r, 0.25f, e * 0.5f, 0, 0.15f, 0.8f, 0.85f);
         FX.AddLight(go, Blue, 900f + vol * 300f, 2.5f + r * 2f);
         return go;

@@ -303,4 +303,58 @@ namespace JujutsuCompany
         /// </summary>
         public static void Stop(Coroutine c) { if (c != null && inst != null) inst.StopCoroutine(c); }
     }
+
+    /// <summary>A short burst of screen static: a full-screen noise image that flickers and fades,
+    /// then is destroyed.</summary>
+    public class StaticOverlay : MonoBehaviour
+    {
+        const float Life = 0.45f;
+        static Sprite noise;
+        UnityEngine.UI.Image img;
+        float t;
+
+        public static void Play()
+        {
+            var go = new GameObject("JJK_Static");
+            var canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            // Above the HUD (50).
+            canvas.sortingOrder = 60;
+            var g = new GameObject("Noise", typeof(RectTransform));
+            g.transform.SetParent(go.transform, false);
+            var rt = (RectTransform)g.transform;
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.sizeDelta = Vector2.zero;
+            var o = go.AddComponent<StaticOverlay>();
+            o.img = g.AddComponent<UnityEngine.UI.Image>();
+            o.img.sprite = Noise();
+            o.img.raycastTarget = false;
+        }
+
+        static Sprite Noise()
+        {
+            if (noise != null) return noise;
+            var tex = new Texture2D(128, 128, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
+            var px = new Color32[128 * 128];
+            for (int i = 0; i < px.Length; i++)
+            {
+                byte v = (byte)Random.Range(0, 256);
+                px[i] = new Color32(v, v, v, 255);
+            }
+            tex.SetPixels32(px);
+            tex.Apply();
+            return noise = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
+        }
+
+        void Update()
+        {
+            t += Time.deltaTime;
+            // Flickers between 40% and full strength of a fading peak of 0.5 alpha; the image jumps
+            // each frame so the grain crawls.
+            img.color = new Color(1f, 1f, 1f, 0.5f * (1f - t / Life) * Random.Range(0.4f, 1f));
+            img.rectTransform.anchoredPosition = new Vector2(Random.Range(-40f, 40f), Random.Range(-40f, 40f));
+            if (t >= Life) Destroy(gameObject);
+        }
+    }
 }

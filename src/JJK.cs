@@ -354,10 +354,10 @@ namespace JujutsuCompany
             Owners[t] = new OwnerRecord { Id = id, Name = player.playerUsername, Grade = g };
             Net.BroadcastState();
             Net.Notify(sender, Pretty(t).ToUpper() + " AWAKENED",
-                $"Cursed energy capacity: {Pretty(g)}" + (g == Grade.SixEyes ? $" (-{Cfg.SixEyesReductionPercent.Value}% CE consumption)" : "") + ".");
+                $"Cursed energy capacity: {Pretty(g)}" + (g == Grade.SixEyes ? $" (-{Cfg.SixEyesReductionPercent.Value}% CE consumption)" : "") + ".", false);
             Net.BroadcastFxFromServer(w =>
             {
-                w.Write((byte)Net.Fx.CE_Awaken);
+                w.Write((byte)FxOp.Awaken);
                 // Payload order is fx code byte, client id int, then grade byte. The reader must
                 // use the same order.
                 w.Write((int)player.playerClientId);
@@ -390,10 +390,10 @@ namespace JujutsuCompany
             // The roll can repeat the old grade, and the fee is charged either way.
             rec.Grade = RollGrade(rng);
             Net.BroadcastState();
-            Net.Notify(sender, "CURSED ENERGY REROLLED", $"{Pretty(old)} -> {Pretty(rec.Grade)}.");
+            Net.Notify(sender, "CURSED ENERGY REROLLED", $"{Pretty(old)} -> {Pretty(rec.Grade)}.", false);
             Net.BroadcastFxFromServer(w =>
             {
-                w.Write((byte)Net.Fx.CE_Awaken);
+                w.Write((byte)FxOp.Awaken);
                 w.Write((int)player.playerClientId);
                 w.Write((byte)rec.Grade);
             });

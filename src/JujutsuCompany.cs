@@ -702,3 +702,62 @@ public static class PuppetVoice
         pilots.Clear();
     }
 }
+
+/// <summary>
+/// The plug-in's key bindings, registered with InputUtils so players can rebind them in the
+/// game's controls menu.
+/// </summary>
+public class Inputs : LcInputActions
+{
+    public static Inputs Instance;
+
+    [InputAction("<Keyboard>/3", Name = "Technique: skill 1")]
+    public InputAction Skill1 { get; set; }
+
+    [InputAction("<Keyboard>/4", Name = "Technique: skill 2")]
+    public InputAction Skill2 { get; set; }
+
+    [InputAction("<Keyboard>/leftCtrl", Name = "Technique: modifier")]
+    public InputAction Modifier { get; set; }
+
+    [InputAction("<Keyboard>/leftAlt", Name = "Technique: alternative modifier")]
+    public InputAction AltModifier { get; set; }
+
+    [InputAction("<Keyboard>/5", Name = "Puppet: assign")]
+    public InputAction Assign { get; set; }
+
+    /// <summary>The bound key's display name, or the fallback when the action has none.</summary>
+    public static string Label(InputAction a, string fallback)
+    {
+        string s = a?.GetBindingDisplayString();
+        return string.IsNullOrEmpty(s) ? fallback : s;
+    }
+}
+
+/// <summary>
+/// LethalConfig menu entries. Only Register touches LethalConfig's types, so the plug-in loads
+/// without that mod.
+/// </summary>
+internal static class LethalConfigCompat
+{
+    /// <summary>Every setting with its range, then a button that resets them all.</summary>
+    public static void Register()
+    {
+        foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in Plugin.Instance.Config)
+        {
+            BaseConfigItem item = kv.Value switch
+            {
+                ConfigEntry<bool> b => new BoolCheckBoxConfigItem(b, false),
+                ConfigEntry<int> i => new IntSliderConfigItem(i, false),
+                ConfigEntry<float> f => new FloatSliderConfigItem(f, false),
+                ConfigEntry<string> s => new TextInputFieldConfigItem(s, false),
+                ConfigEntry<CursedEnergyLook> l => new EnumDropDownConfigItem<CursedEnergyLook>(l, false),
+                _ => null,
+            };
+            if (item != null)
+                LethalConfigManager.AddConfigItem(item);
+        }
+        LethalConfigManager.AddConfigItem(new GenericButtonConfigItem("1. General", "Reset all settings",
+            "Puts every setting of this mod back to its default value.", "Reset", Cfg.ResetAll));
+    }
+}

@@ -340,7 +340,7 @@ namespace JujutsuCompany
                 // otherwise it lets go of the pilot's model.
                 var ass = prev.AssignedTo.HasValue ? Net.FindEnemy(prev.AssignedTo.Value) : null;
                 if (ass != null) pp?.Stare(ass.transform);
-                else pp?.ReleaseFrom(p != null ? p.thisPlayerModel : null);
+                else pp?.ReleaseFrom(p != null ? p.thisPlayerModel : null, 0.8f);
                 Faller.Drop(prev.Root, owner, prevId);
                 FX.Particles(prevPos + Vector3.up, new Color(0.4f, 0.85f, 1f), 16, 2, 0.05f, 0.5f, 0, 0.5f);
             }
@@ -354,7 +354,7 @@ namespace JujutsuCompany
                 // takes over the body.
                 if (p == null
                     || (p == JJK.Local && JJK.SeesThroughOwnEyes(p))
-                    || !WakeHandoff.Begin(next.Root, p, vp))
+                    || !WakeHandoff.Begin(next.Root, p, vp, false))
                     next.Root.SetActive(false);
             }
 
@@ -498,7 +498,7 @@ namespace JujutsuCompany
                 if (e != null && !e.isEnemyDead) continue;
                 p.AssignedTo = null;
                 if (p.Root != null && p.Root.activeSelf)
-                    p.Root.GetComponent<PuppetPoser>()?.StandThenSlump();
+                    p.Root.GetComponent<PuppetPoser>()?.StandThenSlump(0.8f);
             }
         }
 

@@ -129,7 +129,7 @@ namespace JujutsuCompany
             int id = nextId++;
             int owner = Me;
             bool inside = me.isInsideFactory;
-            Net.Fx(w => { w.Write((byte)RpcKind.Puppet); w.Write(owner); w.Write(id); w.WriteV3(pos); w.Write(rotY); w.Write(hp); w.Write(inside); });
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetSpawn); w.Write(owner); w.Write(id); w.WriteV3(pos); w.Write(rotY); w.Write(hp); w.Write(inside); });
         }
 
         private static Vector3 SpawnPoint(PlayerControllerB me)
@@ -222,7 +222,7 @@ namespace JujutsuCompany
                 return Vector3.Angle(cam.forward, to) + to.magnitude * 0.5f;
             }).First();
             int owner = Me, id = target.Id;
-            Net.Fx(w => { w.Write((byte)RpcKind.PuppetGone); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Despawn); });
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetDespawn); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Despawn); });
             JJK.Refund(Cfg.PuppetRefund.Value);
             Hud.Toast(string.Format("Puppet recalled (+{0} CE)", Cfg.PuppetRefund.Value), FX.Wood);
         }
@@ -300,7 +300,7 @@ namespace JujutsuCompany
             assignHeld = 0f; assignTarget = null;
             int owner = Me, pid = Controlling;
             ulong enemyId = chosen.NetworkObjectId;
-            Net.Fx(w => { w.Write((byte)RpcKind.PuppetAssign); w.Write(owner); w.Write(pid); w.Write(enemyId); });
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetAssign); w.Write(owner); w.Write(pid); w.Write(enemyId); });
             Hud.Toast("Puppet assigned: it will keep its eyes on the coil-head", FX.Wood);
 
             // the assigned puppet stays behind as a sentry; take the next free one over
@@ -344,7 +344,7 @@ namespace JujutsuCompany
             // Copied to locals so the lambda captures the current values rather than reading the
             // fields.
             Vector3 vp = vesselPos; float vr = vesselRot;
-            Net.Fx(w => { w.Write((byte)RpcKind.PuppetSwap); w.Write(owner); w.Write(newId); w.Write(prevId);
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetControl); w.Write(owner); w.Write(newId); w.Write(prevId);
                           w.WriteV3(prevPos); w.Write(prevRot); w.Write(prevInside); w.WriteV3(vp); w.Write(vr); });
 
             // Give up aggro on enemies that were targeting us right now.
@@ -361,7 +361,7 @@ namespace JujutsuCompany
             if (chasers.Count > 0)
             {
                 int ow = Me, left = prevId;
-                Net.Fx(w => { w.Write((byte)RpcKind.PuppetControlTargetControl); w.Write(ow); w.Write(left);
+                Net.Fx(w => { w.Write((byte)FxOp.AggroTransfer); w.Write(ow); w.Write(left);
                               w.Write(chasers.Count); foreach (ulong bid in chasers) w.Write(bid); });
             }
 
@@ -499,7 +499,7 @@ namespace JujutsuCompany
             if (p.Hp <= 0)
             {
                 int owner = Me;
-                Net.Fx(w => { w.Write((byte)RpcKind.PuppetGone); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Destroyed); });
+                Net.Fx(w => { w.Write((byte)FxOp.PuppetDespawn); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Destroyed); });
                 Hud.Toast(string.Format("Puppet #{0} destroyed", p.Index), FX.Red);
             }
         }
@@ -525,7 +525,7 @@ namespace JujutsuCompany
         private IEnumerator DespawnLater(int owner, int id)
         {
             yield return null; yield return null; // let death/bypass state settle
-            Net.Fx(w => { w.Write((byte)RpcKind.PuppetGone); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Destroyed); });
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetDespawn); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Destroyed); });
         }
 
         public bool OnControlledKill()
@@ -583,7 +583,7 @@ namespace JujutsuCompany
                 Vector3 vp = vesselPos; float vr = vesselRot;
                 // The body is dead, so no teleport happens. prevId -2 and a zeroed previous pose
                 // are sent. -2 differs from -1 (real body) and from puppet ids, which start at 1.
-                Net.Fx(w => { w.Write((byte)RpcKind.PuppetSwap); w.Write(owner); w.Write(-1); w.Write(-2);
+                Net.Fx(w => { w.Write((byte)FxOp.PuppetControl); w.Write(owner); w.Write(-1); w.Write(-2);
                               w.WriteV3(Vector3.zero); w.Write(0f); w.Write(false); w.WriteV3(vp); w.Write(vr); });
             }
             // Reset unconditionally, even if SwitchTo returned early.
@@ -591,7 +591,7 @@ namespace JujutsuCompany
             foreach (var p in Mine.ToList())
             {
                 int id = p.Id;
-                Net.Fx(w => { w.Write((byte)RpcKind.PuppetGone); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Despawn); });
+                Net.Fx(w => { w.Write((byte)FxOp.PuppetDespawn); w.Write(owner); w.Write(id); w.Write((byte)PuppetGoneReason.Despawn); });
             }
         }
 

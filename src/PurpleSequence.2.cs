@@ -620,3 +620,39 @@ public class PurpleAftermath : MonoBehaviour
         }
     }
 }
+
+/// <summary>
+/// One purple leak on a ceiling after the blast: after Delay a glowing streak runs down Height
+/// metres (with a light when Lit), fades over its last second, and its object is destroyed once
+/// Duration has passed.
+/// </summary>
+public class AftermathLeak : MonoBehaviour
+{
+    public float Duration = 20f;
+    public bool Lit;
+    public float Delay;
+    public float Height = 3f;
+    float t;
+    LineRenderer drip;
+    HDAdditionalLightData glow;
+
+    void Start()
+    {
+        // The object looks into the ceiling, so the leak hangs down along its back.
+        drip = GlowFx.Line(new[] { Vector3.zero, Vector3.zero }, 0.1f, GlowFx.BeamMat(FX.Purple, 2f), transform);
+        if (Lit) glow = FX.AddLight(gameObject, FX.Purple, 0f, Mathf.Max(3f, Height * 1.5f));
+    }
+
+    void Update()
+    {
+        t += Time.deltaTime;
+        // The streak grows down over a second after the delay, and everything fades over the last
+        // second.
+        float grow = Mathf.Clamp01((t - Delay) / 1f);
+        float fade = Mathf.Clamp01(Duration - t);
+        drip.SetPosition(1, Vector3.back * Height * grow);
+        drip.widthMultiplier = fade;
+        if (glow != null) glow.SetIntensity(600f * grow * fade);
+        if (t >= Duration) Destroy(gameObject);
+    }
+}

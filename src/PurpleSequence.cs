@@ -76,7 +76,7 @@ public class PurpleSequence : MonoBehaviour
             FX.Particles(Target, new Color(0.75f, 0.45f, 1f), 0, 6f, 0.12f, 0.8f, 120f, 4f, 0f, purple.transform, Fuse + 2f, true);
             FX.Shockwave(Target, FX.Purple, 9f, 0.6f, 0.5f);
             FX.FlashLight(Target, Color.white, 150000f, 30f, 0.6f);
-            SoundBank.PlayAt("purple_form", Target, 1f, 90f, volume: 1f, parent: null);
+            SoundBank.PlayAt("purple_form", Target, 1f, 90f, 1f);
             hum = SoundBank.Loop("purple_hum", purple.transform, 1f, 110f);
             FX.ShakeAt(Target, 8f, 20f);
             if (FX.DistToLocal(Target) < 12f) PostFx.Flash(FX.Purple, 0.7f, 0.02f, 0.1f, 0.8f, 1f, 0f, 0.4f, 1.5f);
@@ -99,7 +99,7 @@ public class PurpleSequence : MonoBehaviour
                     Random.value < 0.5f ? FX.Purple : new Color(0.9f, 0.8f, 1f), 0.05f, 0.2f);
                 // Each arc has a 10% chance of a shake, rising to 40%.
                 if (Random.value < 0.1f + g * 0.3f)
-                    FX.ShakeAt(Target, 4f + g * 6f, 10f + g * 12f, area: false);
+                    FX.ShakeAt(Target, 4f + g * 6f, 10f + g * 12f, veryStrong: false);
             }
         }
     }

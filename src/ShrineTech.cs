@@ -67,7 +67,7 @@ namespace JujutsuCompany
             Vector3 p = me.transform.position + Vector3.up;
             // A flurry sends one start effect here. Its individual cleaves skip the per-cast
             // effect that is sent for single casts.
-            Net.Fx(w => { w.Write((byte)FxOp.Flurry); w.WriteV3(p); w.Write(true); });
+            Net.Fx(w => { w.Write((byte)FxOp.DismantleCast); w.WriteV3(p); w.Write(true); });
             PostFx.Flash(new Color(0.6f, 0f, 0f), 0.2f, 0.05f, 0.4f, 0.4f, 0.5f);
             int n = Mathf.Max(1, Cfg.FlurryCount.Value);
             int i;
@@ -132,7 +132,7 @@ namespace JujutsuCompany
             if (!flurry)
             {
                 Vector3 p = me.transform.position + Vector3.up;
-                Net.Fx(w => { w.Write((byte)FxOp.Flurry); w.WriteV3(p); w.Write(false); });
+                Net.Fx(w => { w.Write((byte)FxOp.DismantleCast); w.WriteV3(p); w.Write(false); });
             }
 
             // A wall scar is left only when the cleave hit a wall and no enemy.
@@ -140,11 +140,11 @@ namespace JujutsuCompany
             Vector3 cutDir = FX.CutDirection(dir, flurry ? 55f : 30f);
             float len = flurry ? UnityEngine.Random.Range(1.8f, 3.6f) : UnityEngine.Random.Range(2.6f, 3.2f);
             // The normal is always written, as zero when there is no scar, so the payload layout
-            // stays fixed. Field order must match whatever reads FxOp.DomainCut.
+            // stays fixed. Field order must match whatever reads FxOp.Slash.
             Vector3 normal = mark ? wall.normal : Vector3.zero;
             Net.Fx(w =>
             {
-                w.Write((byte)FxOp.DomainCut);
+                w.Write((byte)FxOp.Slash);
                 w.WriteV3(end);
                 w.WriteV3(cutDir);
                 w.Write(len);
@@ -176,7 +176,7 @@ namespace JujutsuCompany
             float dur = Cfg.DomainDuration.Value;
             Net.Fx(w =>
             {
-                w.Write((byte)FxOp.DomainOpen);
+                w.Write((byte)FxOp.DomainStart);
                 w.Write(idx);
                 w.WriteV3(pos);
                 w.Write(rotY);
@@ -492,7 +492,7 @@ namespace JujutsuCompany
                         if (e.enemyHP < beforeHp || e.isEnemyDead)
                         {
                             Vector3 pos = ec;
-                            Net.Fx(w => { w.Write((byte)FxOp.DomainKillCut); w.WriteV3(pos); });
+                            Net.Fx(w => { w.Write((byte)FxOp.DomainHit); w.WriteV3(pos); });
                         }
                     }
                 }

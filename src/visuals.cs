@@ -277,7 +277,7 @@ namespace JujutsuCompany
         /// <summary>Cleave / Dismantle visual: a cut line (sometimes with a second branch), blood and sparks on a hit, and an optional scar.</summary>
         public static void Slash(Vector3 center, Vector3 dir, float length, bool hit, bool scar, Vector3 normal)
         {
-            FX.Cut(center, dir, length);
+            FX.Cut(center, dir, length, 0.35f);
             if (Random.value < 0.5f)
             {
                 var d2 = Quaternion.AngleAxis(Random.Range(-14f, 14f), Vector3.Cross(dir, Vector3.up).normalized) * dir;
@@ -596,6 +596,33 @@ namespace JujutsuCompany
                 FX.Lightning(Visuals.Hand(Player), transform.position + Random.insideUnitSphere * 0.8f,
                     Random.value < 0.5f ? FX.Purple : FX.Black, 0.03f + 0.04f * p, 0.18f, 1);
             }
+        }
+    }
+
+    /// <summary>
+    /// Infinity's ripple where something was stopped: a ring on the barrier, radius metres from the
+    /// centre toward dir. It rides along with the player while it widens and thins away, then is
+    /// destroyed.
+    /// </summary>
+    public static class ForceField
+    {
+        const float Life = 0.6f, Width = 0.08f;
+
+        public static GameObject Spawn(Vector3 center, Vector3 dir, float radius, Transform follow)
+        {
+            var go = new GameObject("JJK_ForceField");
+            go.transform.position = center + dir.normalized * radius;
+            go.transform.rotation = Quaternion.LookRotation(dir);
+            // Parented after placing, keeping the world pose, so the ripple moves with the player.
+            if (follow != null) go.transform.SetParent(follow, true);
+            var ring = GlowFx.Ring(go.transform, 1f, Width, GlowFx.BeamMat(new Color(0.6f, 0.85f, 1f), 1.5f));
+            var fader = go.AddComponent<Fader>();
+            fader.Life = Life;
+            fader.ScaleFrom = 0.2f;
+            fader.ScaleTo = Mathf.Max(0.5f, radius * 0.45f);
+            fader.Line = ring;
+            fader.LineWidth = Width;
+            return go;
         }
     }
 }

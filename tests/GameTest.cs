@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Example;
+using GameNetcodeStuff;
+using Xunit;
+
+// The engine is one per process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JujutsuCompany.Tests
+{
+    /// <summary>
+    /// The plug-in is loaded once for the run, as BepInEx loads it once per game. Each test plays
+    /// a session of its own: hosted here on a free port, or joined to a host in another process.
+    /// </summary>
+    public abstract class GameTest : IDisposable
+    {
+        static readonly StringWriter log = new StringWriter();
+        protected static readonly string DataDir = NewDir();
+
+        /// <summary>Everything printed since the run began, the plug-in's log included.</summary>
+        protected static string Log { get { lock (log) return log.ToString(); } }
+
+        Session game;
+        HostProcess host;
+
+        /// <summary>This process's game, hosted here unless the test joined another.</summary>
+        protected Session Game => game ??= new Session(0, false);
+        protected PlayerControllerB Me => Game.Local;
+
+        static GameTest()
+        {
+            Console.SetOut(TextWriter.Synchronized(log));
+            Session.Load(DataDir);
+        }
+
+        protected static string NewDir() => Path.Combine(Path.GetTempPath(), "jjk-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Starts the example as a host in its own process and joins it from here.</summary>
+        protected HostProcess JoinNewHost(string config = null)
+        {
+            host = new HostProcess(config);
+            game = new Session(host.Port, true);
+            return host;
+        }
+
+        /// <summary>Plays frames in real time until the condition holds (messages from another process take time).</summary>
+        protected void Until(Func<bool> condition, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting");
+                Game.Run(Example.Session.Frame);
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            game?.End();
+            host?.Dispose();
+            Cfg.ResetAll();
+        }
+    }
+
+    /// <summary>The start (example) hosting a game in a process of its own, driven by its standard input.</summary>
+    public sealed class HostProcess : IDisposable
+    {
+        readonly Process process;
+        readonly StringWriter output = new StringWriter();
+        public ushort Port { get; }
+
+        public HostProcess(string config)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string dir = Path.Combine(Path.GetTempPath(), "jjk-host-" + Guid.NewGuid().ToString("N"));
+            if (config != null)
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "config"));
+                File.WriteAllText(Path.Combine(dir, "config", Plugin.GUID + ".cfg"), config);
+            }
+            process = Process.Start(new ProcessStartInfo("dotnet", $"{typeof(Example.Program).Assembly.Location} --host {Port} --data {dir}")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            });
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.WriteLine(e.Data); };
+            process.BeginOutputReadLine();
+            WaitFor("Hosting on port", () => { });
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Send(string line) => process.StandardInput.WriteLine(line);
+
+        /// <summary>Waits (stepping this process's frames) until the host has printed the text.</summary>
+        public void WaitFor(string text, Action step, double seconds = 20)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!Output.Contains(text))
+            {
+                if (clock.Elapsed.TotalSeconds > seconds || process.HasExited)
+                    throw new TimeoutException($"host never printed \"{text}\":\n{Output}");
+                step();
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        public void Dispose()
+        {
+            try { Send("quit"); process.WaitForExit(5000); } catch { }
+            if (!process.HasExited) process.Kill();
+        }
+    }
+}
