@@ -1,0 +1,88 @@
+using System.Linq;
+using LethalConfig;
+using LethalConfig.ConfigItems;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace JujutsuCompany.Tests
+{
+    /// <summary>Keys, the settings and their menu (J1, J2).</summary>
+    public class SettingsTests : GameTest
+    {
+        [Fact]
+        public void KeyThreeReachesTheTechniqueThroughTheRunner()
+        {
+            Game.Type("awaken limitless");
+            Game.Execute("land");
+            Game.Execute("tap 3");
+            Assert.True(InfinityRegistry.IsActive(Me));
+        }
+
+        [Fact]
+        public void LabelGivesTheBoundKeyOrTheFallback()
+        {
+            Assert.Equal("3", Inputs.Label(Inputs.Instance.Skill1, "x"));
+            Assert.Equal("Left Ctrl", Inputs.Label(Inputs.Instance.Modifier, "Ctrl"));
+            Assert.Equal("Ctrl", Inputs.Label(null, "Ctrl"));
+            Assert.Equal("F", Inputs.Label(new InputAction("unbound"), "F"));
+        }
+
+        [Fact]
+        public void MenuListsEverySettingAndResetsThem()
+        {
+            var config = Plugin.Instance.Config;
+            var items = LethalConfigManager.Items;
+            foreach (var kv in config)
+                Assert.Contains(items, i => i.Entry == kv.Value);
+            var reset = items.OfType<GenericButtonConfigItem>().Single();
+
+            Cfg.PriceShrine.Entry.Value = 5;
+            Cfg.HudScale.Value = 1.5f;
+            reset.Press();
+            Assert.Equal(1200, Cfg.PriceShrine.Value);
+            Assert.Equal(1f, Cfg.HudScale.Value);
+        }
+
+        [Fact]
+        public void SettingsKeepTheirRange()
+        {
+            Cfg.HudScale.Value = 9f;
+            Assert.Equal(2f, Cfg.HudScale.Value);
+            Cfg.PriceShrine.Entry.Value = -4;
+            Assert.Equal(0, Cfg.PriceShrine.Value);
+        }
+
+        [Fact]
+        public void EditingAGradeChanceRescalesTheFourOnTheNextFrame()
+        {
+            Cfg.ChanceLow.Entry.Value = 100;
+            Assert.Equal(100, Cfg.ChanceLow.Value);
+            Game.Run(Example.Session.Frame);
+            // 100/30/15/5 of 150 is 66.7/20/10/3.3; the spare point goes to the largest remainder.
+            Assert.Equal(new[] { 67, 20, 10, 3 }, new[] { Cfg.ChanceLow.Value, Cfg.ChanceModerate.Value, Cfg.ChanceHigh.Value, Cfg.ChanceSixEyes.Value });
+        }
+
+        [Fact]
+        public void AllChancesZeroFallBackToTheDefaults()
+        {
+            Cfg.ChanceLow.Entry.Value = 0;
+            Cfg.ChanceModerate.Entry.Value = 0;
+            Cfg.ChanceHigh.Entry.Value = 0;
+            Cfg.ChanceSixEyes.Entry.Value = 0;
+            Game.Run(Example.Session.Frame);
+            Assert.Equal(new[] { 50, 30, 15, 5 }, new[] { Cfg.ChanceLow.Value, Cfg.ChanceModerate.Value, Cfg.ChanceHigh.Value, Cfg.ChanceSixEyes.Value });
+        }
+
+        [Fact]
+        public void AJoiningClientUsesTheHostsSettingsUntilItLeaves()
+        {
+            Cfg.PriceShrine.Entry.Value = 1100;
+            JoinNewHost("[1. General]\nPrice - Shrine = 999\n");
+            Until(() => Cfg.PriceShrine.Value == 999);
+            Assert.Contains("$999", Game.Type("techniques"));
+            Game.End();
+            Assert.Equal(1100, Cfg.PriceShrine.Value);
+        }
+    }
+}
