@@ -526,7 +526,7 @@ public class EnemyAI : NetworkBehaviour
     public bool moveTowardsDestination, movingTowardsTargetPlayer;
     public PlayerControllerB targetPlayer, inSpecialAnimationWithPlayer, stunnedByPlayer;
     public float stunNormalizedTimer;
-    public float AIIntervalTime = 0.2f;
+    public float AIIntervalTime = 0.2f, detectRange = 25f;
     /// <summary>Damage a touch deals, and how often.</summary>
     public int contactDamage = 20;
     public float contactCooldown = 1f;
@@ -551,12 +551,23 @@ public class EnemyAI : NetworkBehaviour
         DoAIInterval();
     }
 
-    /// <summary>Heads for the target player or the destination while not stunned.</summary>
+    /// <summary>
+    /// Hunts the nearest living player it can see within detectRange, else keeps to its
+    /// destination; stands still while stunned.
+    /// </summary>
     public virtual void DoAIInterval()
     {
         if (agent == null || !agent.enabled) return;
         if (stunNormalizedTimer > 0f) { agent.isStopped = true; return; }
         agent.isStopped = false;
+        if (targetPlayer == null || targetPlayer.isPlayerDead || !targetPlayer.isPlayerControlled)
+        {
+            targetPlayer = StartOfRound.Instance == null ? null : StartOfRound.Instance.allPlayerScripts
+                .Where(p => p != null && p.isPlayerControlled && !p.isPlayerDead
+                    && CheckLineOfSightForPosition(p.transform.position + Vector3.up, 360f, (int)detectRange))
+                .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
+            movingTowardsTargetPlayer = targetPlayer != null;
+        }
         if (movingTowardsTargetPlayer && targetPlayer != null) destination = targetPlayer.transform.position;
         if (moveTowardsDestination || movingTowardsTargetPlayer) agent.SetDestination(destination);
     }
@@ -644,15 +655,7 @@ public class SpringManAI : EnemyAI
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void DoAIInterval()
-    {
-        if (StartOfRound.Instance != null)
-            targetPlayer = StartOfRound.Instance.allPlayerScripts
-                .Where(p => p != null && p.isPlayerControlled && !p.isPlayerDead)
-                .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
-        movingTowardsTargetPlayer = targetPlayer != null;
-        base.DoAIInterval();
-    }
+    public override void DoAIInterval() => base.DoAIInterval();
 
     private void DoSpringAnimation(bool springPopUp)
     {

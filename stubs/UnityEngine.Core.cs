@@ -294,6 +294,7 @@ namespace UnityEngine
                 cc.ResetForCopy();
                 cc.Attach(g);
                 g.components.Add(cc);
+                if (cc is Behaviour b) EngineLoop.Register(b);
                 map[c] = cc;
             }
             foreach (Transform ch in src.transform.Children) CopyShell(ch.gameObject, g.transform, map);
@@ -503,9 +504,11 @@ namespace UnityEngine
         static bool Active(Object o) =>
             o is GameObject g ? g.activeInHierarchy : !(o is Component c) || c.gameObject.activeInHierarchy;
 
+        internal static void Register(Behaviour b) => behaviours.Add(b);
+
         internal static void Added(Component c)
         {
-            if (c is Behaviour b) behaviours.Add(b);
+            if (c is Behaviour b) Register(b);
             if (c.gameObject.activeInHierarchy) Wake(c);
         }
 
@@ -547,23 +550,25 @@ namespace UnityEngine
             if (!pendingDestroy.Any(p => ReferenceEquals(p.obj, o))) pendingDestroy.Add((o, at));
         }
 
-        static MethodInfo Find(Type t, string name)
+        static MethodInfo Find(Type t, string name, Type arg = null)
         {
             if (messages.TryGetValue((t, name), out var m)) return m;
+            var sig = arg == null ? Type.EmptyTypes : new[] { arg };
             for (var k = t; k != null && k != typeof(MonoBehaviour) && m == null; k = k.BaseType)
                 m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
+                    null, sig, null);
             return messages[(t, name)] = m;
         }
 
-        /// <summary>Sends an engine message; an exception is logged and the loop goes on, as in the engine.</summary>
-        internal static void Message(Component c, string name)
+        /// <summary>Sends an engine message, with its argument if it takes one; an exception is logged and
+        /// the loop goes on, as in the engine.</summary>
+        internal static void Message(Component c, string name, object arg = null)
         {
-            var m = Find(c.GetType(), name);
+            var m = Find(c.GetType(), name, arg is Collider ? typeof(Collider) : null);
             if (m == null) return;
             try
             {
-                var r = m.Invoke(c, null);
+                var r = m.Invoke(c, arg == null ? null : new[] { arg });
                 if (r is IEnumerator e && c is MonoBehaviour mb && !c.destroyed) mb.StartCoroutine(e);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
@@ -583,6 +588,7 @@ namespace UnityEngine
             Time.frameCount++;
             foreach (var b in Running())
                 if (!b.started && !b.destroyed) { b.started = true; Message(b, "Start"); }
+            Physics.Simulate();
             foreach (var b in Running())
                 if (b.started && !b.destroyed && b.enabled) Message(b, "Update");
             RunRoutines();

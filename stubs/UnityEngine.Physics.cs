@@ -103,6 +103,38 @@ namespace UnityEngine
 
     public static class Physics
     {
+        static HashSet<(Collider trigger, Collider other)> touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// The physics step, run each frame before Update: a trigger's behaviours get OnTriggerEnter
+        /// when another solid collider's bounds first overlap it, OnTriggerStay each frame after, and
+        /// OnTriggerExit when they part.
+        /// </summary>
+        internal static void Simulate()
+        {
+            var all = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var t in all.Where(c => c.isTrigger && c.GetComponent<MonoBehaviour>() != null))
+            {
+                var b = t.bounds;
+                foreach (var o in all)
+                {
+                    if (o.isTrigger || o.gameObject == t.gameObject || !b.Intersects(o.bounds)) continue;
+                    now.Add((t, o));
+                    Send(t, touching.Contains((t, o)) ? "OnTriggerStay" : "OnTriggerEnter", o);
+                }
+            }
+            foreach (var (t, o) in touching)
+                if (!now.Contains((t, o)) && t != null && o != null) Send(t, "OnTriggerExit", o);
+            touching = now;
+        }
+
+        static void Send(Collider trigger, string message, Collider other)
+        {
+            foreach (var mb in trigger.GetComponents<MonoBehaviour>())
+                if (mb.isActiveAndEnabled && other != null) EngineLoop.Message(mb, message, other);
+        }
+
         public const int DefaultRaycastLayers = ~4;
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>

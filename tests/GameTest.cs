@@ -28,7 +28,7 @@ namespace JujutsuCompany.Tests
         HostProcess host;
 
         /// <summary>This process's game, hosted here unless the test joined another.</summary>
-        protected Session Game => game ??= new Session(0, false);
+        protected Session Game { get => game; set => game = value; }
         protected PlayerControllerB Me => Game.Local;
 
         static GameTest()
@@ -37,11 +37,14 @@ namespace JujutsuCompany.Tests
             Session.Load(DataDir);
         }
 
+        protected GameTest() { game = new Session(0, false); }
+
         protected static string NewDir() => Path.Combine(Path.GetTempPath(), "jjk-tests-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Starts the example as a host in its own process and joins it from here.</summary>
         protected HostProcess JoinNewHost(string config = null)
         {
+            game.End();
             host = new HostProcess(config);
             game = new Session(host.Port, true);
             return host;
