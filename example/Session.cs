@@ -366,6 +366,7 @@ namespace Example
                     InputSystem.SetKey(Key(rest), true);
                     Run(Frame * 2f);
                     InputSystem.SetKey(Key(rest), false);
+                    Run(Frame);
                     return "";
                 case "wait": Run(float.Parse(rest, CultureInfo.InvariantCulture)); return "";
                 case "goto":

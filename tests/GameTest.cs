@@ -42,10 +42,13 @@ namespace JujutsuCompany.Tests
         protected static string NewDir() => Path.Combine(Path.GetTempPath(), "jjk-tests-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Starts the example as a host in its own process and joins it from here.</summary>
-        protected HostProcess JoinNewHost(string config = null)
+        protected HostProcess JoinNewHost(string config = null, params string[] hostFirst)
         {
             game.End();
-            host = new HostProcess(config);
+            host = HostProcess.Start(config);
+            foreach (var line in hostFirst) host.Send(line);
+            host.Send("show");
+            host.WaitFor("player Player0", () => { });
             game = new Session(host.Port, true);
             return host;
         }
@@ -70,26 +73,15 @@ namespace JujutsuCompany.Tests
         }
     }
 
-    /// <summary>The start (example) hosting a game in a process of its own, driven by its standard input.</summary>
-    public sealed class HostProcess : IDisposable
+    /// <summary>The start (example) playing in a process of its own, driven by its standard input.</summary>
+    public class GameProcess : IDisposable
     {
         readonly Process process;
         readonly StringWriter output = new StringWriter();
-        public ushort Port { get; }
 
-        public HostProcess(string config)
+        public GameProcess(string args)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string dir = Path.Combine(Path.GetTempPath(), "jjk-host-" + Guid.NewGuid().ToString("N"));
-            if (config != null)
-            {
-                Directory.CreateDirectory(Path.Combine(dir, "config"));
-                File.WriteAllText(Path.Combine(dir, "config", Plugin.GUID + ".cfg"), config);
-            }
-            process = Process.Start(new ProcessStartInfo("dotnet", $"{typeof(Example.Program).Assembly.Location} --host {Port} --data {dir}")
+            process = Process.Start(new ProcessStartInfo("dotnet", $"{typeof(Example.Program).Assembly.Location} {args}")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -97,30 +89,75 @@ namespace JujutsuCompany.Tests
             });
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.WriteLine(e.Data); };
             process.BeginOutputReadLine();
-            WaitFor("Hosting on port", () => { });
+        }
+
+        /// <summary>A player joining the game hosted on the port; this process's frames run while it connects.</summary>
+        public static GameProcess Join(ushort port, Action step)
+        {
+            var p = new GameProcess($"--join {port} --data {Path.Combine(Path.GetTempPath(), "jjk-client-" + Guid.NewGuid().ToString("N"))}");
+            p.WaitFor("Joined the game", step);
+            return p;
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
 
         public void Send(string line) => process.StandardInput.WriteLine(line);
 
-        /// <summary>Waits (stepping this process's frames) until the host has printed the text.</summary>
+        /// <summary>Waits (stepping this process's frames) until the other process has printed the text.</summary>
         public void WaitFor(string text, Action step, double seconds = 20)
         {
             var clock = Stopwatch.StartNew();
             while (!Output.Contains(text))
             {
                 if (clock.Elapsed.TotalSeconds > seconds || process.HasExited)
-                    throw new TimeoutException($"host never printed \"{text}\":\n{Output}");
+                    throw new TimeoutException($"never printed \"{text}\":\n{Output}");
                 step();
                 System.Threading.Thread.Sleep(5);
             }
+        }
+
+        /// <summary>Sends the command every half second until its answer holds the text (the other game
+        /// may not have received the news yet).</summary>
+        public void Expect(string command, string text, Action step)
+        {
+            Send(command);
+            var clock = Stopwatch.StartNew();
+            WaitFor(text, () =>
+            {
+                if (clock.Elapsed.TotalSeconds > 0.5) { Send(command); clock.Restart(); }
+                step();
+            });
         }
 
         public void Dispose()
         {
             try { Send("quit"); process.WaitForExit(5000); } catch { }
             if (!process.HasExited) process.Kill();
+        }
+    }
+
+    /// <summary>The start hosting a game in a process of its own.</summary>
+    public sealed class HostProcess : GameProcess
+    {
+        public ushort Port { get; }
+
+        HostProcess(ushort port, string dir) : base($"--host {port} --data {dir}") { Port = port; }
+
+        public static HostProcess Start(string config)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string dir = Path.Combine(Path.GetTempPath(), "jjk-host-" + Guid.NewGuid().ToString("N"));
+            if (config != null)
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "config"));
+                File.WriteAllText(Path.Combine(dir, "config", Plugin.GUID + ".cfg"), config);
+            }
+            var host = new HostProcess(port, dir);
+            host.WaitFor("Hosting on port", () => { });
+            return host;
         }
     }
 }
