@@ -54,6 +54,22 @@ namespace JujutsuCompany.Tests
         }
 
         [Fact]
+        public void HumVolumeAndTheSoundSetApplyAtOnce()
+        {
+            Game.Type("awaken limitless");
+            Game.Execute("land");
+            Game.Execute("tap 3");
+            var hum = GameObject.Find("JJK_Loop_infinity_loop").GetComponent<AudioSource>();
+            Assert.Equal(0.25f * 0.6f, hum.volume, 3);
+            Cfg.InfinityHumVolume.Value = 1.2f;
+            Assert.Equal(0.25f * 1.2f, hum.volume, 3);
+
+            int loads = Log.Split("Loaded 39 JJK sounds.").Length;
+            Cfg.AlternativeSounds.Value = true;
+            Assert.Equal(loads + 1, Log.Split("Loaded 39 JJK sounds.").Length);
+        }
+
+        [Fact]
         public void EditingAGradeChanceRescalesTheFourOnTheNextFrame()
         {
             Cfg.ChanceLow.Entry.Value = 100;
