@@ -132,6 +132,10 @@ namespace GameNetcodeStuff
         private void PlayerHitGroundEffects()
         {
             if (playerBodyAnimator != null) playerBodyAnimator.SetTrigger("ShortFallLanding");
+            // A hard landing hurts, more the faster the fall.
+            if (takingFallDamage)
+                DamagePlayer(fallValueUncapped < -48.5f ? 100 : fallValueUncapped < -45f ? 80 : fallValueUncapped < -40f ? 50 : 30,
+                    true, true, CauseOfDeath.Gravity, 0, true);
         }
     }
 }
@@ -654,8 +658,9 @@ public class SpringManAI : EnemyAI
         base.Update();
     }
 
+    /// <summary>Goes after the closest player it sees, chosen afresh every interval.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void DoAIInterval() => base.DoAIInterval();
+    public override void DoAIInterval() { targetPlayer = null; base.DoAIInterval(); }
 
     private void DoSpringAnimation(bool springPopUp)
     {
