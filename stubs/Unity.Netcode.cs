@@ -301,7 +301,8 @@ namespace Unity.Netcode
             return true;
         }
 
-        /// <summary>Closes the sockets, stops listening and clears Singleton. Spawned objects stay.</summary>
+        /// <summary>Closes the sockets, stops listening and clears Singleton. Objects spawned from
+        /// prefabs are destroyed, as Netcode's shutdown despawns and destroys them.</summary>
         public void Shutdown()
         {
             var s = session;
@@ -313,6 +314,7 @@ namespace Unity.Netcode
                 foreach (var l in clients.Values) l.Close();
                 server?.Close();
                 while (s.inbox.TryDequeue(out var ev)) { ev.tcp?.Close(); ev.link?.Close(); }
+                foreach (var no in SpawnManager.SpawnedObjects.Values.Where(o => o != null && o.prefabHash != 0).ToList()) Destroy(no.gameObject);
             }
             listener = null;
             server = null;

@@ -531,7 +531,7 @@ namespace UnityEngine
                 else if (c.enabled && c.awoken) Message(c, "OnDisable");
             }
             if (!nowActive)
-                foreach (var r in routines.Where(r => r.owner.gameObject == g || r.owner.transform.IsChildOf(g.transform)))
+                foreach (var r in routines.Where(r => !r.done && (r.owner.gameObject == g || r.owner.transform.IsChildOf(g.transform))))
                 {
                     r.done = true;
                     r.owner.routines.Remove(r);
