@@ -164,7 +164,7 @@ namespace Unity.Netcode
         const ulong ServerId = 0;
         const int MaxFrame = 64 * 1024 * 1024;
         const int ConnectAttempts = 100;          // 100 ms apart: a client waits up to ~10 s for the host
-        const byte KindWelcome = 1, KindNamed = 2, KindSpawn = 3, KindDespawn = 4, KindOwner = 5;
+        const byte KindWelcome = 1, KindNamed = 2, KindSpawn = 3, KindDespawn = 4;
 
         public static NetworkManager Singleton { get; private set; }
 
@@ -470,13 +470,6 @@ namespace Unity.Netcode
                             no.DespawnFromServer();
                         break;
                     }
-                    case KindOwner:
-                    {
-                        ulong id = br.ReadUInt64(), owner = br.ReadUInt64();
-                        if (SpawnManager.SpawnedObjects.TryGetValue(id, out var no) && no != null)
-                            no.OwnerClientId = owner;
-                        break;
-                    }
                 }
             }
         }
@@ -573,7 +566,6 @@ namespace Unity.Netcode
 
         internal static byte[] DespawnFrame(ulong id) => Frame(KindDespawn, w => w.Write(id));
 
-        internal static byte[] OwnerFrame(ulong id, ulong owner) => Frame(KindOwner, w => { w.Write(id); w.Write(owner); });
 
         static byte[] Frame(byte kind, Action<BinaryWriter> fill)
         {
@@ -735,13 +727,6 @@ namespace Unity.Netcode
             table.Observe(id);
         }
 
-        public void ChangeOwnership(ulong clientId)
-        {
-            OwnerClientId = clientId;
-            var nm = NetworkManager.Singleton;
-            if (IsSpawned && nm != null && nm.IsServer && nm.IsListening)
-                nm.SendToClients(NetworkManager.OwnerFrame(NetworkObjectId, clientId));
-        }
 
         public void Despawn(bool destroy = true)
         {

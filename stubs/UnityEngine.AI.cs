@@ -56,8 +56,6 @@ namespace UnityEngine.AI
 
         /// <summary>On the navmesh while enabled on an active object.</summary>
         public bool isOnNavMesh => isActiveAndEnabled;
-        public bool hasPath => following;
-        public bool pathPending => false;
 
         public Vector3 destination
         {
@@ -65,8 +63,6 @@ namespace UnityEngine.AI
             set => SetDestination(value);
         }
 
-        /// <summary>Straight-line distance to the destination while following a path.</summary>
-        public float remainingDistance => following ? Vector3.Distance(transform.position, goal) : 0f;
 
         public bool SetDestination(Vector3 target)
         {

@@ -199,7 +199,6 @@ namespace UnityEngine.Playables
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new GraphData { name = name } };
 
         public bool IsValid() => data != null && data.valid;
-        public string GetEditorName() => Checked.name;
 
         GraphData Checked => IsValid() ? data : throw new InvalidOperationException("This PlayableGraph is not valid. It has either been destroyed or was never created.");
 
@@ -213,7 +212,6 @@ namespace UnityEngine.Playables
         }
 
         public void SetTimeUpdateMode(DirectorUpdateMode value) => Checked.mode = value;
-        public DirectorUpdateMode GetTimeUpdateMode() => Checked.mode;
 
         public void Evaluate() => Evaluate(0f);
 
@@ -257,8 +255,6 @@ namespace UnityEngine.Animations
             new AnimationClipPlayable { handle = new PlayableHandle { node = graph.AddNode(clip) } };
 
         public PlayableHandle GetHandle() => handle;
-        public AnimationClip GetAnimationClip() => handle.Checked.clip;
-        public bool GetApplyFootIK() => handle.Checked.footIK;
         public void SetApplyFootIK(bool value) => handle.Checked.footIK = value;
 
         public static implicit operator Playable(AnimationClipPlayable p) => new Playable { handle = p.handle };
@@ -272,6 +268,5 @@ namespace UnityEngine.Animations
             new AnimationPlayableOutput { handle = new PlayableOutputHandle { node = graph.AddOutput(name, target) } };
 
         public PlayableOutputHandle GetHandle() => handle;
-        public Animator GetTarget() => handle.Checked.target;
     }
 }

@@ -50,15 +50,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Reads interleaved samples from the sample frame offsetSamples into the array.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentException("offsetSamples is out of range");
-            long start = (long)offsetSamples * channels;
-            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour

@@ -43,7 +43,6 @@ namespace UnityEngine
 
         public virtual string name { get => objName; set => objName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         /// <summary>A destroyed object compares equal to null, as in the engine.</summary>
         public static bool operator ==(Object a, Object b)
@@ -135,10 +134,7 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => time;
     }
 
     public static class Debug
@@ -201,7 +197,6 @@ namespace UnityEngine
         }
 
         internal void RemoveComponent(Component c) => components.Remove(c);
-        internal IReadOnlyList<Component> AllComponents => components;
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));

@@ -39,7 +39,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => InputSystem.State(bindingPath).down;
         public bool WasPressedThisFrame() { var s = InputSystem.State(bindingPath); return s.down && s.changed == Time.frameCount; }
-        public bool WasReleasedThisFrame() { var s = InputSystem.State(bindingPath); return !s.down && s.changed == Time.frameCount; }
 
         /// <summary>The bound control's name, e.g. "3" or "Left Ctrl"; empty when unbound.</summary>
         public string GetBindingDisplayString()

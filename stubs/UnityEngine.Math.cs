@@ -325,10 +325,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
     }
 
     public struct Color
@@ -488,7 +484,6 @@ namespace UnityEngine
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
         }
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
 
         /// <summary>Smooth 2D value noise in 0..1 (a hash-lattice gradient noise, not Unity's table).</summary>
         public static float PerlinNoise(float x, float y)
@@ -513,7 +508,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random();
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         /// <summary>Integer range, max exclusive (min when the range is empty).</summary>
@@ -566,14 +560,6 @@ namespace UnityEngine
 
         public int length => keys.Length;
 
-        /// <summary>Adds a key with smoothed tangents, keeping the keys in time order.</summary>
-        public void AddKey(float time, float value)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(keys) { new Keyframe(time, value) };
-            list.Sort((a, b) => a.time.CompareTo(b.time));
-            keys = list.ToArray();
-            SmoothTangents(Array.FindIndex(keys, k => k.time == time && k.value == value), 0f);
-        }
 
         /// <summary>Sets the key's in and out tangents to a blend of the slopes to its neighbours;
         /// weight 0 takes their average, 1 the slope from the previous key, -1 the slope to the next.</summary>

@@ -131,7 +131,6 @@ namespace UnityEngine
         float Elapsed => Time.time - playStart;
 
         public bool isPlaying => playing && (d.loop || Elapsed < d.duration + d.startLifetime.Max);
-        public bool isEmitting => playing && (d.loop || Elapsed < d.duration);
         public bool isStopped => !isPlaying;
         /// <summary>Seconds into the current cycle.</summary>
         public float time => !playing ? 0f : d.loop ? Mathf.Repeat(Elapsed, Mathf.Max(d.duration, 1e-4f)) : Mathf.Min(Elapsed, d.duration);
@@ -193,9 +192,7 @@ namespace UnityEngine
 
             public bool enabled { get => ps.d.emissionEnabled; set => ps.d.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.d.rateOverTime; set => ps.d.rateOverTime = value; }
-            public int burstCount => ps.d.bursts.Length;
             public void SetBursts(Burst[] bursts) => ps.d.bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
-            public Burst GetBurst(int index) => ps.d.bursts[index];
         }
 
         public struct ShapeModule

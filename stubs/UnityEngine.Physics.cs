@@ -211,8 +211,5 @@ namespace UnityEngine
             return Candidates(layerMask, q).Where(c => c.bounds.Intersects(box)).ToArray();
         }
 
-        public static Collider[] OverlapSphere(Vector3 center, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, q).Where(c => (c.bounds.ClosestPoint(center) - center).sqrMagnitude <= radius * radius).ToArray();
     }
 }

@@ -1,11 +1,10 @@
 // Stand-in for Unity's rendering module (UnityEngine.CoreModule rendering types): renderers, materials,
 // shaders, textures, sprites, meshes, lights, cameras and gradients hold the values the code sets; nothing
 // is drawn. A material keeps its colours, floats, textures and keywords by name; a texture keeps its size
-// and pixels (PNG files can be loaded); a line keeps its positions and width curve.
+// and pixels (image files are not decoded); a line keeps its positions and width curve.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using UnityEngine.Rendering;
 
@@ -94,14 +93,11 @@ namespace UnityEngine
             floats.TryGetValue(name, out var f) ? f : ShaderDefaults != null && ShaderDefaults.TryGetValue(name, out var d) && d is float df ? df : 0f;
 
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
 
         public void SetTextureScale(string name, Vector2 value) => scales[name] = value;
-        public Vector2 GetTextureScale(string name) => scales.TryGetValue(name, out var v) ? v : new Vector2(1f, 1f);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
@@ -171,20 +167,8 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
 
-        public void SetPixel(int x, int y, Color c)
-        {
-            if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = c;
-        }
 
-        /// <summary>The pixel at (x, y); outside the texture, wrapped or clamped by wrapMode.</summary>
-        public Color GetPixel(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
-            else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
-            return pixels[y * w + x];
-        }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -194,110 +178,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Decodes image files into textures. PNG is read here; other formats (JPEG) cannot be
-    /// decoded by the stand-in and report failure.</summary>
+    /// <summary>Image files are not decoded here (nothing is drawn): loading reports failure, as for a
+    /// file the engine cannot read.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            if (tex == null || data == null) return false;
-            var px = Png.Decode(data, out int w, out int h);
-            if (px == null) return false;
-            tex.Resize(w, h);
-            tex.SetPixels(px);
-            tex.Apply(true, markNonReadable);
-            return true;
-        }
-
-        /// <summary>Non-interlaced 8-bit grey, RGB, palette, grey+alpha and RGBA images (16-bit read by the high byte).</summary>
-        static class Png
-        {
-            internal static Color[] Decode(byte[] d, out int w, out int h)
-            {
-                w = h = 0;
-                byte[] sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
-                if (d.Length < 8 || !sig.SequenceEqual(d.Take(8))) return null;
-                int depth = 0, type = 0, interlace = 0;
-                byte[] palette = null, trns = null;
-                var idat = new MemoryStream();
-                for (int p = 8; p + 8 <= d.Length;)
-                {
-                    int len = (d[p] << 24) | (d[p + 1] << 16) | (d[p + 2] << 8) | d[p + 3];
-                    string id = System.Text.Encoding.ASCII.GetString(d, p + 4, 4);
-                    int body = p + 8;
-                    if (len < 0 || body + len > d.Length) return null;
-                    if (id == "IHDR")
-                    {
-                        w = (d[body] << 24) | (d[body + 1] << 16) | (d[body + 2] << 8) | d[body + 3];
-                        h = (d[body + 4] << 24) | (d[body + 5] << 16) | (d[body + 6] << 8) | d[body + 7];
-                        depth = d[body + 8]; type = d[body + 9]; interlace = d[body + 12];
-                    }
-                    else if (id == "PLTE") palette = d.Skip(body).Take(len).ToArray();
-                    else if (id == "tRNS") trns = d.Skip(body).Take(len).ToArray();
-                    else if (id == "IDAT") idat.Write(d, body, len);
-                    else if (id == "IEND") break;
-                    p = body + len + 4;
-                }
-                int channels = type == 0 ? 1 : type == 2 ? 3 : type == 3 ? 1 : type == 4 ? 2 : type == 6 ? 4 : 0;
-                if (w <= 0 || h <= 0 || channels == 0 || interlace != 0 || (depth != 8 && depth != 16) || (type == 3 && (depth != 8 || palette == null)))
-                    return null;
-                int bpp = channels * depth / 8, stride = w * bpp;
-                var raw = new byte[h * (stride + 1)];
-                var z = idat.ToArray();
-                if (z.Length < 2) return null;
-                using (var inflate = new DeflateStream(new MemoryStream(z, 2, z.Length - 2), CompressionMode.Decompress))
-                {
-                    int read = 0, n;
-                    while (read < raw.Length && (n = inflate.Read(raw, read, raw.Length - read)) > 0) read += n;
-                    if (read < raw.Length) return null;
-                }
-                var cur = new byte[stride];
-                var prev = new byte[stride];
-                var px = new Color[w * h];
-                for (int y = 0; y < h; y++)
-                {
-                    int f = raw[y * (stride + 1)];
-                    Array.Copy(raw, y * (stride + 1) + 1, cur, 0, stride);
-                    for (int i = 0; i < stride; i++)
-                    {
-                        int a = i >= bpp ? cur[i - bpp] : 0, b = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
-                        int add = f == 1 ? a : f == 2 ? b : f == 3 ? (a + b) / 2 : f == 4 ? Paeth(a, b, c) : 0;
-                        cur[i] = (byte)(cur[i] + add);
-                    }
-                    int row = h - 1 - y; // PNG rows run top-down, textures bottom-up
-                    for (int x = 0; x < w; x++)
-                    {
-                        float S(int ch) => cur[x * bpp + ch * depth / 8] / 255f;
-                        Color col;
-                        switch (type)
-                        {
-                            case 0: col = new Color(S(0), S(0), S(0)); break;
-                            case 2: col = new Color(S(0), S(1), S(2)); break;
-                            case 3:
-                                int k = cur[x];
-                                col = 3 * k + 2 < palette.Length
-                                    ? new Color(palette[3 * k] / 255f, palette[3 * k + 1] / 255f, palette[3 * k + 2] / 255f,
-                                        trns != null && k < trns.Length ? trns[k] / 255f : 1f)
-                                    : Color.black;
-                                break;
-                            case 4: col = new Color(S(0), S(0), S(0), S(1)); break;
-                            default: col = new Color(S(0), S(1), S(2), S(3)); break;
-                        }
-                        px[row * w + x] = col;
-                    }
-                    var t = prev; prev = cur; cur = t;
-                }
-                return px;
-            }
-
-            static int Paeth(int a, int b, int c)
-            {
-                int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-            }
-        }
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => false;
     }
 
     public enum SpriteMeshType { FullRect, Tight }
@@ -334,7 +219,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = (Vector4[])(value ?? new Vector4[0]).Clone(); }
-        public int vertexCount => verts.Length;
 
         /// <summary>Triangle indices; each must name a vertex, or the mesh rejects them as the engine does.</summary>
         public int[] triangles
@@ -462,7 +346,6 @@ namespace UnityEngine
             set { sharedMaterial = value; ownInstance = value; }
         }
 
-        public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Bounds bounds
         {

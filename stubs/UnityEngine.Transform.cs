@@ -136,9 +136,7 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformVector(Vector3 v)
         {
             var r = Quaternion.Inverse(rotation) * v;
@@ -163,8 +161,6 @@ namespace UnityEngine
 
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
-        public void Translate(Vector3 d, Space space = Space.Self) =>
-            position += space == Space.Self ? rotation * d : d;
 
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp)
@@ -179,6 +175,5 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), anchoredPosition, sizeDelta;
-        public Vector2 offsetMin, offsetMax;
     }
 }
