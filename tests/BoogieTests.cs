@@ -14,12 +14,6 @@ namespace JujutsuCompany.Tests
             Game.Execute("land");
         }
 
-        EnemyAI Spawn(string name, float x, float y, float z)
-        {
-            Game.Execute(string.Format(CultureInfo.InvariantCulture, "spawn {0} {1} {2} {3}", name, x, y, z));
-            return Game.Rounds.SpawnedEnemies.Last();
-        }
-
         /// <summary>A loose item on the ground, as the game spawns scrap.</summary>
         GrabbableObject Item(string name, Vector3 at)
         {

@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -40,6 +42,21 @@ namespace JujutsuCompany.Tests
         protected GameTest() { game = new Session(0, false); }
 
         protected static string NewDir() => Path.Combine(Path.GetTempPath(), "jjk-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Every grade roll from now gives g: the four chances are set, and they rescale on the next frame.</summary>
+        protected void RollAlways(Grade g)
+        {
+            var chances = new[] { Cfg.ChanceLow, Cfg.ChanceModerate, Cfg.ChanceHigh, Cfg.ChanceSixEyes };
+            for (int i = 0; i < chances.Length; i++) chances[i].Entry.Value = (int)g == i + 1 ? 100 : 0;
+            Game.Run(0.1f);
+        }
+
+        /// <summary>The host spawns the named enemy at the point, as the start's spawn command does.</summary>
+        protected EnemyAI Spawn(string name, float x, float y, float z)
+        {
+            Game.Execute(string.Format(CultureInfo.InvariantCulture, "spawn {0} {1} {2} {3}", name, x, y, z));
+            return Game.Rounds.SpawnedEnemies.Last();
+        }
 
         /// <summary>Starts the example as a host in its own process and joins it from here.</summary>
         protected HostProcess JoinNewHost(string config = null, params string[] hostFirst)

@@ -13,20 +13,10 @@ namespace JujutsuCompany.Tests
         /// </summary>
         void Inside()
         {
-            Cfg.ChanceLow.Entry.Value = 0;
-            Cfg.ChanceModerate.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 0;
-            Cfg.ChanceSixEyes.Entry.Value = 100;
-            Game.Run(0.1f);
+            RollAlways(Grade.SixEyes);
             Game.Type("awaken limitless");
             Game.Execute("land");
             Game.Execute("goto 0 -100 0");
-        }
-
-        EnemyAI Spawn(string name, float x, float y, float z)
-        {
-            Game.Execute($"spawn {name} {x} {y} {z}");
-            return Game.Rounds.SpawnedEnemies.Last();
         }
 
         float FlatDistance(EnemyAI e)

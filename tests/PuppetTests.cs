@@ -13,13 +13,9 @@ namespace JujutsuCompany.Tests
         /// <summary>Buys Puppet with a fixed Low grade of 100 CE and lands.</summary>
         void Awaken()
         {
-            Cfg.ChanceLow.Entry.Value = 100;
-            Cfg.ChanceModerate.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 0;
-            Cfg.ChanceSixEyes.Entry.Value = 0;
             Cfg.CELow.Entry.Value = 100;
             Cfg.PuppetHpPercent.Entry.Value = 30;
-            Game.Run(0.1f);
+            RollAlways(Grade.Low);
             Game.Type("awaken puppet");
             Game.Execute("land");
             Game.Run(0.1f);

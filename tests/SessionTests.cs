@@ -7,14 +7,6 @@ namespace JujutsuCompany.Tests
     /// <summary>The session (J3), cursed energy (J6) and the HUD (J7).</summary>
     public class SessionTests : GameTest
     {
-        static void Grade(Grade g)
-        {
-            Cfg.ChanceLow.Entry.Value = g == JujutsuCompany.Grade.Low ? 100 : 0;
-            Cfg.ChanceModerate.Entry.Value = g == JujutsuCompany.Grade.Moderate ? 100 : 0;
-            Cfg.ChanceHigh.Entry.Value = g == JujutsuCompany.Grade.High ? 100 : 0;
-            Cfg.ChanceSixEyes.Entry.Value = g == JujutsuCompany.Grade.SixEyes ? 100 : 0;
-        }
-
         [Fact]
         public void ASessionBringsUpTheSystemsAndLeavingTearsThemDown()
         {
@@ -49,8 +41,7 @@ namespace JujutsuCompany.Tests
         [Fact]
         public void CostsAreCutForSixEyesAndNotEnoughLeavesEnergyUntouched()
         {
-            Grade(JujutsuCompany.Grade.SixEyes);
-            Game.Run(Example.Session.Frame);
+            RollAlways(Grade.SixEyes);
             Game.Type("awaken shrine");
             Game.Execute("land");
             Assert.Equal(80f, JJK.CE);
@@ -63,15 +54,14 @@ namespace JujutsuCompany.Tests
             Game.Execute("tap 3");
             Assert.Equal(2f, JJK.CE);
             Assert.Contains("Not enough cursed energy", Game.Show());
-            JJK.LocalGrade = JujutsuCompany.Grade.High;
+            JJK.LocalGrade = Grade.High;
             Assert.Equal(15, Cfg.Cost(15));
         }
 
         [Fact]
         public void RegenWaitsForTheDelayAndOnlyWhenEnabled()
         {
-            Grade(JujutsuCompany.Grade.Low);
-            Game.Run(Example.Session.Frame);
+            RollAlways(Grade.Low);
             Game.Type("awaken boogie");
             Game.Execute("land");
             JJK.TrySpend(10);
@@ -93,8 +83,7 @@ namespace JujutsuCompany.Tests
         [Fact]
         public void EnergyRefillsWhenTheDayEnds()
         {
-            Grade(JujutsuCompany.Grade.Low);
-            Game.Run(Example.Session.Frame);
+            RollAlways(Grade.Low);
             Game.Type("awaken boogie");
             Game.Execute("land");
             Game.Run(0.1f);
@@ -132,8 +121,7 @@ namespace JujutsuCompany.Tests
         [Fact]
         public void TheHudShowsTheTechniqueItsSkillsAndCooldowns()
         {
-            Grade(JujutsuCompany.Grade.Low);
-            Game.Run(Example.Session.Frame);
+            RollAlways(Grade.Low);
             Game.Type("awaken shrine");
             Game.Execute("land");
             Game.Run(5f);

@@ -11,22 +11,10 @@ namespace JujutsuCompany.Tests
         /// <summary>Buys Shrine with the High grade (60 CE, enough for the 40 CE domain) and lands.</summary>
         void BuyShrine()
         {
-            Cfg.ChanceLow.Entry.Value = 0;
-            Cfg.ChanceModerate.Entry.Value = 0;
-            Cfg.ChanceSixEyes.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 100;
-            Game.Run(0.1f);
+            RollAlways(Grade.High);
             Game.Execute("type awaken shrine");
             Assert.Equal(Grade.High, JJK.LocalGrade);
             Game.Execute("land");
-        }
-
-        EnemyAI Spawn(string name, float x, float y, float z)
-        {
-            string answer = Game.Execute($"spawn {name} {x} {y} {z}");
-            ulong id = ulong.Parse(answer.Substring(answer.LastIndexOf('#') + 1));
-            Game.Run(Example.Session.Frame);
-            return Game.Rounds.SpawnedEnemies.First(e => e.NetworkObjectId == id);
         }
 
         static DecalProjector[] Scars() => Object.FindObjectsOfType<DecalProjector>().Where(d => d.name == "JJK_Scar").ToArray();

@@ -19,24 +19,14 @@ namespace JujutsuCompany.Tests
 
         void HighGrade()
         {
-            Cfg.ChanceLow.Entry.Value = 0;
-            Cfg.ChanceModerate.Entry.Value = 0;
-            Cfg.ChanceSixEyes.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 100;
             Cfg.CaptureCooldown.Entry.Value = 0;
-            Game.Run(0.1f);
-        }
-
-        EnemyAI Spawn(string name, string at)
-        {
-            Game.Execute($"spawn {name} {at}");
-            return Game.Rounds.SpawnedEnemies.Last();
+            RollAlways(Grade.High);
         }
 
         /// <summary>Looks at the enemy, presses 3 and holds it 0.1 s; the caller holds on and releases.</summary>
-        EnemyAI StartCapture(string name, string at)
+        EnemyAI StartCapture(string name, float x, float y, float z)
         {
-            var e = Spawn(name, at);
+            var e = Spawn(name, x, y, z);
             var p = e.transform.position;
             Game.Execute($"look {p.x} {p.y + 1f} {p.z}");
             Game.Execute("press 3");
@@ -44,9 +34,9 @@ namespace JujutsuCompany.Tests
             return e;
         }
 
-        void Capture(string name, string at)
+        void Capture(string name, float x, float y, float z)
         {
-            StartCapture(name, at);
+            StartCapture(name, x, y, z);
             Game.Run(Cfg.CaptureHoldTime.Value);
             Game.Execute("release 3");
         }
@@ -86,7 +76,7 @@ namespace JujutsuCompany.Tests
         public void HoldingThreeCapturesAndFourReleasesAnAllyOnTheHost()
         {
             Awaken();
-            var spring = StartCapture("Spring", "0 -100 5");
+            var spring = StartCapture("Spring", 0f, -100f, 5f);
             Game.Run(2.9f);
             string hud = Game.Show();
             Assert.Contains("CAPTURING Spring  -40 CE", hud);
@@ -123,24 +113,24 @@ namespace JujutsuCompany.Tests
             Cfg.CaptureHoldTime.Entry.Value = 1f;
             Awaken();
             // Blacklisted by default; the ghost girl is refused even with an empty list.
-            StartCapture("Red Locust Bees", "0 -100 4");
+            StartCapture("Red Locust Bees", 0f, -100f, 4f);
             Game.Execute("release 3");
             Assert.Contains("Red Locust Bees can't be captured", Game.Show());
             Cfg.CaptureBlacklist.Value = "";
             Game.Execute("goto 30 -100 0");
-            StartCapture("Girl", "30 -100 4");
+            StartCapture("Girl", 30f, -100f, 4f);
             Game.Execute("release 3");
             Assert.Contains("Girl can't be captured", Game.Show());
             Assert.Equal(-1f, Tech.Progress);
 
             // Beyond the start range nothing begins.
             Game.Execute("goto -30 -100 0");
-            StartCapture("Spring", "-30 -100 8");
+            StartCapture("Spring", -30f, -100f, 8f);
             Game.Execute("release 3");
             Assert.Contains("Look at a nearby creature", Game.Show());
 
             // Walking beyond the break range mid-hold breaks it; letting go early cancels it.
-            var spring = StartCapture("Spring", "-30 -100 5");
+            var spring = StartCapture("Spring", -30f, -100f, 5f);
             Game.Run(0.5f);
             Game.Execute("goto -30 -100 -6");
             Game.Run(0.1f);
@@ -164,7 +154,7 @@ namespace JujutsuCompany.Tests
             Assert.Equal(-1f, Tech.Progress);
             Game.Execute("release 3");
             Game.Execute("goto 60 -100 0");
-            var masked = StartCapture("Masked", "60 -100 5");
+            var masked = StartCapture("Masked", 60f, -100f, 5f);
             Game.Run(0.2f);
             Assert.Contains("CAPTURING Masked  -20 CE", Game.Show());
             JJK.CE = 10;
@@ -182,9 +172,9 @@ namespace JujutsuCompany.Tests
             Cfg.CaptureHoldTime.Entry.Value = 0.5f;
             Cfg.SpiritMaxStored.Entry.Value = 1;
             Awaken();
-            Capture("Spring", "0 -100 5");
+            Capture("Spring", 0f, -100f, 5f);
             Assert.Single(Tech.Stored);
-            StartCapture("Spring", "0 -100 4");
+            StartCapture("Spring", 0f, -100f, 4f);
             Game.Run(1f);
             Game.Execute("release 3");
             Assert.Contains("You can only hold 1 spirits", Game.Show());
@@ -203,11 +193,11 @@ namespace JujutsuCompany.Tests
             Awaken();
             Game.Execute("tap 4");
             Assert.Contains("No spirits stored", Game.Show());
-            Capture("Spring", "0 -100 5");
+            Capture("Spring", 0f, -100f, 5f);
             Game.Execute("goto 30 0 30");
             Game.Execute("tap 4");
             Assert.Contains("captured inside - release them inside", Game.Show());
-            Capture("Baboon hawk", "30 0 35");
+            Capture("Baboon hawk", 30f, 0f, 35f);
             Game.Execute("goto 0 0 0");
             Game.Execute("look 0 1 5");
             Game.Execute("tap 4");
@@ -222,9 +212,9 @@ namespace JujutsuCompany.Tests
             Cfg.CaptureHoldTime.Entry.Value = 0.5f;
             Cfg.AllyRegenInterval.Entry.Value = 1f;
             Awaken();
-            Capture("Spring", "0 -100 5");
+            Capture("Spring", 0f, -100f, 5f);
             var ally = Release();
-            var centipede = Spawn("Centipede", "0 -100 10");
+            var centipede = Spawn("Centipede", 0f, -100f, 10f);
             int lowest = ally.enemyHP;
             RunUntil(() => { lowest = System.Math.Min(lowest, ally.enemyHP); return centipede.isEnemyDead; }, 10f);
             Assert.True(centipede.isEnemyDead);
@@ -239,10 +229,10 @@ namespace JujutsuCompany.Tests
         {
             Cfg.CaptureHoldTime.Entry.Value = 0.5f;
             Awaken();
-            Capture("Spring", "0 -100 5");
+            Capture("Spring", 0f, -100f, 5f);
             var ally = Release();
             // Too far to see the owner: not a threat, so Protect leaves it alone.
-            var far = Spawn("Centipede", "0 -100 30");
+            var far = Spawn("Centipede", 0f, -100f, 30f);
             Game.Run(2f);
             Assert.Equal(2, far.enemyHP);
 
@@ -251,7 +241,7 @@ namespace JujutsuCompany.Tests
             Assert.Contains("Mode: Passive", Game.Show());
             Assert.Equal(10, JJK.CE, 3);
             // Passive: even what comes after the owner is left alone.
-            var near = Spawn("Centipede", "0 -100 10");
+            var near = Spawn("Centipede", 0f, -100f, 10f);
             Game.Run(3f);
             Assert.Equal(2, near.enemyHP);
             Assert.True(Me.health < 100);
@@ -276,7 +266,7 @@ namespace JujutsuCompany.Tests
             using var client = GameProcess.Join(Game.Network.Port, () => Game.Run(Example.Session.Frame));
             client.Send("type awaken cursed");
             Until(() => JJK.Owners.TryGetValue(Technique.CursedSpirit, out var o) && o.Name == "Player1");
-            var masked = Spawn("Masked", "0 -100 5");
+            var masked = Spawn("Masked", 0f, -100f, 5f);
             Sees(client, "enemy Masked");
             foreach (var line in new[] { "land", "goto 0 -100 0", "look 0 -99 5", "press 3", "wait 1", "release 3", "tap 4" })
                 client.Send(line);

@@ -81,16 +81,10 @@ namespace JujutsuCompany.Tests
         {
             Game.Type("reroll");
             Assert.Contains("no cursed technique to reroll", Screen());
-            Cfg.ChanceLow.Entry.Value = 0;
-            Cfg.ChanceModerate.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 0;
-            Cfg.ChanceSixEyes.Entry.Value = 100;
-            Game.Run(0.1f);
+            RollAlways(Grade.SixEyes);
             Game.Type("awaken limitless");
             Assert.Equal(Grade.SixEyes, JJK.LocalGrade);
-            Cfg.ChanceSixEyes.Entry.Value = 0;
-            Cfg.ChanceHigh.Entry.Value = 100;
-            Game.Run(0.1f);
+            RollAlways(Grade.High);
             Assert.Contains("Rerolling your cursed energy for $250", Game.Type("reroll"));
             Assert.Equal(1250, Game.Terminal.groupCredits);
             Assert.Equal(Grade.High, JJK.LocalGrade);
