@@ -427,8 +427,8 @@ namespace Example
         /// <summary>The host spawns the named enemy at the point.</summary>
         public string Spawn(string args)
         {
-            int cut = args.Trim().Split(' ').Length - 3;
             string[] w = args.Trim().Split(' ');
+            int cut = w.Length - 3;
             string name = string.Join(" ", w.Take(cut));
             if (!IsHost) return "only the host spawns enemies";
             if (!EnemyTypes.TryGetValue(name, out var type)) return "no enemy named " + name + " (" + string.Join(", ", EnemyTypes.Keys) + ")";

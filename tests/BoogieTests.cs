@@ -14,19 +14,6 @@ namespace JujutsuCompany.Tests
             Game.Execute("land");
         }
 
-        /// <summary>A loose item on the ground, as the game spawns scrap.</summary>
-        GrabbableObject Item(string name, Vector3 at)
-        {
-            var g = new GameObject(name);
-            g.transform.SetParent(Game.Round.propsContainer, false);
-            g.transform.position = at;
-            var item = g.AddComponent<GrabbableObject>();
-            item.itemProperties = ScriptableObject.CreateInstance<Item>();
-            item.itemProperties.itemName = name;
-            g.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
-            return item;
-        }
-
         void Look(Vector3 at) => Game.Execute(string.Format(CultureInfo.InvariantCulture, "look {0} {1} {2}", at.x, at.y, at.z));
         void Look(Component c) => Look(c is EnemyAI e ? WorldOps.EnemyCenter(e) : c.transform.position);
 

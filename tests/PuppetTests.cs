@@ -202,13 +202,7 @@ namespace JujutsuCompany.Tests
         /// <summary>An item in the local player's hand, in the given slot.</summary>
         GrabbableObject Carry(string name, int slot)
         {
-            var g = new GameObject(name);
-            g.transform.SetParent(Game.Round.propsContainer, false);
-            g.AddComponent<MeshRenderer>();
-            var item = g.AddComponent<GrabbableObject>();
-            item.itemProperties = ScriptableObject.CreateInstance<Item>();
-            item.itemProperties.itemName = name;
-            g.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
+            var item = Item(name, Vector3.zero);
             Me.ItemSlots[slot] = item;
             Me.currentItemSlot = slot;
             Me.currentlyHeldObjectServer = Me.currentlyHeldObject = item;

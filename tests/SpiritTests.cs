@@ -61,17 +61,6 @@ namespace JujutsuCompany.Tests
             for (float t = 0; t < seconds && !done(); t += Example.Session.Frame) Game.Run(Example.Session.Frame);
         }
 
-        /// <summary>Asks the other game for its screen until it shows the text.</summary>
-        void Sees(GameProcess other, string text)
-        {
-            Until(() =>
-            {
-                other.Send("show");
-                System.Threading.Thread.Sleep(100);
-                return other.Output.Contains(text);
-            });
-        }
-
         [Fact]
         public void HoldingThreeCapturesAndFourReleasesAnAllyOnTheHost()
         {
@@ -267,13 +256,13 @@ namespace JujutsuCompany.Tests
             client.Send("type awaken cursed");
             Until(() => JJK.Owners.TryGetValue(Technique.CursedSpirit, out var o) && o.Name == "Player1");
             var masked = Spawn("Masked", 0f, -100f, 5f);
-            Sees(client, "enemy Masked");
+            client.Expect("show", "enemy Masked", () => Game.Run(Example.Session.Frame));
             foreach (var line in new[] { "land", "goto 0 -100 0", "look 0 -99 5", "press 3", "wait 1", "release 3", "tap 4" })
                 client.Send(line);
             Until(() => masked == null && Game.Rounds.SpawnedEnemies.Any(e => AllyRegistry.OwnerOf(e) == 1));
             var ally = Game.Rounds.SpawnedEnemies.Single(AllyRegistry.IsAlly);
             Assert.Equal("Masked", ally.enemyType.enemyName);
-            Sees(client, "Released Masked");
+            client.Expect("show", "Released Masked", () => Game.Run(Example.Session.Frame));
         }
     }
 }
