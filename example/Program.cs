@@ -33,7 +33,7 @@ namespace Example
             Session.Load(data);
             var session = new Session(port, join);
             Console.WriteLine(join ? $"Joined the game on port {port} as {session.Local.playerUsername}." : $"Hosting on port {session.Network.Port}.");
-            Console.WriteLine("Commands: land, orbit, type TEXT, press/release/tap KEY, wait SECONDS, goto X Y Z, look X Y Z, spawn NAME X Y Z, hurt N [CAUSE], save, fired, show, quit");
+            Console.WriteLine("Commands: land, orbit, type TEXT, press/release/tap KEY, wait SECONDS, goto X Y Z, look X Y Z, spawn NAME X Y Z, wave, item NAME X Y Z, grab, menu, set N VALUE, click N, hurt N [CAUSE], save, fired, show, quit");
 
             // Lines are read on their own thread; the game keeps running between them.
             var lines = new BlockingCollection<string>();

@@ -10,6 +10,8 @@ using BepInEx.Bootstrap;
 using DunGen;
 using GameNetcodeStuff;
 using JujutsuCompany;
+using LethalConfig;
+using LethalConfig.ConfigItems;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -41,6 +43,10 @@ namespace Example
         public PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
         public bool IsHost { get; }
         public Dictionary<string, EnemyType> EnemyTypes { get; } = new Dictionary<string, EnemyType>();
+        /// <summary>The items placed in this game, loose or held.</summary>
+        public List<GrabbableObject> Items { get; } = new List<GrabbableObject>();
+        /// <summary>How far from a player's feet an item can be picked up.</summary>
+        public const float Reach = 3f;
 
         readonly List<GameObject> world = new List<GameObject>();
         ElevatorAnimationEvents elevator;
@@ -254,7 +260,12 @@ namespace Example
             p.gameplayCamera = eye.AddComponent<Camera>();
             p.gameplayCamera.enabled = false;
             p.localItemHolder = Point(eye.transform, "LocalItemHolder", eye.transform.position + g.transform.forward * 0.5f);
-            p.thisPlayerModelArms = eye.AddComponent<SkinnedMeshRenderer>();
+            var fpArms = new GameObject("ScavengerModelArmsOnly");
+            fpArms.transform.SetParent(eye.transform, false);
+            p.thisPlayerModelArms = fpArms.AddComponent<SkinnedMeshRenderer>();
+            p.thisPlayerModelArms.rootBone = Point(fpArms.transform, "arms_armature", eye.transform.position);
+            p.thisPlayerModelArms.bones = Arm(p.thisPlayerModelArms.rootBone, "L", -1f, eye.transform.position + new Vector3(0f, -1.65f, 0.35f))
+                .Concat(Arm(p.thisPlayerModelArms.rootBone, "R", 1f, eye.transform.position + new Vector3(0f, -1.65f, 0.35f))).ToArray();
 
             var model = new GameObject("ScavengerModel");
             model.transform.SetParent(g.transform, false);
@@ -262,7 +273,8 @@ namespace Example
             var rig = Point(model.transform, "metarig", g.transform.position + Vector3.up);
             var spine = Point(rig, "spine", g.transform.position + Vector3.up * 1.2f);
             var head = Point(spine, "spine.004", g.transform.position + Vector3.up * 1.6f);
-            var hand = Point(spine, "hand.R", g.transform.position + new Vector3(0.4f, 1f, 0.2f));
+            var bones = new[] { rig, spine, head }.Concat(Arm(spine, "L", -1f, g.transform.position)).Concat(Arm(spine, "R", 1f, g.transform.position)).ToArray();
+            var hand = bones[bones.Length - 1];
             p.playerGlobalHead = head;
             p.serverItemHolder = Point(hand, "ServerItemHolder", hand.position);
             var lods = new[] { "LOD1", "LOD2", "LOD3" }.Select(n =>
@@ -270,7 +282,7 @@ namespace Example
                 var lod = new GameObject(n);
                 lod.transform.SetParent(model.transform, false);
                 var smr = lod.AddComponent<SkinnedMeshRenderer>();
-                smr.bones = new[] { rig, spine, head, hand };
+                smr.bones = bones;
                 smr.rootBone = rig;
                 smr.sharedMesh = new Mesh { name = "Scavenger" };
                 return smr;
@@ -287,6 +299,17 @@ namespace Example
             p.currentVoiceChatAudioSource = head.gameObject.AddComponent<AudioSource>();
             g.AddComponent<NetworkObject>().SpawnWithOwnership((ulong)i);
             return p;
+        }
+
+        /// <summary>
+        /// One arm as the game's model has it, upper_arm.S > forearm.S > hand.S, hanging from the
+        /// shoulder on the side's sign (-1 left, 1 right) of a body standing at feet.
+        /// </summary>
+        static Transform[] Arm(Transform parent, string side, float sign, Vector3 feet)
+        {
+            var upper = Point(parent, "upper_arm." + side, feet + new Vector3(0.25f * sign, 1.45f, 0f));
+            var fore = Point(upper, "forearm." + side, feet + new Vector3(0.35f * sign, 1.2f, 0.05f));
+            return new[] { upper, fore, Point(fore, "hand." + side, feet + new Vector3(0.4f * sign, 1f, 0.2f)) };
         }
 
         /// <summary>
@@ -387,6 +410,12 @@ namespace Example
                     return "looking at " + at;
                 }
                 case "spawn": return Spawn(rest);
+                case "wave": return Wave();
+                case "item": return PlaceItem(rest);
+                case "grab": return Grab();
+                case "menu": return Menu();
+                case "set": return SetMenuItem(rest);
+                case "click": return ClickMenuItem(rest);
                 case "hurt":
                 {
                     string[] h = rest.Split(' ');
@@ -424,16 +453,100 @@ namespace Example
             return Terminal.screenText.text.Trim() + "\n[credits: " + Terminal.groupCredits + "]";
         }
 
-        /// <summary>The host spawns the named enemy at the point.</summary>
-        public string Spawn(string args)
+        /// <summary>Splits "NAME X Y Z" (the name may have spaces) into the name and the point.</summary>
+        static string NameAt(string args, out Vector3 at)
         {
             string[] w = args.Trim().Split(' ');
             int cut = w.Length - 3;
-            string name = string.Join(" ", w.Take(cut));
+            at = Vec(string.Join(" ", w.Skip(cut)));
+            return string.Join(" ", w.Take(cut));
+        }
+
+        /// <summary>The host spawns the named enemy at the point.</summary>
+        public string Spawn(string args)
+        {
+            string name = NameAt(args, out var at);
             if (!IsHost) return "only the host spawns enemies";
             if (!EnemyTypes.TryGetValue(name, out var type)) return "no enemy named " + name + " (" + string.Join(", ", EnemyTypes.Keys) + ")";
-            Rounds.SpawnEnemyGameObject(Vec(string.Join(" ", w.Skip(cut))), 0f, -1, type).TryGet(out var no);
+            Rounds.SpawnEnemyGameObject(at, 0f, -1, type).TryGet(out var no);
             return "spawned " + name + " #" + no.NetworkObjectId;
+        }
+
+        /// <summary>The game's spawn wave on the host: an enemy out of a vent, then the night's and the day's outside.</summary>
+        public string Wave()
+        {
+            if (!IsHost) return "only the host spawns enemies";
+            int before = Rounds.SpawnedEnemies.Count;
+            Rounds.SpawnInsideEnemiesFromVentsIfReady();
+            Rounds.SpawnEnemiesOutside();
+            Rounds.SpawnDaytimeEnemiesOutside();
+            var spawned = Rounds.SpawnedEnemies.Skip(before).Select(e => $"{e.enemyType.enemyName} #{e.NetworkObjectId} at {e.transform.position}").ToList();
+            return spawned.Count == 0 ? "nothing spawned" : "spawned " + string.Join(", ", spawned);
+        }
+
+        /// <summary>The host places a loose scrap item by name at the point, in the level's props, as the game spawns scrap.</summary>
+        public string PlaceItem(string args)
+        {
+            string name = NameAt(args, out var at);
+            if (!IsHost) return "only the host spawns items";
+            var g = new GameObject(name);
+            g.transform.SetParent(Round.propsContainer, false);
+            g.transform.position = at;
+            g.AddComponent<MeshRenderer>();
+            var item = g.AddComponent<GrabbableObject>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.itemName = name;
+            g.AddComponent<NetworkObject>().Spawn();
+            Items.Add(item);
+            return "placed " + name + " #" + item.NetworkObjectId;
+        }
+
+        /// <summary>
+        /// The game's pickup: the local player takes the nearest loose item within reach into the
+        /// selected slot, or the first free one, and holds it; an item held before is pocketed.
+        /// </summary>
+        public string Grab()
+        {
+            var me = Local;
+            var item = Items.Where(i => i != null && !i.isHeld && !i.isPocketed && Vector3.Distance(i.transform.position, me.transform.position) <= Reach)
+                .OrderBy(i => Vector3.Distance(i.transform.position, me.transform.position)).FirstOrDefault();
+            if (item == null) return "nothing within reach";
+            int slot = me.ItemSlots[me.currentItemSlot] == null ? me.currentItemSlot : Array.IndexOf(me.ItemSlots, null);
+            if (slot < 0) return "no free slot";
+            if (me.currentlyHeldObjectServer != null) me.currentlyHeldObjectServer.isPocketed = true;
+            me.ItemSlots[slot] = item;
+            me.currentItemSlot = slot;
+            me.currentlyHeldObjectServer = me.currentlyHeldObject = item;
+            me.isHoldingObject = item.isHeld = true;
+            me.twoHanded = item.itemProperties.twoHanded;
+            me.carryWeight += Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f);
+            item.playerHeldBy = me;
+            item.parentObject = me.localItemHolder;
+            HUDManager.Instance.itemSlotIcons[slot].enabled = true;
+            return "holding " + item.itemProperties.itemName + " in slot " + (slot + 1);
+        }
+
+        /// <summary>LethalConfig's menu: its items numbered, each with section, name and value, or the button's text.</summary>
+        public string Menu() => string.Join("\n", LethalConfigManager.Items.Select((item, n) => $"{n + 1}. " + (item is GenericButtonConfigItem b
+            ? $"[{b.Section}] {b.Name}: <{b.ButtonText}>"
+            : $"[{item.Entry.Definition.Section}] {item.Entry.Definition.Key} = {item.Entry.GetSerializedValue()}")));
+
+        /// <summary>Sets menu item N from text as the menu does, through the entry's serialized value, so its range applies.</summary>
+        public string SetMenuItem(string args)
+        {
+            string[] w = args.Trim().Split(new[] { ' ' }, 2);
+            var entry = LethalConfigManager.Items[int.Parse(w[0]) - 1].Entry;
+            if (entry == null) return "item " + w[0] + " is a button";
+            entry.SetSerializedValue(w.Length > 1 ? w[1] : "");
+            return entry.Definition.Key + " = " + entry.GetSerializedValue();
+        }
+
+        /// <summary>Presses menu item N, a button.</summary>
+        public string ClickMenuItem(string n)
+        {
+            if (!(LethalConfigManager.Items[int.Parse(n) - 1] is GenericButtonConfigItem button)) return "item " + n.Trim() + " is not a button";
+            button.Press();
+            return "pressed " + button.ButtonText;
         }
 
         /// <summary>The HUD's visible texts, the local player, and every enemy.</summary>
@@ -448,6 +561,8 @@ namespace Example
             sb.Append($"player {me.playerUsername}: health {me.health}, {(me.isPlayerDead ? "dead" : "alive")}, at {me.transform.position}{(me.isInsideFactory ? ", inside" : "")}\n");
             foreach (var e in Rounds.SpawnedEnemies.Where(e => e != null))
                 sb.Append($"enemy {e.enemyType.enemyName} #{e.NetworkObjectId}: hp {e.enemyHP}, {(e.isEnemyDead ? "dead" : "alive")}, at {e.transform.position}\n");
+            foreach (var i in Items.Where(i => i != null))
+                sb.Append($"item {i.itemProperties.itemName} #{i.NetworkObjectId}: at {i.transform.position}, {(i.playerHeldBy != null ? "held by " + i.playerHeldBy.playerUsername : "loose")}\n");
             return sb.ToString().TrimEnd();
         }
 

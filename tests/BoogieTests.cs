@@ -152,6 +152,10 @@ namespace JujutsuCompany.Tests
             Assert.Equal(100, Me.health);
             Assert.False(flea.isEnemyDead);
             Assert.Contains("BLACK FLASH", Screen);
+            // The windup lights a flame on the fist of the first-person arms.
+            var fist = GameObject.Find("JJK_FistFlame").GetComponent<Follow>().Target;
+            Assert.Equal("hand.R", fist.name);
+            Assert.True(fist.IsChildOf(Me.thisPlayerModelArms.transform));
             Game.Run(1.1f);
             Assert.True(flea.isEnemyDead);
             Assert.Equal(100, Me.health);

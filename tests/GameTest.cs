@@ -58,18 +58,11 @@ namespace JujutsuCompany.Tests
             return Game.Rounds.SpawnedEnemies.Last();
         }
 
-        /// <summary>A loose item in the level's props, as the game spawns scrap.</summary>
+        /// <summary>A loose item in the level's props, placed as the start's item command does.</summary>
         protected GrabbableObject Item(string name, UnityEngine.Vector3 at)
         {
-            var g = new UnityEngine.GameObject(name);
-            g.transform.SetParent(Game.Round.propsContainer, false);
-            g.transform.position = at;
-            g.AddComponent<UnityEngine.MeshRenderer>();
-            var item = g.AddComponent<GrabbableObject>();
-            item.itemProperties = UnityEngine.ScriptableObject.CreateInstance<global::Item>();
-            item.itemProperties.itemName = name;
-            g.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
-            return item;
+            Game.Execute(string.Format(CultureInfo.InvariantCulture, "item {0} {1} {2} {3}", name, at.x, at.y, at.z));
+            return Game.Items.Last();
         }
 
         /// <summary>Starts the example as a host in its own process and joins it from here.</summary>

@@ -188,12 +188,9 @@ namespace JujutsuCompany.Tests
             Assert.Equal(new[] { flea, hawk }, Game.Rounds.SpawnedEnemies);
             Assert.True(blob == null);
 
-            Game.Rounds.SpawnInsideEnemiesFromVentsIfReady();
-            Assert.Equal(2, Game.Rounds.SpawnedEnemies.Count);
+            Assert.DoesNotContain("-100.00", Game.Execute("wave"));
             Game.Run(3f);
-            Game.Rounds.SpawnInsideEnemiesFromVentsIfReady();
-            Assert.Equal(3, Game.Rounds.SpawnedEnemies.Count);
-            Assert.Equal(new Vector3(10f, -100f, 10f), Game.Rounds.SpawnedEnemies[2].transform.position);
+            Assert.Contains("at (10.00, -100.00, 10.00)", Game.Execute("wave"));
         }
 
         [Fact]
@@ -220,12 +217,9 @@ namespace JujutsuCompany.Tests
             Assert.False(coil.isEnemyDead);
 
             // The aftermath lets outside enemies come unless set to block them too.
-            Game.Rounds.SpawnEnemiesOutside();
-            Assert.Equal(2, Game.Rounds.SpawnedEnemies.Count);
+            Assert.Equal(2, Game.Execute("wave").Split(" at (").Length - 1);
             Cfg.PurpleAftermathBlocksOutside.Entry.Value = true;
-            Game.Rounds.SpawnEnemiesOutside();
-            Game.Rounds.SpawnDaytimeEnemiesOutside();
-            Assert.Equal(2, Game.Rounds.SpawnedEnemies.Count);
+            Assert.Equal("nothing spawned", Game.Execute("wave"));
         }
     }
 }

@@ -199,17 +199,13 @@ namespace JujutsuCompany.Tests
             Assert.Contains("Your empty body is under attack!", Game.Show());
         }
 
-        /// <summary>An item in the local player's hand, in the given slot.</summary>
+        /// <summary>An item of 1.25 weight placed at the feet and picked up into the selected slot.</summary>
         GrabbableObject Carry(string name, int slot)
         {
-            var item = Item(name, Vector3.zero);
-            Me.ItemSlots[slot] = item;
+            var item = Item(name, Me.transform.position);
+            item.itemProperties.weight = 1.25f;
             Me.currentItemSlot = slot;
-            Me.currentlyHeldObjectServer = Me.currentlyHeldObject = item;
-            Me.isHoldingObject = item.isHeld = true;
-            item.playerHeldBy = Me;
-            item.parentObject = Me.localItemHolder;
-            Me.carryWeight = 1.25f;
+            Assert.Equal($"holding {name} in slot {slot + 1}", Game.Execute("grab"));
             return item;
         }
 

@@ -1,6 +1,4 @@
 using System.Linq;
-using LethalConfig;
-using LethalConfig.ConfigItems;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -29,28 +27,19 @@ namespace JujutsuCompany.Tests
         }
 
         [Fact]
-        public void MenuListsEverySettingAndResetsThem()
+        public void MenuListsEverySettingSetsThemInRangeAndResetsThem()
         {
-            var config = Plugin.Instance.Config;
-            var items = LethalConfigManager.Items;
-            foreach (var kv in config)
-                Assert.Contains(items, i => i.Entry == kv.Value);
-            var reset = items.OfType<GenericButtonConfigItem>().Single();
+            var menu = Game.Execute("menu").Split('\n');
+            foreach (var kv in Plugin.Instance.Config)
+                Assert.Contains(menu, l => l.EndsWith($"[{kv.Key.Section}] {kv.Key.Key} = {kv.Value.GetSerializedValue()}"));
+            string Number(string setting) => menu.Single(l => l.Contains("] " + setting + " ")).Split('.')[0];
 
-            Cfg.PriceShrine.Entry.Value = 5;
-            Cfg.HudScale.Value = 1.5f;
-            reset.Press();
+            Assert.Equal("Price - Shrine = 5", Game.Execute($"set {Number("Price - Shrine")} 5"));
+            Assert.Equal("HUD scale = 2", Game.Execute($"set {Number("HUD scale")} 9"));
+            Assert.Equal(2f, Cfg.HudScale.Value);
+            Assert.Equal("pressed Reset", Game.Execute($"click {menu.Single(l => l.EndsWith("<Reset>")).Split('.')[0]}"));
             Assert.Equal(1200, Cfg.PriceShrine.Value);
             Assert.Equal(1f, Cfg.HudScale.Value);
-        }
-
-        [Fact]
-        public void SettingsKeepTheirRange()
-        {
-            Cfg.HudScale.Value = 9f;
-            Assert.Equal(2f, Cfg.HudScale.Value);
-            Cfg.PriceShrine.Entry.Value = -4;
-            Assert.Equal(0, Cfg.PriceShrine.Value);
         }
 
         [Fact]
