@@ -46,7 +46,7 @@ namespace Example
         /// <summary>The items placed in this game, loose or held.</summary>
         public List<GrabbableObject> Items { get; } = new List<GrabbableObject>();
         /// <summary>How far from a player's feet an item can be picked up.</summary>
-        public const float Reach = 3f;
+        const float Reach = 3f;
 
         readonly List<GameObject> world = new List<GameObject>();
         ElevatorAnimationEvents elevator;
@@ -264,8 +264,7 @@ namespace Example
             fpArms.transform.SetParent(eye.transform, false);
             p.thisPlayerModelArms = fpArms.AddComponent<SkinnedMeshRenderer>();
             p.thisPlayerModelArms.rootBone = Point(fpArms.transform, "arms_armature", eye.transform.position);
-            p.thisPlayerModelArms.bones = Arm(p.thisPlayerModelArms.rootBone, "L", -1f, eye.transform.position + new Vector3(0f, -1.65f, 0.35f))
-                .Concat(Arm(p.thisPlayerModelArms.rootBone, "R", 1f, eye.transform.position + new Vector3(0f, -1.65f, 0.35f))).ToArray();
+            p.thisPlayerModelArms.bones = Arms(p.thisPlayerModelArms.rootBone, eye.transform.position + new Vector3(0f, -1.65f, 0.35f)).ToArray();
 
             var model = new GameObject("ScavengerModel");
             model.transform.SetParent(g.transform, false);
@@ -273,7 +272,7 @@ namespace Example
             var rig = Point(model.transform, "metarig", g.transform.position + Vector3.up);
             var spine = Point(rig, "spine", g.transform.position + Vector3.up * 1.2f);
             var head = Point(spine, "spine.004", g.transform.position + Vector3.up * 1.6f);
-            var bones = new[] { rig, spine, head }.Concat(Arm(spine, "L", -1f, g.transform.position)).Concat(Arm(spine, "R", 1f, g.transform.position)).ToArray();
+            var bones = new[] { rig, spine, head }.Concat(Arms(spine, g.transform.position)).ToArray();
             var hand = bones[bones.Length - 1];
             p.playerGlobalHead = head;
             p.serverItemHolder = Point(hand, "ServerItemHolder", hand.position);
@@ -302,14 +301,19 @@ namespace Example
         }
 
         /// <summary>
-        /// One arm as the game's model has it, upper_arm.S > forearm.S > hand.S, hanging from the
-        /// shoulder on the side's sign (-1 left, 1 right) of a body standing at feet.
+        /// Both arms as the game's model has them, upper_arm.S > forearm.S > hand.S for L then R,
+        /// hanging from the shoulders of a body standing at feet; hand.R comes last.
         /// </summary>
-        static Transform[] Arm(Transform parent, string side, float sign, Vector3 feet)
+        static IEnumerable<Transform> Arms(Transform parent, Vector3 feet)
         {
-            var upper = Point(parent, "upper_arm." + side, feet + new Vector3(0.25f * sign, 1.45f, 0f));
-            var fore = Point(upper, "forearm." + side, feet + new Vector3(0.35f * sign, 1.2f, 0.05f));
-            return new[] { upper, fore, Point(fore, "hand." + side, feet + new Vector3(0.4f * sign, 1f, 0.2f)) };
+            foreach (var (side, sign) in new[] { ("L", -1f), ("R", 1f) })
+            {
+                var upper = Point(parent, "upper_arm." + side, feet + new Vector3(0.25f * sign, 1.45f, 0f));
+                var fore = Point(upper, "forearm." + side, feet + new Vector3(0.35f * sign, 1.2f, 0.05f));
+                yield return upper;
+                yield return fore;
+                yield return Point(fore, "hand." + side, feet + new Vector3(0.4f * sign, 1f, 0.2f));
+            }
         }
 
         /// <summary>
@@ -508,9 +512,9 @@ namespace Example
         public string Grab()
         {
             var me = Local;
-            var item = Items.Where(i => i != null && !i.isHeld && !i.isPocketed && Vector3.Distance(i.transform.position, me.transform.position) <= Reach)
-                .OrderBy(i => Vector3.Distance(i.transform.position, me.transform.position)).FirstOrDefault();
-            if (item == null) return "nothing within reach";
+            float Distance(GrabbableObject i) => Vector3.Distance(i.transform.position, me.transform.position);
+            var item = Items.Where(i => i != null && !i.isHeld && !i.isPocketed).OrderBy(Distance).FirstOrDefault();
+            if (item == null || Distance(item) > Reach) return "nothing within reach";
             int slot = me.ItemSlots[me.currentItemSlot] == null ? me.currentItemSlot : Array.IndexOf(me.ItemSlots, null);
             if (slot < 0) return "no free slot";
             if (me.currentlyHeldObjectServer != null) me.currentlyHeldObjectServer.isPocketed = true;
