@@ -89,16 +89,20 @@ namespace JujutsuCompany
             // Offset 12 skips the RIFF header ("RIFF", its size, "WAVE"). From here the file is
             // read as 8-byte chunk headers, each followed by its body.
             int p = 12;
-            // These defaults stand if no "fmt " chunk comes before "data".
-            int channels = 1, rate = 44100, bits = 16;
+            // These defaults stand if no "fmt " chunk comes before "data". Format 1 is integer PCM,
+            // 3 is IEEE float.
+            int channels = 1, rate = 44100, bits = 16, format = 1;
             while (p + 8 <= b.Length)
             {
                 string id = System.Text.Encoding.ASCII.GetString(b, p, 4);
                 int size = BitConverter.ToInt32(b, p + 4);
                 if (id == "fmt ")
                 {
-                    // Offsets count from the chunk header, so +10, +12 and +22 are bytes 2, 4 and
-                    // 14 of the fmt body.
+                    // Offsets count from the chunk header, so +8, +10, +12 and +22 are bytes 0, 2, 4
+                    // and 14 of the fmt body. An extensible format (0xFFFE) keeps the real tag at
+                    // the start of its sub-format, byte 24 of the body.
+                    format = BitConverter.ToUInt16(b, p + 8);
+                    if (format == 0xFFFE && size >= 26) format = BitConverter.ToUInt16(b, p + 32);
                     channels = BitConverter.ToInt16(b, p + 10);
                     rate = BitConverter.ToInt32(b, p + 12);
                     bits = BitConverter.ToInt16(b, p + 22);
@@ -119,11 +123,13 @@ namespace JujutsuCompany
                         int o = start + i * bytesPer;
                         // 8-bit samples are unsigned around 128. 24-bit bytes are packed into the
                         // top of an int and shifted back by 8 so the sign carries: bytes 00 00 80
-                        // become -8388608, which is -1.0. Any other depth is read as 16-bit.
+                        // become -8388608, which is -1.0. 32-bit float samples are taken as they are.
+                        // Any other depth is read as 16-bit.
                         s[i] = bits switch
                         {
                             8 => (b[o] - 128) / 128f,
                             24 => (((b[o] << 8) | (b[o + 1] << 16) | (b[o + 2] << 24)) >> 8) / 8388608f,
+                            32 when format == 3 => BitConverter.ToSingle(b, o),
                             32 => BitConverter.ToInt32(b, o) / 2147483648f,
                             _ => BitConverter.ToInt16(b, o) / 32768f
                         };

@@ -50,6 +50,15 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>Reads interleaved samples starting at the sample frame offsetSamples.</summary>
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            long start = (long)offsetSamples * channels;
+            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
+            return true;
+        }
+
     }
 
     public class AudioSource : Behaviour

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -53,9 +55,25 @@ namespace JujutsuCompany.Tests
             Cfg.InfinityHumVolume.Value = 1.2f;
             Assert.Equal(0.25f * 1.2f, hum.volume, 3);
 
-            int loads = Log.Split("Loaded 39 JJK sounds.").Length;
-            Cfg.AlternativeSounds.Value = true;
-            Assert.Equal(loads + 1, Log.Split("Loaded 39 JJK sounds.").Length);
+            // A custom clip replaces the given one; 32-bit float samples keep their values.
+            string custom = Path.Combine(Plugin.PluginDir, "Sounds", "Custom");
+            Directory.CreateDirectory(custom);
+            var wav = new MemoryStream();
+            var w = new BinaryWriter(wav);
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 8); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16); w.Write((short)3); w.Write((short)1); w.Write(44100); w.Write(44100 * 4); w.Write((short)4); w.Write((short)32);
+            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(8); w.Write(0.5f); w.Write(-0.25f);
+            File.WriteAllBytes(Path.Combine(custom, "ce_empty.wav"), wav.ToArray());
+            try
+            {
+                int loads = Log.Split("Loaded 39 JJK sounds.").Length;
+                Cfg.AlternativeSounds.Value = true;
+                Assert.Equal(loads + 1, Log.Split("Loaded 39 JJK sounds.").Length);
+                var samples = new float[2];
+                SoundBank.Get("ce_empty").GetData(samples, 0);
+                Assert.Equal(new[] { 0.5f, -0.25f }, samples);
+            }
+            finally { Directory.Delete(custom, true); }
         }
 
         [Fact]
