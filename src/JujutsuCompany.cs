@@ -282,8 +282,11 @@ public static class BodyStash
                 "Restoring the selected slot failed: " + (e.InnerException ?? e).Message
             );
         }
-        // This overwrites any weight change made while stashed.
-        p.carryWeight = s.Weight;
+        // The stashed weight comes back on top of what was picked up while stashed, less the
+        // stashed items that drop because their slot was taken.
+        p.carryWeight += s.Weight - 1f;
+        foreach (var it in leftover)
+            p.carryWeight -= Mathf.Clamp(it.itemProperties.weight - 1f, 0f, 10f);
         if (p.helmetLight != (UnityEngine.Object)null)
             p.helmetLight.enabled = s.Helmet;
         if (local)

@@ -198,6 +198,7 @@ public class BlackFlashKnockback : MonoBehaviour
     private const float Time_ = 0.45f;
     private float wait;         // waits out the hit-stop before starting
     private bool started;
+    private bool agentWasOn;     // handed back to a living enemy when the throw ends
 
     public static void Begin(EnemyAI e, Vector3 fromPlayer)
     {
@@ -228,7 +229,7 @@ public class BlackFlashKnockback : MonoBehaviour
             started = true;
             // An enabled NavMeshAgent drives the transform itself and would fight the tween.
             if (Enemy.agent != null && Enemy.agent.enabled)
-                Enemy.agent.enabled = false;
+            { Enemy.agent.enabled = false; agentWasOn = true; }
 
             // Cast for the distance it ACTUALLY travels, so the arc ends at a wall
             // instead of clipping into it.
@@ -252,6 +253,8 @@ public class BlackFlashKnockback : MonoBehaviour
         float jump = Mathf.Sin(k * Mathf.PI) * 0.9f;
         Enemy.transform.position = Vector3.Lerp(start, end, eased) + Vector3.up * jump;
         Enemy.serverPosition = Enemy.transform.position;
+        // A living enemy gets its agent back where it landed, so it paths and moves again.
+        if (k >= 1f && agentWasOn && !Enemy.isEnemyDead) Enemy.agent.enabled = true;
         if (k >= 1f) Destroy(this);
     }
 }

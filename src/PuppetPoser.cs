@@ -60,7 +60,7 @@ public class PuppetPoser : MonoBehaviour
             var root = $"spine/spine.001/spine.002/spine.003/shoulder.{side}";
             test($"{root}/arm.{side}_upper", $"{root}/arm.{side}_upper/arm.{side}_lower",
                  $"{root}/arm.{side}_upper/arm.{side}_lower/hand.{side}",
-                 $"spine/spine.001/spine.002/spine.003/{L}Arm_target", $"Rig 1/{L}Arm/{L}Arm_hint");
+                 $"Rig 1/{L}Arm/{L}Arm_target", $"Rig 1/{L}Arm/{L}Arm_hint");
         }
         if (ik.Count == 0) Plugin.Log.LogWarning("Puppet IK chains not found; limbs will not bend during the spawn animation.");
     }
@@ -156,6 +156,8 @@ public class PuppetPoser : MonoBehaviour
             animator.keepAnimatorStateOnDisable = true;
             animator.enabled = true;
             animator.Rebind();
+            // A graph still live from an earlier phase is released before it is replaced.
+            if (graph.IsValid()) graph.Destroy();
             graph = PlayableGraph.Create("JJK_PuppetPose");
             // The graph only moves on Evaluate; PoseAt sets the clip time and evaluates with zero
             // delta.
@@ -189,7 +191,8 @@ public class PuppetPoser : MonoBehaviour
 
     private void CloseGraph()
     {
-        if (graphLive)
+        // Validity, not graphLive, so a graph whose setup threw after Create is released too.
+        if (graph.IsValid())
         {
             try { graph.Destroy(); } catch { }
         }

@@ -417,9 +417,9 @@ namespace JujutsuCompany
             var all = Mine;
 
             // controlled puppet vanished? snap back
+            // SwitchTo reads the vanished id as the previous one, so the body's pose is kept.
             if (Controlling >= 0 && !all.Any(p => p.Id == Controlling))
             {
-                Controlling = -1;
                 SwitchTo(me, -1);
             }
 

@@ -158,11 +158,12 @@ namespace JujutsuCompany
             {
                 float u = x / 256f * 6f, v = y / 256f * 6f;
                 float n = Fbm(u, v);
-                // Mathf.SmoothStep eases from 0.55 to 0.75 with n as a clamped weight, so rind
-                // stays in that range; n = 0.5 gives 0.65.
-                float rind = Mathf.SmoothStep(0.55f, 0.75f, n);
+                // Mathf.SmoothStep interpolates between its first two arguments, so each edge pair
+                // goes through InverseLerp first: rind is 0 below n = 0.55 and 1 above 0.75, and
+                // the purple tint is full below n = 0.2 and gone above 0.3.
+                float rind = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 0.75f, n));
                 Color c = Color.Lerp(new Color(0.03f, 0.025f, 0.03f), new Color(0.22f, 0.2f, 0.21f), rind);
-                c = Color.Lerp(c, new Color(0.08f, 0.04f, 0.1f), Mathf.SmoothStep(0.3f, 0.2f, n) * 0.6f);
+                c = Color.Lerp(c, new Color(0.08f, 0.04f, 0.1f), Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.2f, n)) * 0.6f);
                 c.a = 1f; px[y * 256 + x] = c;
             }
             // Builds mipmaps and drops the CPU copy; the pixels can't be read or rewritten after
@@ -184,7 +185,8 @@ namespace JujutsuCompany
                 float n = Fbm(u, v);
                 // Peaks at 1 where n is 0.5 and falls to 0 at 0 or 1; n = 0.4 gives 0.8.
                 float ridge = 1f - Mathf.Abs(n * 2 - 1);
-                float star = Mathf.Pow(Mathf.SmoothStep(0.86f, 0.97f, ridge), 1.5f) * (0.6f + 0.4f * Mathf.PerlinNoise(u * 3, v * 3));
+                // Stars only where the ridge rises above 0.86, full from 0.97.
+                float star = Mathf.Pow(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.86f, 0.97f, ridge)), 1.5f) * (0.6f + 0.4f * Mathf.PerlinNoise(u * 3, v * 3));
                 px[y * 256 + x] = new Color(star, star, star, 1f);
             }
             t.SetPixels(px); t.Apply(true, true);
@@ -232,6 +234,8 @@ namespace JujutsuCompany
         public Material Mat;
         public float CoolTime = 14f;
         private float t;
+        // The corpse's own material copy goes with it.
+        void OnDestroy() { if (Mat != null) Destroy(Mat); }
         void Update()
         {
             t += Time.deltaTime;
