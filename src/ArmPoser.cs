@@ -82,9 +82,11 @@ namespace JujutsuCompany
             if (a == null) return;
             if (a.kind != Kind.Punch)
             {
-                // Hit without a visible windup.
+                // Hit without a visible windup, and so without its aim: an earlier punch's
+                // direction is dropped.
                 a.Begin(Kind.Punch, 0f);
                 a.t0 -= 0.20f;
+                a.punchDir = null;
             }
             // Unnormalised offset from the player to the hit point; Apply clamps its height and
             // normalises it.

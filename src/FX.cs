@@ -546,6 +546,7 @@ namespace JujutsuCompany
         public bool LineOpen;
         float t;
         Renderer rend;
+        Material copy;
         Color baseCol;
 
         void Start()
@@ -553,6 +554,7 @@ namespace JujutsuCompany
             // The base colour is read once, so later colour changes to the material get
             // overwritten.
             rend = GetComponent<Renderer>();
+            copy = rend != null ? rend.sharedMaterial : null;
             if (rend != null && rend.sharedMaterial != null && rend.sharedMaterial.HasProperty("_UnlitColor"))
                 baseCol = rend.sharedMaterial.GetColor("_UnlitColor");
         }
@@ -590,6 +592,9 @@ namespace JujutsuCompany
             }
             if (t >= Life) Destroy(gameObject);
         }
+
+        // Every faded renderer carries its own material copy (GlowInstance), which goes with it.
+        void OnDestroy() { if (copy != null) Destroy(copy); }
     }
 
     /// Scar on a surface: the decal fades out near the end of its life, then is destroyed.

@@ -82,7 +82,7 @@ namespace JujutsuCompany
         {
             if (!File.Exists(path)) return null;
             Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear);
-            if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path), false)) return null;
+            if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path), false)) { UnityEngine.Object.Destroy(t); return null; }
             t.wrapMode = TextureWrapMode.Repeat;
             t.anisoLevel = 4;
             // Builds the mipmaps and drops the CPU-side copy of the pixels.

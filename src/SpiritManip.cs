@@ -65,7 +65,7 @@ namespace JujutsuCompany
             if (!Ready1()) return;
             EnemyAI e = WorldOps.LookTarget(me, Cfg.CaptureStartRange.Value, 25f, true, false, false, out Vector3 _) as EnemyAI;
             if (e == null) { Hud.Toast("Look at a nearby creature to capture it", FX.CurseViolet); return; }
-            if (!Capturable(e)) { Hud.Toast($"{e.enemyType.enemyName} can't be captured", FX.CurseViolet); return; }
+            if (!Capturable(e)) { Hud.Toast($"{(e.enemyType != null ? e.enemyType.enemyName : "That creature")} can't be captured", FX.CurseViolet); return; }
             pendingCost = CaptureCost(e);
             // CE is only checked here; it is actually spent in Complete, so dropping below the
             // cost mid-hold fails at the end.

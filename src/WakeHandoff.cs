@@ -53,10 +53,11 @@ public class WakeHandoff : MonoBehaviour
         t += Time.deltaTime;
         if (pilot == null || pilot.isPlayerDead) { Finish(true); return; }
         float d = Vector3.Distance(pilot.transform.position, spot);
-        if (d < 1.0f) arrived = true;
+        // Arriving takes less than walking off, so resting between the two ends nothing.
+        if (d < 0.7f) arrived = true;
         // The puppet has finished rising, or the pilot arrived and walked off, or
         // time ran out - then the body is put away.
-        if (t >= Time_ + 0.05f || (arrived && d > 0.7f) || t > 3f) Finish(true);
+        if (t >= Time_ + 0.05f || (arrived && d > 1.0f) || t > 3f) Finish(true);
     }
 
     public void Finish(bool hideBody)
