@@ -253,9 +253,12 @@ public class BlackFlashKnockback : MonoBehaviour
         float jump = Mathf.Sin(k * Mathf.PI) * 0.9f;
         Enemy.transform.position = Vector3.Lerp(start, end, eased) + Vector3.up * jump;
         Enemy.serverPosition = Enemy.transform.position;
-        // A living enemy gets its agent back where it landed, so it paths and moves again.
-        if (k >= 1f && agentWasOn && !Enemy.isEnemyDead) Enemy.agent.enabled = true;
-        if (k >= 1f) Destroy(this);
+        if (k >= 1f)
+        {
+            // A living enemy gets its agent back where it landed, so it paths and moves again.
+            if (agentWasOn && !Enemy.isEnemyDead) Enemy.agent.enabled = true;
+            Destroy(this);
+        }
     }
 }
 

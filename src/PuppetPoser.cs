@@ -143,6 +143,8 @@ public class PuppetPoser : MonoBehaviour
         if (Clip == null || Rig == null) return false;
         try
         {
+            // A graph still live from an earlier phase is closed before a new one is built.
+            CloseGraph();
             animator = Rig.GetComponent<Animator>() ?? Rig.AddComponent<Animator>();
             animator.avatar = Avatar;
             animator.runtimeAnimatorController = null;
@@ -156,8 +158,6 @@ public class PuppetPoser : MonoBehaviour
             animator.keepAnimatorStateOnDisable = true;
             animator.enabled = true;
             animator.Rebind();
-            // A graph still live from an earlier phase is released before it is replaced.
-            if (graph.IsValid()) graph.Destroy();
             graph = PlayableGraph.Create("JJK_PuppetPose");
             // The graph only moves on Evaluate; PoseAt sets the clip time and evaluates with zero
             // delta.
