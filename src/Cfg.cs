@@ -28,20 +28,20 @@ namespace JujutsuCompany
         public static ConfigEntry<CursedEnergyLook> CursedEnergyLook;
         public static ConfigEntry<bool> ScreenEffects, ScreenShake, DebugLogging;
         public static ConfigEntry<bool> AlternativeSounds;
-        public static S<int> PriceLimitless, PriceShrine, PricePuppet, PriceSpirit, PriceBoogie, RerollCost;
-        public static S<bool> OneTechniquePerPlayer, ResetOnFired;
+        public static SyncedSetting<int> PriceLimitless, PriceShrine, PricePuppet, PriceSpirit, PriceBoogie, RerollCost;
+        public static SyncedSetting<bool> OneTechniquePerPlayer, ResetOnFired;
 
         // ---------------- 2. Cursed energy ----------------
-        public static S<float> CERegenPerSecond, CERegenDelay;
-        public static S<bool> RefillCEOnDayEnd, CERegenEnabled;
-        public static S<int> ChanceLow, ChanceModerate, ChanceHigh, ChanceSixEyes;
-        public static S<int> CELow, CEModerate, CEHigh, CESixEyes;
-        public static S<int> SixEyesReductionPercent;
+        public static SyncedSetting<float> CERegenPerSecond, CERegenDelay;
+        public static SyncedSetting<bool> RefillCEOnDayEnd, CERegenEnabled;
+        public static SyncedSetting<int> ChanceLow, ChanceModerate, ChanceHigh, ChanceSixEyes;
+        public static SyncedSetting<int> CELow, CEModerate, CEHigh, CESixEyes;
+        public static SyncedSetting<int> SixEyesReductionPercent;
         /// <summary>
         /// This returns a fresh array on every access. Its order (Low, Moderate, High, Six Eyes)
         /// must match the order of the fixedVals indices and the fallback defaults.
         /// </summary>
-        static S<int>[] Chances { get { return new S<int>[] { ChanceLow, ChanceModerate, ChanceHigh, ChanceSixEyes }; } }
+        static SyncedSetting<int>[] Chances { get { return new SyncedSetting<int>[] { ChanceLow, ChanceModerate, ChanceHigh, ChanceSixEyes }; } }
 
         /// <summary>Schedules a rescale of the four grade chances for the next frame.</summary>
         static void ScheduleNormalize()
@@ -81,7 +81,7 @@ namespace JujutsuCompany
         /// <summary>If the four grade chances don't add up to 100, rescales them so they do.</summary>
         public static void NormalizeChances()
         {
-            S<int>[] entries = Chances;
+            SyncedSetting<int>[] entries = Chances;
             // Before Bind the chance entries are null, and the rescale does nothing.
             if (entries.Any(c => c == null || c.Entry == null)) return;
 
@@ -136,73 +136,73 @@ namespace JujutsuCompany
         }
 
         // ---------------- 3. Limitless ----------------
-        public static S<float> InfinityDrain;
-        public static S<float> InfinityRadius;
-        public static S<bool> InfinityBlocksFallDamage, InfinityBlocksExplosions, InfinityBlocksDrowning, InfinityAffectsGhostGirl;
-        public static S<int> PurpleCost;
-        public static S<float> PurpleCooldown, PurpleFuse;
-        public static S<bool> PurpleKillsUnkillable, PurpleKillsCaster;
+        public static SyncedSetting<float> InfinityDrain;
+        public static SyncedSetting<float> InfinityRadius;
+        public static SyncedSetting<bool> InfinityBlocksFallDamage, InfinityBlocksExplosions, InfinityBlocksDrowning, InfinityAffectsGhostGirl;
+        public static SyncedSetting<int> PurpleCost;
+        public static SyncedSetting<float> PurpleCooldown, PurpleFuse;
+        public static SyncedSetting<bool> PurpleKillsUnkillable, PurpleKillsCaster;
         public static ConfigEntry<bool> PurpleClassicVisuals, PurpleCharredCorpses;
         public static ConfigEntry<float> PurpleTrackVolume;
-        public static S<float> PurpleAftermath;
-        public static S<bool> PurpleAftermathBlocksOutside;
+        public static SyncedSetting<float> PurpleAftermath;
+        public static SyncedSetting<bool> PurpleAftermathBlocksOutside;
 
         // ---------------- 4. Shrine ----------------
-        public static S<int> DismantleCost, FlurryCost, DismantleDamage, FlurryCount;
-        public static S<float> DismantleCooldown, DismantleRange, FlurryHoldTime;
-        public static S<int> DomainCost;
-        public static S<float> DomainCooldown, DomainRadius, DomainDuration;
+        public static SyncedSetting<int> DismantleCost, FlurryCost, DismantleDamage, FlurryCount;
+        public static SyncedSetting<float> DismantleCooldown, DismantleRange, FlurryHoldTime;
+        public static SyncedSetting<int> DomainCost;
+        public static SyncedSetting<float> DomainCooldown, DomainRadius, DomainDuration;
         public static ConfigEntry<float> DomainCutVolume;
         public static ConfigEntry<bool> DomainScars;
         public static ConfigEntry<float> DomainScarLinger;
-        public static S<int> DomainDamage;
-        public static S<float> DomainTick, DomainSlow;
+        public static SyncedSetting<int> DomainDamage;
+        public static SyncedSetting<float> DomainTick, DomainSlow;
         public static ConfigEntry<float> ShrineHeightOutside, ShrineHeightInside;
 
         // ---------------- 5. Puppet ----------------
-        public static S<int> PuppetCost, PuppetMax;
-        public static S<int> PuppetHpPercent, PlayerMaxHp;
-        public static S<int> PuppetRefund;
-        public static S<float> PuppetSpawnCooldown;
-        public static S<int> ControlCost;
-        public static S<float> ControlCooldown;
-        public static S<int> PuppetContactDamage;
-        public static S<float> AssignHoldTime, AssignRange;
-        public static S<int> BodyContactDamage;
-        public static S<bool> EnemiesHuntEmptyBody;
-        public static S<float> EmptyBodyAggroRange;
+        public static SyncedSetting<int> PuppetCost, PuppetMax;
+        public static SyncedSetting<int> PuppetHpPercent, PlayerMaxHp;
+        public static SyncedSetting<int> PuppetRefund;
+        public static SyncedSetting<float> PuppetSpawnCooldown;
+        public static SyncedSetting<int> ControlCost;
+        public static SyncedSetting<float> ControlCooldown;
+        public static SyncedSetting<int> PuppetContactDamage;
+        public static SyncedSetting<float> AssignHoldTime, AssignRange;
+        public static SyncedSetting<int> BodyContactDamage;
+        public static SyncedSetting<bool> EnemiesHuntEmptyBody;
+        public static SyncedSetting<float> EmptyBodyAggroRange;
         public static ConfigEntry<string> EmptyBodyIgnoredEnemies;
 
         // ---------------- 6. Spirit Manipulation ----------------
-        public static S<float> CaptureHoldTime, CaptureStartRange, CaptureBreakRange;
-        public static S<int> CaptureBaseCost, CaptureCostPerPower, CaptureMaxCost;
-        public static S<float> CaptureCooldown;
-        public static S<int> SpiritMaxStored, ReleaseCost;
-        public static S<float> ReleaseCooldown;
-        public static S<int> AllyDamage;
-        public static S<float> AllyAttackInterval, AllyDetectRange, AllySpeed;
+        public static SyncedSetting<float> CaptureHoldTime, CaptureStartRange, CaptureBreakRange;
+        public static SyncedSetting<int> CaptureBaseCost, CaptureCostPerPower, CaptureMaxCost;
+        public static SyncedSetting<float> CaptureCooldown;
+        public static SyncedSetting<int> SpiritMaxStored, ReleaseCost;
+        public static SyncedSetting<float> ReleaseCooldown;
+        public static SyncedSetting<int> AllyDamage;
+        public static SyncedSetting<float> AllyAttackInterval, AllyDetectRange, AllySpeed;
         public static ConfigEntry<string> AllySpeedOverrides;
-        public static S<float> AllyProtectRange;
-        public static S<float> HostileAttackInterval;
-        public static S<int> HostileDamageToAlly;
-        public static S<float> AllyRegenInterval;
-        public static S<float> AllyFollowDistance, AllyShipFrontDistance;
-        public static S<int> AllyRetaliationChance;
+        public static SyncedSetting<float> AllyProtectRange;
+        public static SyncedSetting<float> HostileAttackInterval;
+        public static SyncedSetting<int> HostileDamageToAlly;
+        public static SyncedSetting<float> AllyRegenInterval;
+        public static SyncedSetting<float> AllyFollowDistance, AllyShipFrontDistance;
+        public static SyncedSetting<int> AllyRetaliationChance;
         public static ConfigEntry<string> CaptureBlacklist;
 
         // ---------------- 7. Boogie Woogie ----------------
-        public static S<int> SwitchCost, CounterCost;
-        public static S<float> SwitchCooldown, MarkRange, CounterCooldown, CounterWindow;
-        public static S<float> BlackFlashRadius;
-        public static S<bool> BlackFlashKillsUnkillable;
+        public static SyncedSetting<int> SwitchCost, CounterCost;
+        public static SyncedSetting<float> SwitchCooldown, MarkRange, CounterCooldown, CounterWindow;
+        public static SyncedSetting<float> BlackFlashRadius;
+        public static SyncedSetting<bool> BlackFlashKillsUnkillable;
 
         /// <summary>
         /// The entry is registered for syncing in bind order, and "(host-synced)" is added to its
         /// description.
         /// </summary>
-        static S<T> Sync<T>(string section, string key, T def, string desc, AcceptableValueBase range = null)
+        static SyncedSetting<T> Sync<T>(string section, string key, T def, string desc, AcceptableValueBase range = null)
         {
-            S<T> s = new S<T>();
+            SyncedSetting<T> s = new SyncedSetting<T>();
             s.Entry = file.Bind<T>(section, key, def, new ConfigDescription(desc + " (host-synced)", range));
             synced.Add(new SyncedAdapter<T>(s));
             return s;
@@ -262,7 +262,7 @@ namespace JujutsuCompany
             ChanceHigh = Sync("2. Cursed Energy", "Chance - High", 15, "Percent chance of the High grade. The four chances always add up to 100%: if they don't when you apply, they're rescaled automatically, keeping their ratios.", RI(0, 100));
             ChanceSixEyes = Sync("2. Cursed Energy", "Chance - Large (Six Eyes)", 5, "Percent chance of the Large (Six Eyes) grade. The four chances always add up to 100%: if they don't when you apply, they're rescaled automatically, keeping their ratios.", RI(0, 100));
             // Every chance edit goes through the deferred rescale.
-            foreach (S<int> c in Chances)
+            foreach (SyncedSetting<int> c in Chances)
                 c.Entry.SettingChanged += delegate { ScheduleNormalize(); };
             // Values already in the file are rescaled at once, so they add up to 100 before
             // anything reads them.

@@ -10,7 +10,7 @@ namespace JujutsuCompany;
 
 // The blue ball sweeps in from the hand along a bent path, the red ball charges at the hand and fires
 // toward the target, then the two spiral together and form a growing purple mass.
-public class PurpleSequence2 : MonoBehaviour
+public class FlowingPurpleSequence : MonoBehaviour
 {
     public Vector3 Target;
     public Vector3 Dir;

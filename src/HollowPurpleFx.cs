@@ -33,7 +33,7 @@ public static class HollowPurpleFx
         }
         else
         {
-            var ps = go.AddComponent<PurpleSequence2>();
+            var ps = go.AddComponent<FlowingPurpleSequence>();
             ps.Target = pos; ps.Dir = dir; ps.Caster = caster_pc; ps.Fuse = fuse;
         }
         // Reset the track state and cancel a pending track start, so an earlier cast cannot start
@@ -131,7 +131,7 @@ public static class HollowPurpleFx
         Charred.Watch(pos);
         if (!Cfg.PurpleClassicVisuals.Value)
         {
-            PurpleSequence2.Blast(pos);
+            FlowingPurpleSequence.Blast(pos);
             // Delay grows by 1 s per 65 units, so 130 units gives 2.0 s. Outside, an entrance 60
             // units away gives 0.25 + 0.5 = 0.75 s.
             float d0 = ViewerInside() ? Mathf.Clamp(FX.DistToLocal(pos) / 65f, 0.15f, 2.5f)

@@ -525,21 +525,21 @@ public class Hud : MonoBehaviour
 /// A config entry whose value a lobby-synced override can replace. Reads go through Value, or
 /// through the implicit conversion.
 /// </summary>
-public class S<T>
+public class SyncedSetting<T>
 {
     public ConfigEntry<T> Entry;
     internal bool HasOverride;
     internal T OverrideValue;
     public T Value => HasOverride ? OverrideValue : Entry.Value;
 
-    public static implicit operator T(S<T> s) => s.Value;
+    public static implicit operator T(SyncedSetting<T> s) => s.Value;
 }
 
 /// <summary>Wraps a config entry as the lobby-sync interface.</summary>
 internal class SyncedAdapter<T> : ISynced
 {
-    readonly S<T> s;
-    public SyncedAdapter(S<T> s) => this.s = s;
+    readonly SyncedSetting<T> s;
+    public SyncedAdapter(SyncedSetting<T> s) => this.s = s;
 
     /// <summary>
     /// Section and key joined by "|", which both sides of the sync must agree on.
