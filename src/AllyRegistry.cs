@@ -164,7 +164,7 @@ namespace JujutsuCompany
                     attacker.enemyHP -= Cfg.HostileDamageToAlly.Value;
                     Vector3 from = WorldOps.EnemyCenter(victim), to = WorldOps.EnemyCenter(attacker);
                     // Sends the same effect message as an ally's Attack.
-                    Net.BroadcastFxFromServer(w => { w.Write((byte)43); w.WriteV3(from); w.WriteV3(to); });
+                    Net.BroadcastFxFromServer(w => { w.Write((byte)FxOp.AllyAttack); w.WriteV3(from); w.WriteV3(to); });
                     if (attacker.enemyHP <= 0) ServerOps.KillEnemy(attacker, true);
                 }
                 // The tuple is a copy, so the new nextHit only takes effect when it is written
@@ -516,7 +516,7 @@ namespace JujutsuCompany
             if (anim != null && attackTriggers.Count > 0)
                 anim.SetTrigger(attackTriggers[Random.Range(0, attackTriggers.Count)]);
             Vector3 from = WorldOps.EnemyCenter(Enemy), to = WorldOps.EnemyCenter(t);
-            Net.BroadcastFxFromServer(w => { w.Write((byte)43); w.WriteV3(from); w.WriteV3(to); });
+            Net.BroadcastFxFromServer(w => { w.Write((byte)FxOp.AllyAttack); w.WriteV3(from); w.WriteV3(to); });
             // Damage is only applied to enemies that can die.
             if (t.enemyType != null && t.enemyType.canDie)
                 t.HitEnemyOnLocalClient(Cfg.AllyDamage.Value, dir, null, true, -1);

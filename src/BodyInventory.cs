@@ -39,7 +39,7 @@ namespace JujutsuCompany
             if (!Carrying(p)) return;
             int owner = (int)p.playerClientId;
             // Only the client id is sent, not a list of items.
-            Net.Fx(w => { w.Write((byte)39); w.Write(owner); }); // replicated carry-drop
+            Net.Fx(w => { w.Write((byte)FxOp.BodyDrop); w.Write(owner); }); // replicated carry-drop
         }
 
         /// Drops every carried item of this body and empties its slots; the HUD, held object

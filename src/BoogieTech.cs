@@ -119,7 +119,7 @@ namespace JujutsuCompany
                 Move(b, A, inA);
             }
             int idx = (int)me.playerClientId;
-            Net.Fx(w => { w.Write((byte)50); w.Write(idx); w.WriteV3(A); w.WriteV3(B); });
+            Net.Fx(w => { w.Write((byte)FxOp.Clap); w.Write(idx); w.WriteV3(A); w.WriteV3(B); });
             FX.Shake(ScreenShakeType.Small);
         }
         static Vector3 PosOf(Component c) => c.transform.position;
@@ -209,7 +209,7 @@ namespace JujutsuCompany
             CounterUntil = Time.time + w;
             counterUsed = false;
             int idx = (int)me.playerClientId;
-            Net.Fx(x => { x.Write((byte)51); x.Write(idx); x.Write(w); });
+            Net.Fx(x => { x.Write((byte)FxOp.CounterStance); x.Write(idx); x.Write(w); });
         }
         /// <summary>
         /// Returns true when the hit is absorbed. During the invulnerability frames every hit is
@@ -242,7 +242,7 @@ namespace JujutsuCompany
                 int idx = (int)me.playerClientId;
                 ulong id = attacker.NetworkObjectId;
                 float hold = Windup;
-                Net.Fx(w => { w.Write((byte)53); w.Write(idx); w.Write(id); w.Write(hold); });
+                Net.Fx(w => { w.Write((byte)FxOp.BlackFlashWindup); w.Write(idx); w.Write(id); w.Write(hold); });
                 // The stun lasts 1.4 s (Windup + 0.4), so the enemy is still stunned when Land
                 // fires at 1 s.
                 Net.ToServer(SOp.StunEnemy, w => { w.Write(id); w.Write(Windup + 0.4f); });
@@ -261,7 +261,7 @@ namespace JujutsuCompany
             var pos = WorldOps.EnemyCenter(attacker);
             int idx = (int)me.playerClientId;
             ulong id = attacker.NetworkObjectId;
-            Net.Fx(w => { w.Write((byte)52); w.Write(idx); w.WriteV3(pos); w.Write(id); });
+            Net.Fx(w => { w.Write((byte)FxOp.BlackFlash); w.Write(idx); w.WriteV3(pos); w.Write(id); });
             if (!attacker.isEnemyDead)
             {
                 bool obliterate = Cfg.BlackFlashKillsUnkillable.Value;

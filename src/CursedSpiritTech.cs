@@ -73,7 +73,7 @@ namespace JujutsuCompany
             target = e; progress = 0; speedSum = 0; speedN = 0; capturing = true;
             // Copied to locals so the write callback uses the values from this moment.
             int who = (int)me.playerClientId; ulong id = e.NetworkObjectId; float dur = Cfg.CaptureHoldTime.Value;
-            Net.Fx(w => { w.Write((byte)40); w.Write(who); w.Write(id); w.Write(dur); });
+            Net.Fx(w => { w.Write((byte)FxOp.CaptureBegin); w.Write(who); w.Write(id); w.Write(dur); });
         }
 
         public override void Hold1(PlayerControllerB me, float held)
@@ -100,7 +100,7 @@ namespace JujutsuCompany
             Vector3 pos = target != null ? WorldOps.EnemyCenter(target) : me.transform.position;
             target = null;
             int who = (int)me.playerClientId;
-            Net.Fx(w => { w.Write((byte)41); w.Write(who); w.Write(false); w.WriteV3(pos); });
+            Net.Fx(w => { w.Write((byte)FxOp.CaptureEnd); w.Write(who); w.Write(false); w.WriteV3(pos); });
             Hud.Toast(why, FX.CurseViolet);
         }
 
@@ -117,7 +117,7 @@ namespace JujutsuCompany
             Vector3 pos = WorldOps.EnemyCenter(e);
             int who = (int)me.playerClientId;
             ulong id = e.NetworkObjectId;
-            Net.Fx(w => { w.Write((byte)41); w.Write(who); w.Write(true); w.WriteV3(pos); });
+            Net.Fx(w => { w.Write((byte)FxOp.CaptureEnd); w.Write(who); w.Write(true); w.WriteV3(pos); });
             // Only the server despawns; this client just records the spirit.
             Net.ToServer(SOp.DespawnEnemy, w => w.Write(id));
             Hud.Toast("Captured " + e.enemyType.enemyName, FX.Purple);
@@ -146,7 +146,7 @@ namespace JujutsuCompany
             int who = (int)me.playerClientId;
             string name = s.Name;
             float speed = s.Speed;
-            Net.Fx(w => { w.Write((byte)42); w.WriteV3(pos); });
+            Net.Fx(w => { w.Write((byte)FxOp.ReleaseSpirit); w.WriteV3(pos); });
             Net.ToServer(SOp.SpawnAlly, w => { w.Write(name); w.WriteV3(pos); w.Write(rotY); w.Write(who); w.Write(speed); });
             Hud.Toast("Released " + name, FX.Purple);
         }
@@ -159,7 +159,7 @@ namespace JujutsuCompany
             int who = (int)me.playerClientId;
             byte m = (byte)Mode;
             Net.ToServer(SOp.AllyMode, w => { w.Write(who); w.Write(m); });
-            string desc = (byte)Mode == 0 ? "they stay by you and fight what comes after you"
+            string desc = Mode == AllyMode.Protect ? "they stay by you and fight what comes after you"
                         : Mode == AllyMode.Passive ? "they stay by you and never fight"
                         : "they hunt down every enemy around";
             Hud.Toast("Spirits: " + Mode.ToString().ToUpper() + " - " + desc, FX.Purple);

@@ -292,7 +292,7 @@ namespace JujutsuCompany
             {
                 me.isInsideFactory = inside;
                 ApplyAreaAudio(me, inside);
-                Net.Fx(w => { w.Write((byte)2); w.Write((int)me.playerClientId); w.Write(inside); });
+                Net.Fx(w => { w.Write((byte)FxOp.SetInside); w.Write((int)me.playerClientId); w.Write(inside); });
             }
         }
 
@@ -521,7 +521,7 @@ namespace JujutsuCompany
             // Detonation follows 2.4 s plus the fuse, e.g. 5.4 s for a 3 s fuse.
             float fuse = Cfg.PurpleFuse.Value;
             Net.ToClients(COp.PurpleCast, w => { w.WriteV3(pos); w.WriteV3(dir); w.Write(caster); w.Write(fuse); });
-            if (Runner.Instance != null) Runner.Instance.StartCoroutine(PurpleTimer(pos, 2.4f + fuse));
+            if (Runner.Instance != null) Runner.Instance.StartCoroutine(PurpleTimer(pos, HollowPurpleFx.FormTime + fuse));
         }
 
         private static IEnumerator PurpleTimer(Vector3 pos, float delay)

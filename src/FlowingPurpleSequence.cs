@@ -60,9 +60,8 @@ public class FlowingPurpleSequence : MonoBehaviour
     void Update()
     {
         t += Time.deltaTime;
-        // Churn measures its clock from the same 2.4. Change both together or the swell no longer
-        // starts at formation.
-        float fire = 2.4f; // when the two balls form the mass
+        // Churn measures its clock from the same FormTime, so the swell starts at formation.
+        float fire = HollowPurpleFx.FormTime; // when the two balls form the mass
 
         if (blue != null && !merging)
         {
@@ -105,8 +104,8 @@ public class FlowingPurpleSequence : MonoBehaviour
             redStart = redPos;
             red = GlowFx.Orb(redStart, FX.Red, 0.42f, 12000f, 8f);
             GlowFx.Trail(red, FX.Red, 0.25f, 0.45f);
-            GlowFx.Particles(redStart, new Color(1f, 0.35f, 0.2f), 0, 2.5f, 0.07f, 0.35f, 140f, 0.25f, 0f, red.transform, BlueTravel, false, 0f, 0.8f, 0.1f, FX.Red, 2.5f);
-            GlowFx.Particles(redStart, FX.Red, 24, 6f, 0.06f, 0.3f, 0f, RedTravel, 0f, null, 1f, false, 0f, 0f, 0f, null, 2.5f);
+            GlowFx.Particles(redStart, new Color(1f, 0.35f, 0.2f), 0, 2.5f, 0.07f, 0.35f, 140f, 0.25f, 0f, red.transform, 1.5f, false, 0f, 0.8f, 0.1f, FX.Red, 2.5f);
+            GlowFx.Particles(redStart, FX.Red, 24, 6f, 0.06f, 0.3f, 0f, 0.2f, 0f, null, 1f, false, 0f, 0f, 0f, null, 2.5f);
             SoundBank.PlayAt("red_fire", redStart, 1f, 50f, 1f);
             if (Caster == JJK.Local)
             {
@@ -215,7 +214,7 @@ public class FlowingPurpleSequence : MonoBehaviour
             owned.Add(m);
             // Both ends start at Target, so each ray has zero length until Churn sets its
             // positions.
-            LineRenderer line = GlowFx.Line(new[] { Target, Target }, RedTravel, m, null, false);
+            LineRenderer line = GlowFx.Line(new[] { Target, Target }, 0.2f, m, null, false);
             line.transform.SetParent(mass.transform, true);
             rays.Add(line);
             rayDirs.Add(Random.onUnitSphere);
@@ -235,7 +234,7 @@ public class FlowingPurpleSequence : MonoBehaviour
 
     void Churn()
     {
-        float ct = t - 2.4f; // seconds since the fire point
+        float ct = t - HollowPurpleFx.FormTime; // seconds since the fire point
         // The 0.1 floor avoids dividing by zero when Fuse is 0.
         float u = Mathf.Clamp01(ct / Mathf.Max(0.1f, Fuse));
         // beam ramps from 0 to 1 over the last second of the fuse, ct 9 to 10 for Fuse 10, and
@@ -288,7 +287,7 @@ public class FlowingPurpleSequence : MonoBehaviour
             nextArc = Time.time + Mathf.Lerp(0.22f, 0.035f, Mathf.Max(u, beam));
             Vector3 dir = Random.onUnitSphere;
             Vector3 from = Target + dir * scale * 0.6f;
-            FX.Lightning(from, from + Random.onUnitSphere * (2f + 4f * u) * (1f + beam), Random.value < 0.5f ? FX.Purple : Lilac, 0.05f, RedTravel, 1);
+            FX.Lightning(from, from + Random.onUnitSphere * (2f + 4f * u) * (1f + beam), Random.value < 0.5f ? FX.Purple : Lilac, 0.05f, 0.2f, 1);
             if (Random.value < 0.1f + u * 0.3f)
             {
                 FX.ShakeAt(Target, 4f + u * 6f, 10f + u * 12f, false);
@@ -387,9 +386,9 @@ public class FlowingPurpleSequence : MonoBehaviour
         }
 
         // Particles: main violet storm, magenta blooms, a slower dark-violet mass and a sparse lilac spray.
-        GlowFx.Particles(pos, Violet, 320, 42f, 0.6f, 2.2f, 0f, 2f, 0f, null, 1f, false, 0f, BlueTravel, 0.25f, Lilac, 2.5f);
-        GlowFx.Particles(pos, Magenta, 160, 30f, 0.35f, 1.8f, 0f, BlueTravel, 0f, null, 1f, false, 0f, 0f, 0.4f, Violet, 2.5f);
-        GlowFx.Particles(pos, new Color(0.35f, 0.08f, 0.85f), 120, 12f, 2.4f, 3f, 0f, 3f, 0f, null, 1f, false, 0f, 2f, 0f, Violet, BlueTravel);
+        GlowFx.Particles(pos, Violet, 320, 42f, 0.6f, 2.2f, 0f, 2f, 0f, null, 1f, false, 0f, 1.5f, 0.25f, Lilac, 2.5f);
+        GlowFx.Particles(pos, Magenta, 160, 30f, 0.35f, 1.8f, 0f, 1.5f, 0f, null, 1f, false, 0f, 0f, 0.4f, Violet, 2.5f);
+        GlowFx.Particles(pos, new Color(0.35f, 0.08f, 0.85f), 120, 12f, 2.4f, 3f, 0f, 3f, 0f, null, 1f, false, 0f, 2f, 0f, Violet, 1.5f);
         GlowFx.Particles(pos, new Color(0.85f, 0.65f, 1f), 30, 35f, 0.2f, 0.8f, 0f, 1f, 0f, null, 1f, false, 0f, 0f, 0.15f, null, 2.5f);
 
         FX.FlashLight(pos, Violet, 1500000f, 150f, 3f);

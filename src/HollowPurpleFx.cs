@@ -183,7 +183,7 @@ public static class HollowPurpleFx
             if (classic) PostFx.Flash(Color.white, 1f, 0.12f, 0.6f, 2f, 1f, 0.3f, 0.6f, 6f);
             else
             {
-                PostFx.Flash(new Color(0.6f, 0.15f, 1f), 1f, 0.06f, 0.7f, FormTime, 1f, 0.6f, 0.75f, 2.2f, vigColor: new Color(0.25f, 0f, 0.5f));
+                PostFx.Flash(new Color(0.6f, 0.15f, 1f), 1f, 0.06f, 0.7f, 2.4f, 1f, 0.6f, 0.75f, 2.2f, vigColor: new Color(0.25f, 0f, 0.5f));
                 if (Runner.Instance != null) Runner.Instance.StartCoroutine(Quake());
             }
         }

@@ -97,7 +97,7 @@ namespace JujutsuCompany
             // Radius is the distance minus 0.35, clamped to 1.15–4.5. A distance of 3 gives 2.65,
             // and a distance of 1 gives 1.15.
             float radius = Mathf.Clamp(toV.magnitude - 0.35f, 1.15f, 4.5f);
-            Net.Fx(w => { w.Write((byte)11); w.WriteV3(origin); w.WriteV3(dir); w.Write(radius); w.Write(idx); });
+            Net.Fx(w => { w.Write((byte)FxOp.InfinityRipple); w.WriteV3(origin); w.WriteV3(dir); w.Write(radius); w.Write(idx); });
         }
 
         public static void Clear()

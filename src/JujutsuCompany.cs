@@ -85,7 +85,7 @@ public static class BodyStash
             // Every client decodes this layout in this exact order: tag, owner, selected slot,
             // weight, helmet flag, slot count, then a presence flag per slot followed by an id
             // only when set, then the same pair for the only-slot.
-            w.Write((byte)36);
+            w.Write((byte)FxOp.BodyStash);
             w.Write(owner);
             w.Write(cur);
             w.Write(weight);
@@ -114,7 +114,7 @@ public static class BodyStash
             return;
         Net.Fx(w =>
         {
-            w.Write((byte)37);
+            w.Write((byte)FxOp.BodyUnstash);
             w.Write(owner);
         });
     }
@@ -125,7 +125,7 @@ public static class BodyStash
             return;
         Net.Fx(w =>
         {
-            w.Write((byte)38);
+            w.Write((byte)FxOp.BodyRelease);
             w.Write(owner);
             w.WriteV3(at);
         });

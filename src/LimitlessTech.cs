@@ -32,7 +32,7 @@ namespace JujutsuCompany
         {
             InfinityOn = on;
             int idx = (int)me.playerClientId;
-            Net.Fx(w => { w.Write((byte)10); w.Write(idx); w.Write(on); });
+            Net.Fx(w => { w.Write((byte)FxOp.InfinityState); w.Write(idx); w.Write(on); });
         }
 
         public override void Tick(PlayerControllerB me, float dt)

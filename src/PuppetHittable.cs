@@ -14,7 +14,7 @@ namespace JujutsuCompany
             // Copied into locals so the message carries the values at the time of the hit.
             var own = Owner; var id = Id;
             // Sends opcode 33 with owner, id and force. The direction and the hitter are not sent.
-            Net.Fx(w => { w.Write((byte)33); w.Write(own); w.Write(id); w.Write(force); });
+            Net.Fx(w => { w.Write((byte)FxOp.PuppetHit); w.Write(own); w.Write(id); w.Write(force); });
             // Always reports the hit as taken.
             return true;
         }

@@ -126,7 +126,7 @@ public class PuppetPoser : MonoBehaviour
     private enum Phase { Idle, Spawning, Standing, Slumping, Staring, Waking }
     private Phase phase;
     private float timer, slumpT;
-    private float wakeTime = 0.9f;
+    private float wakeTime = WakeHandoff.Time_;
     private readonly List<Transform> bones = new List<Transform>();
     private readonly List<Quaternion> from = new List<Quaternion>();
     private readonly List<Quaternion> to = new List<Quaternion>();

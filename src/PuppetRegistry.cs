@@ -295,16 +295,16 @@ namespace JujutsuCompany
             foreach (var p in Of(owner)) p.Index = i++;
         }
 
-        public static void Despawn(int owner, int id, byte kind)
+        public static void Despawn(int owner, int id, byte reason)
         {
             if (!puppets.TryGetValue((owner, id), out var p)) return;
             puppets.Remove((owner, id));
             if (p.Root != null)
             {
                 var pos = p.Root.transform.position + Vector3.up;
-                // Kind 1 plays the breaking effects; any other value plays the plain despawn
+                // Destroyed plays the breaking effects; any other reason plays the plain despawn
                 // effects.
-                if (kind == 1)
+                if (reason == (byte)PuppetGoneReason.Destroyed)
                 {
                     FX.Particles(pos, new Color(0.45f, 0.3f, 0.15f), 70, 7, 0.14f, 1.4f, 0, 0.6f, 1.5f);
                     FX.Particles(pos, new Color(0.3f, 0.2f, 0.1f), 30, 4, 0.25f, 1.6f, 0, 0.4f, 2f);
@@ -510,7 +510,7 @@ namespace JujutsuCompany
                 var p = JJK.PlayerByIndex(k.Item1);
                 // Despawned when the player slot is gone, or when it is neither controlled nor
                 // dead.
-                if (p == null || !p.isPlayerControlled && !p.isPlayerDead) Despawn(k.Item1, k.Item2, 0);
+                if (p == null || !p.isPlayerControlled && !p.isPlayerDead) Despawn(k.Item1, k.Item2, (byte)PuppetGoneReason.Despawn);
             }
             foreach (var k in vessels.Keys.ToList())
             {
