@@ -21,7 +21,6 @@ namespace JujutsuCompany
 
         class Mark { public Component Target; public GameObject Marker; }
         readonly List<Mark> marks = new List<Mark>();
-        readonly Dictionary<EnemyAI, float> flashed = new Dictionary<EnemyAI, float>();
 
         public BoogieTech() { Current = this; }
         public override string Skill1Name => "Switch";
@@ -241,8 +240,7 @@ namespace JujutsuCompany
                 iFramesUntil = Time.time + Windup * 1.5f;
                 int idx = (int)me.playerClientId;
                 ulong id = attacker.NetworkObjectId;
-                float hold = Windup;
-                Net.Fx(w => { w.Write((byte)FxOp.BlackFlashWindup); w.Write(idx); w.Write(id); w.Write(hold); });
+                Net.Fx(w => { w.Write((byte)FxOp.BlackFlashWindup); w.Write(idx); w.Write(id); w.Write(Windup); });
                 // The stun lasts 1.4 s (Windup + 0.4), so the enemy is still stunned when Land
                 // fires at 1 s.
                 Net.ToServer(SOp.StunEnemy, w => { w.Write(id); w.Write(Windup + 0.4f); });

@@ -49,7 +49,7 @@ namespace JujutsuCompany
                     if (e == null) { list.RemoveAt(i); continue; }
                     // The blast front covers 65 units a second, so an enemy 32.5 away waits 0.5 s;
                     // the wait is capped at 1 s below.
-                    float reach = Vector3.Distance(blast, ((Component)e).transform.position) / 65f;
+                    float reach = Vector3.Distance(blast, e.transform.position) / 65f;
                     // An enemy that is still alive after four seconds is dropped without effect.
                     if (e.isEnemyDead && t >= Mathf.Min(reach, 1f))
                     {

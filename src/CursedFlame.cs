@@ -58,7 +58,7 @@ namespace JujutsuCompany
             public float Age, Life, Phase, Sway, Freq;
             public float SideK, LiftK, DepthK; // sideways / lift / toward-camera offsets
             public float Round;                // anime: 1 for a body's own aura, 0 for the global flame at the player
-            public bool FacesYou, Front;       // anime: stand up along the camera's up and face it
+            public bool FacesYou;              // anime: stand up along the camera's up and face it
             public AnimationCurve FillW, CoreW, OutW; // anime width curves, rebuilt per frame
             public float Tail = 1f;            // anime: scale of the tapered tail
         }
@@ -66,7 +66,7 @@ namespace JujutsuCompany
         Vector3 ext = Vector3.one * 0.3f;
         float size = 1f;
         bool anime, dying, burst;
-        float dieT, burstLife, t, behind, dieDur = 0.45f;
+        float dieT, burstLife, t, dieDur = 0.45f;
         int want;
         float radius;
         const int ASeg = 24;

@@ -345,7 +345,7 @@ namespace JujutsuCompany
             item.transform.position = pos + Vector3.up * 0.4f;
             item.isInShipRoom = ship;
             item.isInElevator = ship;
-            item.isInFactory = WorldOps.IsInsidePos(pos);
+            item.isInFactory = IsInsidePos(pos);
             Vector3 floor = item.GetItemFloorPosition(pos + Vector3.up * 0.5f);
             // Fall positions are stored in the parent's local space. With the fall state reset,
             // the item drops from 0.4 m above pos to the floor found below.

@@ -13,7 +13,7 @@ public static class HollowPurpleFx
 {
     public const float FormTime = 2.4f;
 
-    private static GameObject? current;
+    private static GameObject current;
     private static int currentCaster = -1;
     private static bool UseTrack => !Cfg.AlternativeSounds.Value && SoundBank.Get("purple_nuke_track") != null;
 
@@ -49,7 +49,7 @@ public static class HollowPurpleFx
     }
 
     private static bool trackPlaying;
-    private static Coroutine? trackRoutine;
+    private static Coroutine trackRoutine;
 
     private static IEnumerator TrackLater(float delay)
     {

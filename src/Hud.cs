@@ -15,7 +15,6 @@ public class Hud : MonoBehaviour
 {
     public static Hud Instance;
 
-    static readonly Color Ink = new Color(0.02f, 0.02f, 0.035f);
     static readonly Color Paper = new Color(0.93f, 0.91f, 0.86f);
     static readonly Color Muted = new Color(0.68f, 0.67f, 0.7f);
 
@@ -397,7 +396,7 @@ public class Hud : MonoBehaviour
     float toastUntil, noEnergyFlash;
     float ghostCE = 0f;
 
-    static string KeyName(UnityEngine.InputSystem.InputAction a, string fallback) => JujutsuCompany.Inputs.Label(a, fallback);
+    static string KeyName(UnityEngine.InputSystem.InputAction a, string fallback) => Inputs.Label(a, fallback);
 
     void UpdateRow(SkillRow r, string key, string name, string cost, string hint, float cdEnd, float cdTotal, bool active, Color accent)
     {

@@ -293,7 +293,7 @@ namespace JujutsuCompany
             try
             {
                 string file = GameNetworkManager.Instance.currentSaveFileName;
-                DeserializeOwners(ES3.KeyExists(SaveKey, file) ? (string)ES3.Load(SaveKey, file, "") : "");
+                DeserializeOwners(ES3.KeyExists(SaveKey, file) ? ES3.Load(SaveKey, file, "") : "");
                 Plugin.Log.LogInfo($"Loaded {Owners.Count} technique owners from {file}.");
             }
             catch (Exception e) { Plugin.Log.LogWarning("Could not load technique owners: " + e.Message); Owners.Clear(); }

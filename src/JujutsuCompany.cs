@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using B = BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -13,7 +12,6 @@ using LethalCompanyInputUtils.Api;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Object = UnityEngine.Object;
 
 namespace JujutsuCompany;
 
@@ -56,12 +54,12 @@ public static class BodyStash
 
     public static bool HasAny(int owner) =>
         saved.TryGetValue(owner, out var s)
-        && s.Items.Any(i => (UnityEngine.Object)i != (UnityEngine.Object)null);
+        && s.Items.Any(i => i != null);
 
     public static GrabbableObject FindItem(ulong id)
     {
         NetworkObject no = Net.FindNetObj(id);
-        return !(no != (UnityEngine.Object)null) ? null : no.GetComponentInChildren<GrabbableObject>();
+        return no == null ? null : no.GetComponentInChildren<GrabbableObject>();
     }
 
     /// <summary>
@@ -77,7 +75,7 @@ public static class BodyStash
         int cur = me.currentItemSlot;
         float weight = me.carryWeight;
         bool helmet =
-            (UnityEngine.Object)me.helmetLight != (UnityEngine.Object)null
+            me.helmetLight != null
             && me.helmetLight.enabled;
         GrabbableObject only = me.ItemOnlySlot;
         Net.Fx(w =>
@@ -95,14 +93,14 @@ public static class BodyStash
             {
                 // Items without a NetworkObject go out as empty, because peers can only find items
                 // by network id.
-                bool has = it != (UnityEngine.Object)null && it.NetworkObject != (UnityEngine.Object)null;
+                bool has = it != null && it.NetworkObject != null;
                 w.Write(has);
                 if (has)
                     w.Write(it.NetworkObjectId);
             }
-            bool any2 = only != (UnityEngine.Object)null && only.NetworkObject != (UnityEngine.Object)null;
-            w.Write(any2);
-            if (any2)
+            bool hasOnly = only != null && only.NetworkObject != null;
+            w.Write(hasOnly);
+            if (hasOnly)
                 w.Write(only.NetworkObjectId);
         });
     }
@@ -141,9 +139,9 @@ public static class BodyStash
     )
     {
         PlayerControllerB p = JJK.PlayerByIndex(owner);
-        if ((UnityEngine.Object)p == (UnityEngine.Object)null)
+        if (p == null)
             return;
-        bool local = p == (UnityEngine.Object)JJK.Local;
+        bool local = p == JJK.Local;
         Saved s = new Saved
         {
             Slots = slots,
@@ -174,7 +172,7 @@ public static class BodyStash
             it.parentObject = anchor;
             // The held item is reparented to the body but stays visible, so the body appears to
             // still hold it. Every other item is pocketed and hidden.
-            if (!(it == (UnityEngine.Object)s.Held))
+            if (it != s.Held)
             {
                 it.isPocketed = true;
                 try
@@ -188,7 +186,7 @@ public static class BodyStash
         {
             // The grab-animation flag has to be cleared while s.Held is still known, before
             // currentlyHeldObjectServer is nulled below.
-            if (s.Held != (UnityEngine.Object)null)
+            if (s.Held != null)
                 specialGrab?.Invoke(p, new object[] { false, s.Held });
             if (p.isHoldingObject)
                 p.playerBodyAnimator.SetBool("cancelHolding", true);
@@ -202,7 +200,7 @@ public static class BodyStash
         // unstash.
         p.carryWeight = 1f;
         p.currentlyHeldObjectServer = null;
-        if (p.helmetLight != (UnityEngine.Object)null)
+        if (p.helmetLight != null)
             p.helmetLight.enabled = false;
         // Only the owning client has a local held object, HUD and weight event to update.
         if (!local)
@@ -211,9 +209,9 @@ public static class BodyStash
         try
         {
             HUDManager h = HUDManager.Instance;
-            if ((UnityEngine.Object)h != (UnityEngine.Object)null)
+            if (h != null)
             {
-                if (h.holdingTwoHandedItem != (UnityEngine.Object)null)
+                if (h.holdingTwoHandedItem != null)
                     h.holdingTwoHandedItem.enabled = false;
                 h.ClearControlTips();
             }
@@ -231,21 +229,21 @@ public static class BodyStash
         // restore.
         saved.Remove(owner);
         PlayerControllerB p = JJK.PlayerByIndex(owner);
-        if ((UnityEngine.Object)p == (UnityEngine.Object)null)
+        if (p == null)
             return;
-        bool local = p == (UnityEngine.Object)JJK.Local;
+        bool local = p == JJK.Local;
         // The owning client renders items from the local holder and others from the server holder.
         Transform anchor = local ? p.localItemHolder : p.serverItemHolder;
         List<GrabbableObject> leftover = new List<GrabbableObject>();
         for (int i = 0; i < s.Slots.Length; i++)
         {
             GrabbableObject it = s.Slots[i];
-            if (it == (UnityEngine.Object)null)
+            if (it == null)
                 continue;
             // An item goes back to its old slot index only if that slot is still empty. Otherwise
             // it is dropped at the player's feet. For example, if slot 2 was refilled meanwhile,
             // the stashed slot-2 item lands on the floor.
-            if (p.ItemSlots != null && i < p.ItemSlots.Length && p.ItemSlots[i] == (UnityEngine.Object)null)
+            if (p.ItemSlots != null && i < p.ItemSlots.Length && p.ItemSlots[i] == null)
                 p.ItemSlots[i] = it;
             else
             {
@@ -256,9 +254,9 @@ public static class BodyStash
             if (local)
                 SetIcon(i, it);
         }
-        if (s.Only != (UnityEngine.Object)null)
+        if (s.Only != null)
         {
-            if (p.ItemOnlySlot == (UnityEngine.Object)null)
+            if (p.ItemOnlySlot == null)
             {
                 p.ItemOnlySlot = s.Only;
                 Pocket(s.Only, p, anchor);
@@ -287,7 +285,7 @@ public static class BodyStash
         p.carryWeight += s.Weight - 1f;
         foreach (var it in leftover)
             p.carryWeight -= Mathf.Clamp(it.itemProperties.weight - 1f, 0f, 10f);
-        if (p.helmetLight != (UnityEngine.Object)null)
+        if (p.helmetLight != null)
             p.helmetLight.enabled = s.Helmet;
         if (local)
         {
@@ -327,13 +325,13 @@ public static class BodyStash
     {
         foreach (var it in items)
         {
-            if (it == (UnityEngine.Object)null)
+            if (it == null)
                 continue;
             try
             {
                 // Only items still attached to a player are discarded through the game. The fields
                 // below reset every item regardless.
-                if (it.playerHeldBy != (UnityEngine.Object)null)
+                if (it.playerHeldBy != null)
                     it.DiscardItem();
             }
             catch { }
@@ -361,17 +359,16 @@ public static class BodyStash
         // Prefers the BodyAnchor hand so the held item sits in the body's hand, falling back to
         // the body's root.
         Transform t = PuppetRegistry.BodyTransform(owner, -1);
-        if ((UnityEngine.Object)t == (UnityEngine.Object)null)
+        if (t == null)
             return null;
         BodyAnchor a = t.GetComponent<BodyAnchor>();
-        return ((UnityEngine.Object)a != (UnityEngine.Object)null)
-            && ((UnityEngine.Object)a.Hand != (UnityEngine.Object)null) ? a.Hand : t;
+        return a != null && a.Hand != null ? a.Hand : t;
     }
 
     private static void SetIcon(int slot, GrabbableObject it)
     {
         HUDManager h = HUDManager.Instance;
-        if ((UnityEngine.Object)h == (UnityEngine.Object)null)
+        if (h == null)
             return;
         // 50 is this file's key for the only-slot icon. Other indices outside the HUD's slot array
         // are ignored.
@@ -380,9 +377,9 @@ public static class BodyStash
             : h.itemSlotIcons != null && slot >= 0 && slot < h.itemSlotIcons.Length
                 ? h.itemSlotIcons[slot]
             : null;
-        if ((UnityEngine.Object)img == (UnityEngine.Object)null)
+        if (img == null)
             return;
-        if ((UnityEngine.Object)it != (UnityEngine.Object)null && it.itemProperties != (UnityEngine.Object)null)
+        if (it != null && it.itemProperties != null)
         {
             img.sprite = it.itemProperties.itemIcon;
             img.enabled = true;
@@ -398,8 +395,8 @@ public static class BodyStash
             // Looked up by name so that another mod's slot HUD refreshes when it is loaded. If it
             // is absent, nothing happens.
             Type t = AccessTools.TypeByName("ReservedItemSlotCore.Patches.HUDPatcher");
-            if (t != (Type)null)
-                AccessTools.Method(t, "UpdateUI", (Type[])null, (Type[])null)?.Invoke(null, null);
+            if (t != null)
+                AccessTools.Method(t, "UpdateUI")?.Invoke(null, null);
         }
         catch { }
     }
@@ -414,20 +411,20 @@ public static class BodyStash
             PlayerControllerB p = JJK.PlayerByIndex(e.Key);
             // Neither controlled nor dead means the owner has left. Their stash is dropped at the
             // body, or at the world origin when no body position is known.
-            if (p == (UnityEngine.Object)null || (!p.isPlayerControlled && !p.isPlayerDead))
+            if (p == null || (!p.isPlayerControlled && !p.isPlayerDead))
             {
                 gone ??= new List<int>();
                 gone.Add(e.Key);
                 continue;
             }
             Transform anchor = Anchor(e.Key);
-            if ((UnityEngine.Object)anchor == (UnityEngine.Object)null)
+            if (anchor == null)
                 continue;
             // Parents are reasserted every tick in case something else reassigns them while the
             // items are stashed.
             foreach (var it in e.Value.Items)
             {
-                if ((UnityEngine.Object)it != (UnityEngine.Object)null && it.parentObject != (UnityEngine.Object)anchor)
+                if (it != null && it.parentObject != anchor)
                     it.parentObject = anchor;
             }
         }
@@ -471,17 +468,14 @@ public static class CoilWatch
 
     public static bool IsWatched(EnemyAI e)
     {
-        if ((UnityEngine.Object)e == (UnityEngine.Object)null || e.isEnemyDead)
+        if (e == null || e.isEnemyDead)
             return false;
-        ulong id = ((NetworkBehaviour)e).NetworkObjectId;
+        ulong id = e.NetworkObjectId;
         foreach (PuppetView pv in PuppetRegistry.All)
         {
-            ulong? a = pv.AssignedTo;
-            ulong b = id;
             // Matches only when AssignedTo has a value equal to this enemy's id. A puppet without
             // a Root does not count.
-            bool hit = a.GetValueOrDefault() == b & a.HasValue;
-            if (hit && (UnityEngine.Object)pv.Root != (UnityEngine.Object)null)
+            if (pv.AssignedTo == id && pv.Root != null)
                 return true;
         }
         return false;
@@ -493,25 +487,25 @@ public static class CoilWatch
         {
             // Only the owner drives the NavMeshAgent. ResetPath is called only on the NavMesh,
             // where it is valid.
-            if (((NetworkBehaviour)s).IsOwner
-                && (UnityEngine.Object)((EnemyAI)s).agent != (UnityEngine.Object)null
-                && ((EnemyAI)s).agent.enabled
+            if (s.IsOwner
+                && s.agent != null
+                && s.agent.enabled
             )
             {
-                ((EnemyAI)s).agent.speed = 0f;
-                if (((EnemyAI)s).agent.isOnNavMesh)
+                s.agent.speed = 0f;
+                if (s.agent.isOnNavMesh)
                 {
-                    ((EnemyAI)s).agent.velocity = Vector3.zero;
-                    ((EnemyAI)s).agent.ResetPath();
+                    s.agent.velocity = Vector3.zero;
+                    s.agent.ResetPath();
                 }
-                ((EnemyAI)s).movingTowardsTargetPlayer = false;
-                ((EnemyAI)s).moveTowardsDestination = false;
+                s.movingTowardsTargetPlayer = false;
+                s.moveTowardsDestination = false;
             }
             // Each flag is written only when it is off, so the stop animation plays once per hold
             // rather than every call.
-            if (stopping != (FieldInfo)null && !(bool)stopping.GetValue(s))
+            if (stopping != null && !(bool)stopping.GetValue(s))
                 stopping.SetValue(s, true);
-            if (hasStopped != (FieldInfo)null && !(bool)hasStopped.GetValue(s))
+            if (hasStopped != null && !(bool)hasStopped.GetValue(s))
             {
                 hasStopped.SetValue(s, true);
                 try
@@ -521,15 +515,15 @@ public static class CoilWatch
                 catch { }
             }
             animSpeed?.SetValue(s, 0f);
-            if ((UnityEngine.Object)((EnemyAI)s).creatureAnimator != (UnityEngine.Object)null)
-                ((EnemyAI)s).creatureAnimator.SetFloat("walkSpeed", 0f);
+            if (s.creatureAnimator != null)
+                s.creatureAnimator.SetFloat("walkSpeed", 0f);
             PlayerControllerB me = JJK.Local;
             // The collider is made solid only while the local player is more than 0.75 m away, so
             // nobody gets trapped inside it.
             if (
-                (UnityEngine.Object)s.mainCollider != (UnityEngine.Object)null
+                s.mainCollider != null
                 && s.mainCollider.isTrigger
-                && (UnityEngine.Object)me != (UnityEngine.Object)null
+                && me != null
                 && Vector3.Distance(me.transform.position, s.transform.position) > 0.75f
             )
                 s.mainCollider.isTrigger = false;
@@ -550,9 +544,9 @@ public static class CoilWatch
         // Starts at the widest accepted angle, so only coil-heads within 18 degrees of view
         // qualify, and the closest to the crosshair wins.
         float bestA = 18f;
-        foreach (EnemyAI e2 in WorldOps.AliveEnemies())
+        foreach (EnemyAI e in WorldOps.AliveEnemies())
         {
-            if (!(e2 is SpringManAI s))
+            if (!(e is SpringManAI s))
                 continue;
             // Aims 1.4 m above the feet, roughly at the body rather than the floor.
             Vector3 pos = s.transform.position + Vector3.up * 1.4f;
@@ -616,13 +610,13 @@ public static class PuppetVoice
 
     private static void Refresh(PlayerControllerB p)
     {
-        if ((UnityEngine.Object)p == (UnityEngine.Object)null)
+        if (p == null)
             return;
         bool want = pilots.Contains(p) && !p.isPlayerDead;
         // The local player hears themselves through a scene object found by name. If it is
         // missing, no filter is applied locally.
         AudioSource src =
-            p == (UnityEngine.Object)JJK.Local ? OwnEcho(p) : p.currentVoiceChatAudioSource;
+            p == JJK.Local ? OwnEcho(p) : p.currentVoiceChatAudioSource;
         // Filters are moved when the player's voice source has been replaced, and removed when the
         // player stops piloting or dies.
         if (applied.TryGetValue(p, out var cur) && (cur != src || !want))
@@ -630,7 +624,7 @@ public static class PuppetVoice
             Remove(cur);
             applied.Remove(p);
         }
-        if (want && src != (UnityEngine.Object)null && !applied.ContainsKey(p))
+        if (want && src != null && !applied.ContainsKey(p))
         {
             Add(src);
             applied[p] = src;
@@ -640,7 +634,7 @@ public static class PuppetVoice
     private static AudioSource OwnEcho(PlayerControllerB p)
     {
         GameObject go = GameObject.Find("DebugMenu_SelfVoice");
-        return (UnityEngine.Object)go != (UnityEngine.Object)null ? go.GetComponent<AudioSource>() : null;
+        return go != null ? go.GetComponent<AudioSource>() : null;
     }
 
     /// <summary>
@@ -676,7 +670,7 @@ public static class PuppetVoice
         // Records exactly what was added so Remove destroys only these components and leaves the
         // source's own filters alone.
         added[src] = bs;
-        Plugin.Log.LogInfo("Puppet voice on '" + ((UnityEngine.Object)go).name + "'.");
+        Plugin.Log.LogInfo("Puppet voice on '" + go.name + "'.");
     }
 
     private static void Remove(AudioSource src)
@@ -688,8 +682,8 @@ public static class PuppetVoice
         added.Remove(src);
         foreach (Behaviour b in bs)
         {
-            if (b != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)b);
+            if (b != null)
+                UnityEngine.Object.Destroy(b);
         }
     }
 

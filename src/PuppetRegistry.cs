@@ -23,7 +23,7 @@ namespace JujutsuCompany
         /// </summary>
         public static List<PuppetView> Of(int owner) => puppets.Values.Where(p => p.Owner == owner).OrderBy(p => p.Id).ToList();
         public static PuppetView Get(int owner, int id) => puppets.TryGetValue((owner, id), out PuppetView v) ? v : null;
-        public static System.Collections.Generic.IEnumerable<PuppetView> All => puppets.Values;
+        public static IEnumerable<PuppetView> All => puppets.Values;
 
         // Plain wood shared by every puppet.
         private static Material WoodMat => FX.Solid(new Color(0.5f, 0.33f, 0.18f), 0.35f);
@@ -253,11 +253,11 @@ namespace JujutsuCompany
         }
 
         // Where the owner's empty body lies, if it still exists.
-        public static System.Nullable<Vector3> VesselPosition(int owner)
-            => vessels.TryGetValue(owner, out var o) && o != null ? o.transform.position : (System.Nullable<Vector3>)null;
+        public static Vector3? VesselPosition(int owner)
+            => vessels.TryGetValue(owner, out var o) && o != null ? o.transform.position : (Vector3?)null;
 
         // Every live empty body and its position.
-        public static System.Collections.Generic.IEnumerable<(int owner, Vector3 pos)> Vessels
+        public static IEnumerable<(int owner, Vector3 pos)> Vessels
         {
             get
             {
@@ -267,7 +267,7 @@ namespace JujutsuCompany
         }
 
         // Every live empty body and its object.
-        public static System.Collections.Generic.IEnumerable<(int owner, GameObject vessel)> VesselObjects
+        public static IEnumerable<(int owner, GameObject vessel)> VesselObjects
         {
             get
             {

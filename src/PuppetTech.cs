@@ -360,9 +360,8 @@ namespace JujutsuCompany
             }
             if (chasers.Count > 0)
             {
-                int ow = Me, left = prevId;
-                Net.Fx(w => { w.Write((byte)FxOp.AggroTransfer); w.Write(ow); w.Write(left);
-                              w.Write(chasers.Count); foreach (ulong bid in chasers) w.Write(bid); });
+                Net.Fx(w => { w.Write((byte)FxOp.AggroTransfer); w.Write(owner); w.Write(prevId);
+                              w.Write(chasers.Count); foreach (ulong enemyId in chasers) w.Write(enemyId); });
             }
 
             // Leaving the real body for a puppet stashes its items; any other swap drops them.
@@ -575,7 +574,7 @@ namespace JujutsuCompany
             var me = JJK.Local;
             // Stashed items are released only when there is no living local player.
             if (BodyStash.HasAny(owner) && (me == null || me.isPlayerDead))
-            { int o = owner; BodyStash.ReleaseAll(o, PuppetRegistry.VesselPosition(o) ?? vesselPos); }
+            BodyStash.ReleaseAll(owner, PuppetRegistry.VesselPosition(owner) ?? vesselPos);
             if (Controlling >= 0 && me != null && !me.isPlayerDead)
                 SwitchTo(me, -1);
             else if (Controlling >= 0)

@@ -12,16 +12,15 @@ public class PurpleSequence : MonoBehaviour
     /// </summary>
     public Vector3 Target;
     public Vector3 Dir;
-    public PlayerControllerB? Caster;
+    public PlayerControllerB Caster;
     public float Fuse = 10f;
 
     float t;
-    GameObject? blue, red, purple;
+    GameObject blue, red, purple;
     Vector3 blueStart, redStart;
     bool redFired, formed;
     float nextArc;
-    AudioSource? hum;
-    Fader? dummy;
+    AudioSource hum;
 
     void Start()
     {

@@ -263,7 +263,7 @@ namespace JujutsuCompany
             // toast.
             if (act && round != null && round.inShipPhase)
             {
-                if (inputs.Skill1.WasPressedThisFrame() || inputs.Skill2.WasPressedThisFrame()) Hud.Toast("Cursed techniques can't be used in orbit - land first", UnityEngine.Color.gray);
+                if (inputs.Skill1.WasPressedThisFrame() || inputs.Skill2.WasPressedThisFrame()) Hud.Toast("Cursed techniques can't be used in orbit - land first", Color.gray);
                 return;
             }
 
@@ -271,8 +271,7 @@ namespace JujutsuCompany
             {
                 down1 = true;
                 held1 = 0f;
-                bool shift = ctrl;
-                Safe(() => Tech.Press1(me, shift));
+                Safe(() => Tech.Press1(me, ctrl));
             }
             // Any hold that starts always ends with Release1, either when the key comes up or when
             // acting becomes impossible, such as opening chat.
@@ -294,8 +293,7 @@ namespace JujutsuCompany
             }
             if (inputs.Skill2.WasPressedThisFrame() && act)
             {
-                bool shift = ctrl;
-                Safe(() => Tech.Press2(me, shift));
+                Safe(() => Tech.Press2(me, ctrl));
             }
         }
 
