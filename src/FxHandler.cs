@@ -49,21 +49,21 @@ namespace JujutsuCompany
                 case FxOp.InfinityRipple:
                 {
                     var pos = br.ReadV3();
-                    var normal = br.ReadV3();
+                    var dir = br.ReadV3();
                     float radius = br.ReadSingle();
-                    int sourceId = br.ReadInt32();
-                    Visuals.InfinityRipple(pos, normal, radius, sourceId);
+                    int pid = br.ReadInt32();
+                    Visuals.InfinityRipple(pos, dir, radius, pid);
                     break;
                 }
                 case FxOp.Slash:
                 {
-                    var from = br.ReadV3();
-                    var to = br.ReadV3();
-                    float arc = br.ReadSingle();
-                    bool cut = br.ReadBoolean();
-                    bool ground = br.ReadBoolean();
-                    var userPos = br.ReadV3();
-                    Visuals.Slash(from, to, arc, cut, ground, userPos);
+                    var center = br.ReadV3();
+                    var dir = br.ReadV3();
+                    float length = br.ReadSingle();
+                    bool hit = br.ReadBoolean();
+                    bool scar = br.ReadBoolean();
+                    var normal = br.ReadV3();
+                    Visuals.Slash(center, dir, length, hit, scar, normal);
                     break;
                 }
                 case FxOp.Clap:
@@ -126,61 +126,61 @@ namespace JujutsuCompany
                 {
                     int pid = br.ReadInt32();
                     var center = br.ReadV3();
-                    float wallR = br.ReadSingle();
-                    float realmR = br.ReadSingle();
-                    float echo = br.ReadSingle();
+                    float rotY = br.ReadSingle();
+                    float radius = br.ReadSingle();
+                    float duration = br.ReadSingle();
                     // ShrineSign ignores a null player, so the domain still starts if the index
                     // does not resolve.
                     ArmPoser.ShrineSign(JJK.PlayerByIndex(pid));
-                    DomainRegistry.Start(pid, center, wallR, realmR, echo);
+                    DomainRegistry.Start(pid, center, rotY, radius, duration);
                     break;
                 }
                 case FxOp.PuppetSpawn:
                 {
-                    int master = br.ReadInt32();
-                    int pid = br.ReadInt32();
-                    var origin = br.ReadV3();
-                    float yaw = br.ReadSingle();
-                    int gi = br.ReadInt32();
-                    bool charred = br.ReadBoolean();
-                    PuppetRegistry.Spawn(master, pid, origin, yaw, gi, charred);
+                    int owner = br.ReadInt32();
+                    int id = br.ReadInt32();
+                    var pos = br.ReadV3();
+                    float rotY = br.ReadSingle();
+                    int hp = br.ReadInt32();
+                    bool inside = br.ReadBoolean();
+                    PuppetRegistry.Spawn(owner, id, pos, rotY, hp, inside);
                     break;
                 }
                 case FxOp.PuppetDespawn:
                 {
-                    int puid = br.ReadInt32();
-                    int pid = br.ReadInt32();
-                    byte why = br.ReadByte();
-                    PuppetRegistry.Despawn(puid, pid, why);
+                    int owner = br.ReadInt32();
+                    int id = br.ReadInt32();
+                    byte reason = br.ReadByte();
+                    PuppetRegistry.Despawn(owner, id, reason);
                     break;
                 }
                 case FxOp.PuppetControl:
                 {
-                    int puid = br.ReadInt32();
-                    int pid = br.ReadInt32();
-                    int state = br.ReadInt32();
-                    var pos = br.ReadV3();
-                    float yaw = br.ReadSingle();
-                    bool sprint = br.ReadBoolean();
-                    var aim = br.ReadV3();
-                    float ts = br.ReadSingle();
-                    PuppetRegistry.Control(puid, pid, state, pos, yaw, sprint, aim, ts);
+                    int owner = br.ReadInt32();
+                    int newId = br.ReadInt32();
+                    int prevId = br.ReadInt32();
+                    var prevPos = br.ReadV3();
+                    float prevRot = br.ReadSingle();
+                    bool prevInside = br.ReadBoolean();
+                    var vesselPos = br.ReadV3();
+                    float vesselRot = br.ReadSingle();
+                    PuppetRegistry.Control(owner, newId, prevId, prevPos, prevRot, prevInside, vesselPos, vesselRot);
                     break;
                 }
                 case FxOp.PuppetAssign:
                 {
-                    int pid = br.ReadInt32();
-                    int slot = br.ReadInt32();
-                    ulong target = br.ReadUInt64();
-                    PuppetRegistry.Assign(pid, slot, target);
+                    int owner = br.ReadInt32();
+                    int id = br.ReadInt32();
+                    ulong enemyId = br.ReadUInt64();
+                    PuppetRegistry.Assign(owner, id, enemyId);
                     break;
                 }
                 case FxOp.PuppetHit:
                 {
-                    int a = br.ReadInt32();
-                    int b = br.ReadInt32();
-                    int c = br.ReadInt32();
-                    PuppetRegistry.RemoteHit(a, b, c);
+                    int owner = br.ReadInt32();
+                    int id = br.ReadInt32();
+                    int force = br.ReadInt32();
+                    PuppetRegistry.RemoteHit(owner, id, force);
                     break;
                 }
                 case FxOp.CaptureBegin:
@@ -212,9 +212,9 @@ namespace JujutsuCompany
                 case FxOp.BodyStash:
                 {
                     int pid = br.ReadInt32();
-                    int hand = br.ReadInt32();
-                    float scale = br.ReadSingle();
-                    bool charred = br.ReadBoolean();
+                    int currentSlot = br.ReadInt32();
+                    float weight = br.ReadSingle();
+                    bool helmet = br.ReadBoolean();
                     int n = br.ReadInt32();
                     // Each slot takes at least one byte, so the count can never exceed what is left to read.
                     if (n < 0 || n > br.BaseStream.Length - br.BaseStream.Position) break;
@@ -223,8 +223,8 @@ namespace JujutsuCompany
                     var slots = new GrabbableObject[n];
                     for (int i = 0; i < n; i++)
                         if (br.ReadBoolean()) slots[i] = BodyStash.FindItem(br.ReadUInt64());
-                    GrabbableObject held = br.ReadBoolean() ? BodyStash.FindItem(br.ReadUInt64()) : null;
-                    BodyStash.OnStash(pid, hand, scale, charred, slots, held);
+                    GrabbableObject only = br.ReadBoolean() ? BodyStash.FindItem(br.ReadUInt64()) : null;
+                    BodyStash.OnStash(pid, currentSlot, weight, helmet, slots, only);
                     break;
                 }
                 case FxOp.BodyUnstash:
@@ -245,14 +245,14 @@ namespace JujutsuCompany
                 }
                 case FxOp.AggroTransfer:
                 {
-                    int from = br.ReadInt32(), to = br.ReadInt32();
+                    int owner = br.ReadInt32(), puppetId = br.ReadInt32();
                     int n = br.ReadInt32();
                     // A zero or negative count reads nothing; ids that match no enemy are still
                     // consumed, and no runner means no transfer.
                     for (int i = 0; i < n; i++)
                     {
                         var e = Net.FindEnemy(br.ReadUInt64());
-                        if (e != null) Runner.Instance?.InheritAggro(e, from, to);
+                        if (e != null) Runner.Instance?.InheritAggro(e, owner, puppetId);
                     }
                     break;
                 }
