@@ -276,12 +276,12 @@ namespace JujutsuCompany
                 // The weight reaches zero at 0.07 + 0.20 + 0.35 = 0.62 s after the hit, so the
                 // pose ends just as it has faded out.
                 if (ht > 0.62f) { kind = Kind.None; DouseFist(); return; }
-                const float jab = 0.07f, hold2 = 0.20f;
+                const float jab = 0.07f, holdOut = 0.20f;
                 float ext = ht < 0f ? 0f : Mathf.Clamp01(ht / jab);
                 // Hand-written smoothstep: the fist is fully out 70 ms after the hit; at 35 ms the
                 // extension is 0.5.
                 ext = ext * ext * (3f - 2f * ext);
-                w = ht < 0f ? Mathf.SmoothStep(0f, 1f, t / 0.30f) : (ht < jab + hold2 ? 1f : 1f - Mathf.SmoothStep(0f, 1f, (ht - jab - hold2) / 0.35f));
+                w = ht < 0f ? Mathf.SmoothStep(0f, 1f, t / 0.30f) : (ht < jab + holdOut ? 1f : 1f - Mathf.SmoothStep(0f, 1f, (ht - jab - holdOut) / 0.35f));
                 pose = new Pose { Kind = Kind.Punch, Extend = ext, Tremble = ht < 0f ? 1f : 0f };
             }
 

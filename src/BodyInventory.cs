@@ -112,10 +112,10 @@ namespace JujutsuCompany
                 try
                 {
                     // Refresh ReservedItemSlotCore's HUD after emptying the slots.
-                    var hp = AccessTools.TypeByName("ReservedItemSlotCore.Patches.HUDPatcher");
+                    var hudPatcher = AccessTools.TypeByName("ReservedItemSlotCore.Patches.HUDPatcher");
                     // TypeByName gives null when that mod isn't loaded, and the refresh is then
                     // skipped.
-                    if (hp != null) AccessTools.Method(hp, "UpdateUI")?.Invoke(null, null);
+                    if (hudPatcher != null) AccessTools.Method(hudPatcher, "UpdateUI")?.Invoke(null, null);
                 }
                 catch { }
                 Plugin.Log.LogInfo($"Body switch: dropped {dropped} item(s).");

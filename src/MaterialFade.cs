@@ -195,7 +195,7 @@ public class BlackFlashKnockback : MonoBehaviour
     public Vector3 Dir;          // horizontal, AWAY from the hitter
     private Vector3 start, end;
     private float t;
-    private const float Time_ = 0.45f;
+    private const float ThrowTime = 0.45f;
     private float wait;         // waits out the hit-stop before starting
     private bool started;
     private bool agentWasOn;     // handed back to a living enemy when the throw ends
@@ -246,7 +246,7 @@ public class BlackFlashKnockback : MonoBehaviour
         }
 
         t += Time.deltaTime;
-        float k = Mathf.Clamp01(t / Time_);
+        float k = Mathf.Clamp01(t / ThrowTime);
         // Example: at k = 0.5 the enemy has covered 75% of the distance.
         float eased = 1f - (1f - k) * (1f - k);   // fast snap, slow settle — a flick, not a float
         // The arc peaks at 0.9 units at mid-flight and lands back on the path at k = 1.

@@ -43,7 +43,7 @@ public class PuppetPoser : MonoBehaviour
         ikReady = true;
         if (Rig == null) return;
         var r = Rig.transform;
-        void test(string a, string b, string c, string target, string hint)
+        void TryAddChain(string a, string b, string c, string target, string hint)
         {
             var A = r.Find(a); var B = r.Find(b); var C = r.Find(c);
             var T = r.Find(target);
@@ -54,13 +54,13 @@ public class PuppetPoser : MonoBehaviour
         }
         foreach (var side in new[] { "L", "R" })
         {
-            var L = side == "L" ? "Left" : "Right";
-            test($"spine/thigh.{side}", $"spine/thigh.{side}/shin.{side}", $"spine/thigh.{side}/shin.{side}/foot.{side}",
-                 $"Rig 1/{L}Leg/{L}Leg_target", $"Rig 1/{L}Leg/{L}Leg_hint");
+            var sideName = side == "L" ? "Left" : "Right";
+            TryAddChain($"spine/thigh.{side}", $"spine/thigh.{side}/shin.{side}", $"spine/thigh.{side}/shin.{side}/foot.{side}",
+                 $"Rig 1/{sideName}Leg/{sideName}Leg_target", $"Rig 1/{sideName}Leg/{sideName}Leg_hint");
             var root = $"spine/spine.001/spine.002/spine.003/shoulder.{side}";
-            test($"{root}/arm.{side}_upper", $"{root}/arm.{side}_upper/arm.{side}_lower",
+            TryAddChain($"{root}/arm.{side}_upper", $"{root}/arm.{side}_upper/arm.{side}_lower",
                  $"{root}/arm.{side}_upper/arm.{side}_lower/hand.{side}",
-                 $"Rig 1/{L}Arm/{L}Arm_target", $"Rig 1/{L}Arm/{L}Arm_hint");
+                 $"Rig 1/{sideName}Arm/{sideName}Arm_target", $"Rig 1/{sideName}Arm/{sideName}Arm_hint");
         }
         if (ik.Count == 0) Plugin.Log.LogWarning("Puppet IK chains not found; limbs will not bend during the spawn animation.");
     }
@@ -115,9 +115,9 @@ public class PuppetPoser : MonoBehaviour
         // effector points at the target.
         if (cur.sqrMagnitude > 1e-8f)
         {
-            var bp = ch.C.position;
-            var axis2 = Vector3.Cross(bp - a, t - a);
-            float ang = Vector3.Angle(bp - a, t - a);
+            var end = ch.C.position;
+            var axis2 = Vector3.Cross(end - a, t - a);
+            float ang = Vector3.Angle(end - a, t - a);
             if (axis2.sqrMagnitude > 1e-8f)
                 ch.A.rotation = Quaternion.AngleAxis(ang, axis2.normalized) * ch.A.rotation;
         }
@@ -126,7 +126,7 @@ public class PuppetPoser : MonoBehaviour
     private enum Phase { Idle, Spawning, Standing, Slumping, Staring, Waking }
     private Phase phase;
     private float timer, slumpT;
-    private float wakeTime = WakeHandoff.Time_;
+    private float wakeTime = WakeHandoff.WakeTime;
     private readonly List<Transform> bones = new List<Transform>();
     private readonly List<Quaternion> from = new List<Quaternion>();
     private readonly List<Quaternion> to = new List<Quaternion>();
@@ -203,7 +203,7 @@ public class PuppetPoser : MonoBehaviour
     private void OnDestroy() => CloseGraph();
 
     /// Set the eyes' glow from dim (`k`=0) to full (`k`=1).
-    private void Eyes01(float k)
+    private void SetEyeGlow(float k)
     {
         if (eyes == null) eyes = GetComponentInChildren<EyeGlow>(true);
         if (eyes != null) eyes.SetLevel(k);
@@ -211,7 +211,7 @@ public class PuppetPoser : MonoBehaviour
 
     public void PlaySpawn()
     {
-        Eyes01(1f);
+        SetEyeGlow(1f);
         // Without a clip or rig, the body stands for 0.8 s and then slumps.
         if (!OpenGraph()) { StandThenSlump(0.8f); return; }
         PoseAt(0f);
@@ -222,7 +222,7 @@ public class PuppetPoser : MonoBehaviour
     public void ReleaseFrom(SkinnedMeshRenderer pilotModel, float hold)
     {
         if (!CopyPose(pilotModel)) { StandThenSlump(hold); return; }
-        Eyes01(1f);
+        SetEyeGlow(1f);
         phase = Phase.Standing; timer = hold;
     }
 
@@ -249,13 +249,13 @@ public class PuppetPoser : MonoBehaviour
     public void SlumpFromHere(float hold)
     {
         CloseGraph();
-        Eyes01(1f);
+        SetEyeGlow(1f);
         phase = Phase.Standing; timer = hold;
     }
 
     public void StandThenSlump(float hold)
     {
-        Eyes01(1f);
+        SetEyeGlow(1f);
         if (OpenGraph())
         {
             // The body jumps to the clip's last frame and keeps that pose after the graph closes.
@@ -275,7 +275,7 @@ public class PuppetPoser : MonoBehaviour
         // A staring body never built a slump, so it just relights its eyes and reports failure.
         if (phase == Phase.Staring)
         {
-            Eyes01(1f); phase = Phase.Idle;
+            SetEyeGlow(1f); phase = Phase.Idle;
             return false;            // nothing staged yet; nothing to hand off
         }
         if (OpenGraph())
@@ -291,7 +291,7 @@ public class PuppetPoser : MonoBehaviour
         if (bones.Count == 0) return false;
         // This starts in the fully slumped pose; slumpT then runs from 1 down to 0.
         Apply(1f);                    // start where it is lying
-        Eyes01(0f);
+        SetEyeGlow(0f);
         slumpT = 1f;
         phase = Phase.Waking;
         return true;
@@ -307,11 +307,11 @@ public class PuppetPoser : MonoBehaviour
         {
             var want = (target.position + Vector3.up * 1.6f) - Head.position;
             var cur = Facing.forward;
-            float yaw = Vector3.SignedAngle(new Vector3(cur.x, 0, cur.z), want, Facing.right);
+            float pitch = Vector3.SignedAngle(new Vector3(cur.x, 0, cur.z), want, Facing.right);
             // The head turn is measured about Facing.right and clamped to ±40°.
-            Head.rotation = Quaternion.AngleAxis(Mathf.Clamp(yaw, -40f, 40f), Facing.right) * Head.rotation;
+            Head.rotation = Quaternion.AngleAxis(Mathf.Clamp(pitch, -40f, 40f), Facing.right) * Head.rotation;
         }
-        Eyes01(1f);
+        SetEyeGlow(1f);
         phase = Phase.Staring;
     }
 
@@ -320,7 +320,7 @@ public class PuppetPoser : MonoBehaviour
 
     void LateUpdate()
     {
-        if (phase == Phase.Staring) { Eyes01(1f); return; }
+        if (phase == Phase.Staring) { SetEyeGlow(1f); return; }
         if (phase == Phase.Spawning)
         {
             timer += Time.deltaTime;
@@ -343,7 +343,7 @@ public class PuppetPoser : MonoBehaviour
             float k = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(slumpT));
             Apply(k);
             // The eyes light up as the body rises.
-            Eyes01(1f - k);
+            SetEyeGlow(1f - k);
             // Last stretch: this body's own bones become the living one's, so the
             // puppet resolves into the pilot's body, pose and all, right where it lay.
             float bk = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((0.40f - slumpT) / 0.40f));
@@ -359,7 +359,7 @@ public class PuppetPoser : MonoBehaviour
             slumpT += Time.deltaTime / Mathf.Max(0.01f, SlumpTime);
             float k = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(slumpT));
             Apply(k);
-            Eyes01(1f - k);
+            SetEyeGlow(1f - k);
             if (slumpT >= 1f) phase = Phase.Idle;
         }
     }

@@ -186,14 +186,14 @@ namespace JujutsuCompany
             model.transform.position = p.transform.position;
             model.transform.rotation = Quaternion.Euler(0, p.transform.eulerAngles.y, 0);
 
-            var pose = new GameObject("Mesh");
-            pose.transform.SetParent(model.transform, false);
-            pose.transform.position = smr.transform.position;
-            pose.transform.rotation = smr.transform.rotation;
+            var meshObj = new GameObject("Mesh");
+            meshObj.transform.SetParent(model.transform, false);
+            meshObj.transform.position = smr.transform.position;
+            meshObj.transform.rotation = smr.transform.rotation;
             var s = smr.transform.lossyScale;
-            pose.transform.localScale = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
-            pose.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var mr = pose.AddComponent<MeshRenderer>();
+            meshObj.transform.localScale = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
+            meshObj.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var mr = meshObj.AddComponent<MeshRenderer>();
             if (overrideMat != null)
             {
                 var mats = new Material[Mathf.Max(1, smr.sharedMaterials.Length)];
@@ -338,8 +338,8 @@ namespace JujutsuCompany
                 var pp = prev.Root.GetComponent<PuppetPoser>();
                 // A puppet returned while it still has a live target goes back to staring at it;
                 // otherwise it lets go of the pilot's model.
-                var ass = prev.AssignedTo.HasValue ? Net.FindEnemy(prev.AssignedTo.Value) : null;
-                if (ass != null) pp?.Stare(ass.transform);
+                var watched = prev.AssignedTo.HasValue ? Net.FindEnemy(prev.AssignedTo.Value) : null;
+                if (watched != null) pp?.Stare(watched.transform);
                 else pp?.ReleaseFrom(p != null ? p.thisPlayerModel : null, 0.8f);
                 Faller.Drop(prev.Root, owner, prevId);
                 FX.Particles(prevPos + Vector3.up, new Color(0.4f, 0.85f, 1f), 16, 2, 0.05f, 0.5f, 0, 0.5f);

@@ -164,7 +164,7 @@ namespace JujutsuCompany
             if (puppetId >= 0 && puppetId == Controlling) return; // switched back in since airborne
 
             // These fields are overwritten only for the reflected call and restored in finally.
-            float oldUncapped = me.fallValue, oldUncapped2 = me.fallValueUncapped;
+            float oldFall = me.fallValue, oldUncapped = me.fallValueUncapped;
             bool oldTaking = me.takingFallDamage;
             try
             {
@@ -182,7 +182,7 @@ namespace JujutsuCompany
                 // Reset even if the invoke throws, so later damage is never misrouted.
                 Patches.Bypass = false;
                 FallTargetPuppet = -1;
-                me.fallValue = oldUncapped; me.fallValueUncapped = oldUncapped2; me.takingFallDamage = oldTaking;
+                me.fallValue = oldFall; me.fallValueUncapped = oldUncapped; me.takingFallDamage = oldTaking;
             }
         }
 

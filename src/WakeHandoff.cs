@@ -15,7 +15,7 @@ public class WakeHandoff : MonoBehaviour
     /// <summary>
     /// Matches PuppetPoser's default wakeTime and the wake time passed to it.
     /// </summary>
-    public const float Time_ = 0.9f;
+    public const float WakeTime = 0.9f;
 
     private PlayerControllerB pilot;
     private PuppetPoser poser;
@@ -32,7 +32,7 @@ public class WakeHandoff : MonoBehaviour
         // Inactive bodies or bodies without a poser fail without hiding the pilot.
         if (poser == null || !body.activeInHierarchy) return false;
         // Wake the puppet first; it blends into the pilot's model as it rises.
-        if (!poser.WakeUp(Time_, pilot.thisPlayerModel)) return false;
+        if (!poser.WakeUp(WakeTime, pilot.thisPlayerModel)) return false;
         var old = body.GetComponent<WakeHandoff>();
         // A previous handoff ends without hiding the body and restores its renderers.
         if (old != null) old.Finish(false);
@@ -57,7 +57,7 @@ public class WakeHandoff : MonoBehaviour
         if (d < 0.7f) arrived = true;
         // The puppet has finished rising, or the pilot arrived and walked off, or
         // time ran out - then the body is put away.
-        if (t >= Time_ + 0.05f || (arrived && d > 1.0f) || t > 3f) Finish(true);
+        if (t >= WakeTime + 0.05f || (arrived && d > 1.0f) || t > 3f) Finish(true);
     }
 
     public void Finish(bool hideBody)
