@@ -30,10 +30,10 @@ namespace JujutsuCompany
             if (Runner.Instance == null) return;
             // Only enemies alive and not outside when the blast goes off are watched; later spawns
             // and outdoor enemies are never touched.
-            List<EnemyAI> own = new List<EnemyAI>();
+            List<EnemyAI> indoor = new List<EnemyAI>();
             foreach (EnemyAI e in WorldOps.AliveEnemies())
-                if (!e.isOutside) own.Add(e);
-            if (own.Count > 0) Runner.Instance.StartCoroutine(WatchRoutine(blast, own));
+                if (!e.isOutside) indoor.Add(e);
+            if (indoor.Count > 0) Runner.Instance.StartCoroutine(WatchRoutine(blast, indoor));
         }
 
         // for four seconds, each enemy that has died is charred or dissolved once the blast

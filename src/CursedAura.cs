@@ -17,7 +17,7 @@ public static class CursedAura
     {
         // Fallback box if no renderer qualifies: a 0.6 cube centred half a unit above the pivot.
         var b = new Bounds(c.transform.position + Vector3.up * 0.5f, Vector3.one * 0.6f);
-        bool first = false;
+        bool found = false;
         foreach (var r in c.GetComponentsInChildren<Renderer>())
         {
             // the aura itself, particles and debris would bloat the bounds and
@@ -26,10 +26,10 @@ public static class CursedAura
                 continue;
             // Skips any renderer whose bounds diagonal exceeds 30 units, since 30 squared is 900.
             if (r.bounds.size.sqrMagnitude > 900f) continue;
-            if (!first)
+            if (!found)
             {
                 b = r.bounds;
-                first = true;
+                found = true;
             }
             else
             {

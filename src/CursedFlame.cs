@@ -72,7 +72,7 @@ namespace JujutsuCompany
         const int ASeg = 24;
         static Material animeFill, animeCore, animeRim;
         // anime scratch: centreline samples per slice, and the 48 points / width keys of each of the three layers (two silhouette banks of 24)
-        readonly Vector3[] aCenter = new Vector3[ASeg], aBack = new Vector3[48], aCore = new Vector3[48];
+        readonly Vector3[] aCenter = new Vector3[ASeg], aRim = new Vector3[48], aCore = new Vector3[48];
         readonly float[] aHalf = new float[ASeg];
         readonly Vector3[] aSide = new Vector3[ASeg];
         readonly Keyframe[] kf = new Keyframe[48], kc = new Keyframe[48], ko = new Keyframe[48];
@@ -144,15 +144,15 @@ namespace JujutsuCompany
         {
             get
             {
-                // Zero means the mask hasn't been built; ~walk can only be zero if every layer is
+                // Zero means the mask hasn't been built; ~nonSolid can only be zero if every layer is
                 // listed. Layer names that don't exist return -1 and are skipped.
                 if (solidMask != 0) return solidMask;
-                int walk = 0;
+                int nonSolid = 0;
                 foreach (string n in new[] { "Player", "Props", "Enemies", "PlayerRagdoll", "PhysicsObject",
                                              "InteractableObject", "ScanNode", "MapRadar", "UI", "Ignore Raycast",
                                              "Triggers", "Anomaly", "LineOfSight" })
-                { int l = LayerMask.NameToLayer(n); if (l >= 0) walk |= 1 << l; }
-                return solidMask = ~walk;
+                { int l = LayerMask.NameToLayer(n); if (l >= 0) nonSolid |= 1 << l; }
+                return solidMask = ~nonSolid;
             }
         }
 
@@ -404,7 +404,7 @@ namespace JujutsuCompany
                         bool wide = half > 0.002f;
                         float rimW = rim * (0.45f + 1.4f * bump * bump);
                         Vector3 dir = aSide[i] * sign;
-                        aBack[j] = aCenter[i] + dir * half + lift * 2f;
+                        aRim[j] = aCenter[i] + dir * half + lift * 2f;
                         ko[j] = new Keyframe(key, wide ? rimW : rimW * 0.3f);
                         float coreW = wide ? rim * (0.35f + 0.35f * (1f - bump)) : 0f;
                         // The core is centred so its outer edge meets the rim's inner edge.
@@ -415,7 +415,7 @@ namespace JujutsuCompany
                         float bandW = Mathf.Min(Mathf.Max(0f, inner - coreW * 0.5f) * 0.9f, Mathf.Max(W * 0.32f, 0.01f));
                         aBand[j] = aCenter[i] + dir * Mathf.Max(0f, inner - coreW * 0.5f - bandW * 0.5f) + lift;
                         kf[j] = new Keyframe(key, wide ? bandW : 0f);
-                        lowest = Mathf.Min(lowest, aBack[j].y - rimW);
+                        lowest = Mathf.Min(lowest, aRim[j].y - rimW);
                     }
                 }
                 // With no ground, groundY is negative infinity, so raise is never positive. All
@@ -424,10 +424,10 @@ namespace JujutsuCompany
                 if (raise > 0f)
                 {
                     Vector3 up = Vector3.up * raise;
-                    for (int j = 0; j < p; j++) { aBack[j] += up; aCore[j] += up; aBand[j] += up; }
+                    for (int j = 0; j < p; j++) { aRim[j] += up; aCore[j] += up; aBand[j] += up; }
                 }
                 tg.Fill.SetPositions(aBand);
-                tg.Outline.SetPositions(aBack);
+                tg.Outline.SetPositions(aRim);
                 tg.Core.SetPositions(aCore);
                 // The renderer keeps its own copy of the width curve, so the curve is assigned
                 // again after its keys change; editing the keys alone would not show.
@@ -459,24 +459,24 @@ namespace JujutsuCompany
                 float df = Mathf.DeltaAngle(ang * Mathf.Rad2Deg, 90f) / 22f;   // tip at "up" is the stretchiest part of the loop
                 float pleat = 0.18f * Mathf.Exp(-df * df) * (0.7f + 0.3f * Mathf.PerlinNoise(t * 1.4f, tg.Phase + 5f));
                 float rr = R * (0.9f + 0.2f * wob + pleat);   // rim of the silhouette, with pleats out the top
-                float ec = Mathf.PerlinNoise(frac * 14f - t * tg.Freq * 2.2f, tg.Phase + 77f);
-                float rimW = rim * (0.45f + 1.4f * ec * ec), fillW = rim * (0.35f + 0.35f * (1f - ec)), bandW = Mathf.Max(0.008f, R * 0.17f);
-                float bandInner = rr - rimW * 0.5f - fillW * 0.5f;
+                float bump = Mathf.PerlinNoise(frac * 14f - t * tg.Freq * 2.2f, tg.Phase + 77f);
+                float rimW = rim * (0.45f + 1.4f * bump * bump), coreW = rim * (0.35f + 0.35f * (1f - bump)), bandW = Mathf.Max(0.008f, R * 0.17f);
+                float inner = rr - rimW * 0.5f - coreW * 0.5f;
                 float tt = i / (float)(p - 1);
-                aBack[i] = centre + radial * rr + lift * 2f; ko[i] = new Keyframe(tt, rimW);
-                aCore[i] = centre + radial * bandInner + lift * 1.5f; kc[i] = new Keyframe(tt, fillW);
+                aRim[i] = centre + radial * rr + lift * 2f; ko[i] = new Keyframe(tt, rimW);
+                aCore[i] = centre + radial * inner + lift * 1.5f; kc[i] = new Keyframe(tt, coreW);
                 // the band sits inside the core
-                aBand[i] = centre + radial * Mathf.Max(0f, bandInner - fillW * 0.5f - bandW * 0.5f) + lift; kf[i] = new Keyframe(tt, bandW);
-                lowest = Mathf.Min(lowest, aBack[i].y - rimW);
+                aBand[i] = centre + radial * Mathf.Max(0f, inner - coreW * 0.5f - bandW * 0.5f) + lift; kf[i] = new Keyframe(tt, bandW);
+                lowest = Mathf.Min(lowest, aRim[i].y - rimW);
             }
             float raise = groundY + 0.02f - lowest;
             if (raise > 0f)
             {
                 Vector3 up = Vector3.up * raise;
-                for (int i = 0; i < p; i++) { aBack[i] += up; aCore[i] += up; aBand[i] += up; }
+                for (int i = 0; i < p; i++) { aRim[i] += up; aCore[i] += up; aBand[i] += up; }
             }
             tg.Fill.SetPositions(aBand);
-            tg.Outline.SetPositions(aBack);
+            tg.Outline.SetPositions(aRim);
             tg.Core.SetPositions(aCore);
             tg.FillW.keys = kf; tg.Fill.widthCurve = tg.FillW;
             tg.OutW.keys = ko; tg.Outline.widthCurve = tg.OutW;

@@ -13,7 +13,7 @@ namespace JujutsuCompany
         public float Width;
         public float Sweep;
         public bool Scar;
-        public Vector3 Start0;
+        public Vector3 From;
         public Vector3 Dir;
         public Vector3 Normal;
 
@@ -25,14 +25,14 @@ namespace JujutsuCompany
         {
             // Bump across the blade that is zero at u=0 and u=1 and a full Normal at u=0.5; u=0.25
             // gives 1-0.25=0.75 of Normal.
-            return Start0 + Dir * u + Normal * (1f - (2f * u - 1f) * (2f * u - 1f));
+            return From + Dir * u + Normal * (1f - (2f * u - 1f) * (2f * u - 1f));
         }
 
         public void Init()
         {
             Line.positionCount = N;
             // A swept blade starts as a 5% stub so the first frame doesn't draw all points stacked
-            // on Start0.
+            // on From.
             Apply(Sweep > 0f ? 0.05f : 1f);
         }
 

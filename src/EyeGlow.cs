@@ -86,12 +86,12 @@ public class OwnEyes : MonoBehaviour
     void LateUpdate()
     {
         // With no pilot set, the eyes are always shown.
-        bool mine = Pilot == null || !JJK.SeesThroughOwnEyes(Pilot);
+        bool visible = Pilot == null || !JJK.SeesThroughOwnEyes(Pilot);
         // Renderers are fetched every frame, including inactive ones, so spheres added later are
         // covered too.
         foreach (var mr in GetComponentsInChildren<MeshRenderer>(true))
         {
-            mr.enabled = mine;
+            mr.enabled = visible;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
     }

@@ -298,10 +298,10 @@ namespace JujutsuCompany
             var px = new Color[1024];
             Color edge = style == CutStyle.White ? Color.white : style == CutStyle.Scar ? new Color(0.06f, 0f, 0f) : Color.black;
             Color inner = style == CutStyle.White ? Color.black : style == CutStyle.Scar ? new Color(0.22f, 0.05f, 0.05f) : Color.white;
-            for (int u = 0; u < 256; u++)
+            for (int row = 0; row < 256; row++)
             {
                 // For example, row 0 gives d ≈ 0.996 and row 128 gives d ≈ 0.004.
-                float d = Mathf.Abs((u + 0.5f) / 256f * 2f - 1f);      // 0 center .. 1 edge
+                float d = Mathf.Abs((row + 0.5f) / 256f * 2f - 1f);      // 0 center .. 1 edge
                 // Where d is below 0.40 the colour is edge, above 0.50 it is inner, and it blends
                 // between the two.
                 float en = Smooth(0.40f, 0.5f, d);                      // 0 inner .. 1 outer
@@ -310,7 +310,7 @@ namespace JujutsuCompany
                 if (style == CutStyle.Scar) a *= 0.85f;
                 Color c = Color.Lerp(edge, inner, en);
                 c.a = a;
-                for (int v = 0; v < 4; v++) px[u * 4 + v] = c;
+                for (int col = 0; col < 4; col++) px[row * 4 + col] = c;
             }
             tex.SetPixels(px);
             // This builds mipmaps and drops the CPU copy, so the texture cannot be rewritten
@@ -389,7 +389,7 @@ namespace JujutsuCompany
             c.Mat = mat;
             c.Life = life;
             c.Width = w;
-            c.Start0 = center - dir * length * 0.5f;
+            c.From = center - dir * length * 0.5f;
             c.Dir = dir * length;
             c.Normal = normal * bow;
             // Scars never sweep. A negative sweep means the default, so life 0.2 gives 0.05 and
@@ -505,8 +505,8 @@ namespace JujutsuCompany
             if (mat.HasProperty("_NormalMap")) mat.SetTexture("_NormalMap", null);
             proj.material = mat;
             // x: length along the cut; y: width of the gash; z: projection depth
-            float gapHalf = Mathf.Clamp(length * 0.12f, 0.12f, 0.45f);
-            proj.size = new Vector3(length, gapHalf, 0.9f);
+            float gashWidth = Mathf.Clamp(length * 0.12f, 0.12f, 0.45f);
+            proj.size = new Vector3(length, gashWidth, 0.9f);
             // With a zero pivot the box is centred on the hit point, so the 0.9 depth reaches 0.45
             // in front of the surface and 0.45 behind it.
             proj.pivot = Vector3.zero;
@@ -608,9 +608,9 @@ namespace JujutsuCompany
         void Update()
         {
             t += Time.deltaTime;
-            const float fadeIn = 6f;   // longest fade-out span
+            const float maxFadeOut = 6f;   // longest fade-out span
             // For example, Life 8 fades over the last 2.4 s, and lives above 20 s fade over 6 s.
-            var a = Mathf.Min(fadeIn, Life * 0.3f);
+            var a = Mathf.Min(maxFadeOut, Life * 0.3f);
             if (Projector != null) Projector.fadeFactor = Mathf.Clamp01((Life - t) / Mathf.Max(0.01f, a));
             if (t >= Life) Destroy(gameObject);
         }

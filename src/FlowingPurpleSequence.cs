@@ -335,11 +335,11 @@ public class FlowingPurpleSequence : MonoBehaviour
     // of beams, particle storms and two flash lights.
     public static void Blast(Vector3 pos)
     {
-        Fader e = FX.Sphere(pos, 1f, FX.GlowInstance(new Color(0.68f, 0.3f, 1f), 3.5f, 0.95f)).AddComponent<Fader>();
-        e.Life = 0.9f;
-        e.ScaleFrom = 2f;
-        e.ScaleTo = 45f;
-        e.FadeAlpha = true;
+        Fader core = FX.Sphere(pos, 1f, FX.GlowInstance(new Color(0.68f, 0.3f, 1f), 3.5f, 0.95f)).AddComponent<Fader>();
+        core.Life = 0.9f;
+        core.ScaleFrom = 2f;
+        core.ScaleTo = 45f;
+        core.FadeAlpha = true;
 
         Fader outerBand = FX.Sphere(pos, 1f, FX.GlowInstance(Violet, 3f, 0.6f)).AddComponent<Fader>();
         outerBand.Life = 1.8f;

@@ -166,7 +166,7 @@ namespace JujutsuCompany
             var vol = ps.velocityOverLifetime; vol.enabled = true; // drift up
             vol.space = ParticleSystemSimulationSpace.World;
             vol.y = new ParticleSystem.MinMaxCurve(0.4f, 0.9f);
-            var npt = ps.noise; npt.enabled = true; npt.strength = 0.4f; npt.frequency = 0.5f; npt.scrollSpeed = 0.3f;
+            var noiseModule = ps.noise; noiseModule.enabled = true; noiseModule.strength = 0.4f; noiseModule.frequency = 0.5f; noiseModule.scrollSpeed = 0.3f;
             ps.Play();
             return ps;
         }
@@ -175,13 +175,13 @@ namespace JujutsuCompany
         public static ParticleSystem Particles(Vector3 pos, Color c, int burst, float speed, float size,
             float life, float rate = 0f, float radius = 0.2f, float gravity = 0f, Transform parent = null,
             float duration = 1f, bool inward = false, float orbit = 0f, float noise = 0f, float trail = 0f,
-            Color? c2 = null, float emission = 2.5f)
+            Color? blendColor = null, float emission = 2.5f)
         {
             var ps = FX.Particles(pos, c, burst, speed, size, life, rate, radius, gravity, parent, duration, inward, emission);
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var rend = ps.GetComponent<ParticleSystemRenderer>();
-            // Example: red with blue c2 gives (0.65, 0, 0.35).
-            if (c2.HasValue) c = Color.Lerp(c, c2.Value, 0.35f); // shared material — pick a representative tint
+            // Example: red with blue blendColor gives (0.65, 0, 0.35).
+            if (blendColor.HasValue) c = Color.Lerp(c, blendColor.Value, 0.35f); // shared material — pick a representative tint
             rend.sharedMaterial = SoftMat(c, emission);
             if (orbit != 0f)
             {
@@ -194,8 +194,8 @@ namespace JujutsuCompany
             }
             if (noise > 0f)
             {
-                var npt = ps.noise; npt.enabled = true; npt.strength = noise; npt.frequency = 0.6f; npt.scrollSpeed = 0.8f;
-                npt.quality = ParticleSystemNoiseQuality.Medium;
+                var noiseModule = ps.noise; noiseModule.enabled = true; noiseModule.strength = noise; noiseModule.frequency = 0.6f; noiseModule.scrollSpeed = 0.8f;
+                noiseModule.quality = ParticleSystemNoiseQuality.Medium;
             }
             if (trail > 0f)
             {

@@ -25,16 +25,16 @@ public static class HollowPurpleFx
         go.transform.position = pos;
         current = go;
         currentCaster = caster;
-        var caster_pc = JJK.PlayerByIndex(caster);
+        var casterPlayer = JJK.PlayerByIndex(caster);
         if (Cfg.PurpleClassicVisuals.Value)
         {
             var ps = go.AddComponent<PurpleSequence>();
-            ps.Target = pos; ps.Dir = dir; ps.Caster = caster_pc; ps.Fuse = fuse;
+            ps.Target = pos; ps.Dir = dir; ps.Caster = casterPlayer; ps.Fuse = fuse;
         }
         else
         {
             var ps = go.AddComponent<FlowingPurpleSequence>();
-            ps.Target = pos; ps.Dir = dir; ps.Caster = caster_pc; ps.Fuse = fuse;
+            ps.Target = pos; ps.Dir = dir; ps.Caster = casterPlayer; ps.Fuse = fuse;
         }
         // Reset the track state and cancel a pending track start, so an earlier cast cannot start
         // its track during this one.

@@ -57,12 +57,12 @@ public class MaterialFade : MonoBehaviour
 // Fades a light's intensity to zero over the given time.
 public class LightFade : MonoBehaviour
 {
-    private HDAdditionalLightData l;
+    private HDAdditionalLightData lightData;
     private float from, dur, t;
 
     public void Init(HDAdditionalLightData light, float time)
     {
-        l = light;
+        lightData = light;
         from = light.intensity;
         // The 0.05 floor avoids dividing by zero when the time is zero.
         dur = Mathf.Max(0.05f, time);
@@ -73,7 +73,7 @@ public class LightFade : MonoBehaviour
         t += Time.deltaTime;
         // After the fade ends this keeps writing zero until the component is destroyed along with
         // its object.
-        if (l != null) l.SetIntensity(from * (1f - Mathf.Clamp01(t / dur)));
+        if (lightData != null) lightData.SetIntensity(from * (1f - Mathf.Clamp01(t / dur)));
     }
 }
 

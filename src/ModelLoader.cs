@@ -40,7 +40,7 @@ namespace JujutsuCompany
                 {
                     // bounds across every part of the template, expressed in template-local space
                     MeshFilter[] mfs = shrineTemplate.GetComponentsInChildren<MeshFilter>(true);
-                    bool first = false;
+                    bool hasCorner = false;
                     foreach (MeshFilter mf in mfs)
                     {
                         if (mf.sharedMesh == null) continue;
@@ -57,7 +57,7 @@ namespace JujutsuCompany
                             Vector3 w = m.MultiplyPoint3x4(p);
                             // The first corner replaces the fallback box, so it never widens the
                             // real bounds.
-                            if (!first) { b = new Bounds(w, Vector3.zero); first = true; } else b.Encapsulate(w);
+                            if (!hasCorner) { b = new Bounds(w, Vector3.zero); hasCorner = true; } else b.Encapsulate(w);
                         }
                     }
                 }

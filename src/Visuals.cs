@@ -49,7 +49,7 @@ namespace JujutsuCompany
             return t;
         }
 
-        private static Sprite stroke, smear, enso, disc, dot;
+        private static Sprite stroke, smear, enso, disc, glow;
 
         /// <summary>Horizontal brush stroke: round fan tip on the left, long pointed dragged tail fading to the right.</summary>
         public static Sprite Stroke
@@ -149,11 +149,11 @@ namespace JujutsuCompany
                         // The 0.08-turn offset rotates where the brush starts. Angles are wrapped
                         // into [0, 1) turns.
                         float ang = Mathf.Repeat(Mathf.Atan2(dy, dx) / (Mathf.PI * 2) - 0.08f, 1f);
-                        float gap = 0.93f; // fraction of the circle that is drawn
+                        float drawn = 0.93f; // fraction of the circle that is drawn
                         float a = 0f;
-                        if (ang < gap)
+                        if (ang < drawn)
                         {
-                            float gt = ang / gap;
+                            float gt = ang / drawn;
                             // The half-width thins from 13.6 px at the head to 5.6 px at the end.
                             // The clamp factor swells the head from 0.5 to full width over its
                             // first 4%.
@@ -200,7 +200,7 @@ namespace JujutsuCompany
         {
             get
             {
-                if (dot != null) return dot;
+                if (glow != null) return glow;
                 int s = 64; var t = NewTex(s, s); var px = new Color32[s * s];
                 for (int y = 0; y < s; y++)
                     for (int x = 0; x < s; x++)
@@ -213,7 +213,7 @@ namespace JujutsuCompany
                         px[y * s + x] = new Color32(255, 255, 255, (byte)(a * 255));
                     }
                 t.SetPixels32(px); t.Apply();
-                return dot = Make(t);
+                return glow = Make(t);
             }
         }
     }
@@ -280,8 +280,8 @@ namespace JujutsuCompany
             FX.Cut(center, dir, length, 0.35f);
             if (Random.value < 0.5f)
             {
-                var d2 = Quaternion.AngleAxis(Random.Range(-14f, 14f), Vector3.Cross(dir, Vector3.up).normalized) * dir;
-                FX.Cut(center + Random.insideUnitSphere * 0.12f, d2, length * 0.7f, 0.35f, 0.7f, false, Random.value < 0.35f);
+                var branchDir = Quaternion.AngleAxis(Random.Range(-14f, 14f), Vector3.Cross(dir, Vector3.up).normalized) * dir;
+                FX.Cut(center + Random.insideUnitSphere * 0.12f, branchDir, length * 0.7f, 0.35f, 0.7f, false, Random.value < 0.35f);
             }
             if (hit)
             {
