@@ -297,13 +297,13 @@ namespace JujutsuCompany
                 // Passive never targets, Protect looks for threats to the owner, and Attack hunts
                 // as a pack.
                 target = mode == AllyMode.Passive ? null : mode == AllyMode.Protect ? ThreatToOwner() : HuntTarget();
-                Vector3 dest; bool atShip = false;
+                Vector3 dest; bool holdPlace = false;
                 if (target != null && mode == AllyMode.Attack) dest = PackMove(target);
                 else if (target != null) dest = target.transform.position;
                 else if (mode == AllyMode.Attack && !OwnerInMyArea())
-                    { dest = transform.position; atShip = true; }
+                    { dest = transform.position; holdPlace = true; }
                 else dest = FollowPoint();
-                agent.stoppingDistance = target != null ? 1.6f : atShip ? 0.5f : Cfg.AllyFollowDistance.Value;
+                agent.stoppingDistance = target != null ? 1.6f : holdPlace ? 0.5f : Cfg.AllyFollowDistance.Value;
                 agent.SetDestination(AvoidSlimes(dest));
             }
 
@@ -444,8 +444,8 @@ namespace JujutsuCompany
             {
                 Vector3 away = from - pool; away.y = 0;
                 if (away.sqrMagnitude < 0.01f) away = transform.forward;
-                Vector3 out_ = from + away.normalized * 4f;
-                return NavMesh.SamplePosition(out_, out var h2, 3f, NavMesh.AllAreas) ? h2.position : out_;
+                Vector3 stepOut = from + away.normalized * 4f;
+                return NavMesh.SamplePosition(stepOut, out var h2, 3f, NavMesh.AllAreas) ? h2.position : stepOut;
             }
             // A chosen detour is kept for 3 s, or until the ally is within 1.2 m of it.
             if (Time.time < detourUntil && Vector3.Distance(from, detour) > 1.2f) return detour;
@@ -492,7 +492,7 @@ namespace JujutsuCompany
             var owner = JJK.PlayerByIndex(Owner);
             if (owner == null || owner.isPlayerDead || !owner.isPlayerControlled) return transform.position;
 
-            bool ownerInside = !Enemy.isOutside;
+            bool allyInside = !Enemy.isOutside;
             if (Enemy.isOutside)
             {
                 if (owner.isInHangarShipRoom || owner.isInsideFactory) return ShipFront();
@@ -505,7 +505,7 @@ namespace JujutsuCompany
 
             // An indoor ally follows only an owner who is inside the factory. Otherwise it holds
             // its place.
-            if (ownerInside && owner.isInsideFactory) return owner.transform.position;
+            if (allyInside && owner.isInsideFactory) return owner.transform.position;
             return transform.position;
         }
 

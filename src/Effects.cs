@@ -48,8 +48,8 @@ namespace JujutsuCompany
                 foreach (string f in Directory.GetFiles(custom, "*.wav")) LoadWav(f);
                 // Ogg and mp3 load in coroutines that finish after this method returns. The count
                 // logged below excludes them, and they replace same-named clips when they arrive.
-                foreach (string f in Directory.GetFiles(custom, "*.ogg")) CoroutineHost.Run(LoadOgg(f));
-                foreach (string f in Directory.GetFiles(custom, "*.mp3")) CoroutineHost.Run(LoadOgg(f));
+                foreach (string f in Directory.GetFiles(custom, "*.ogg")) CoroutineHost.Run(LoadCompressed(f));
+                foreach (string f in Directory.GetFiles(custom, "*.mp3")) CoroutineHost.Run(LoadCompressed(f));
             }
             Plugin.Log.LogInfo($"Loaded {clips.Count} JJK sounds.");
         }
@@ -64,7 +64,7 @@ namespace JujutsuCompany
             catch (Exception e) { Plugin.Log.LogWarning("Bad wav " + path + ": " + e.Message); }
         }
 
-        private static IEnumerator LoadOgg(string path)
+        private static IEnumerator LoadCompressed(string path)
         {
             var type = path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase)
                 ? AudioType.MPEG : AudioType.OGGVORBIS;
@@ -116,9 +116,9 @@ namespace JujutsuCompany
                     // This counts samples across all channels, not frames, which is why the clip
                     // length below divides by channels. Example: 176400 bytes of 16-bit stereo
                     // give 88200 samples, 44100 per channel, one second at 44100 Hz.
-                    int frames = size / bytesPer;
-                    float[] s = new float[frames];
-                    for (int i = 0; i < frames; i++)
+                    int samples = size / bytesPer;
+                    float[] s = new float[samples];
+                    for (int i = 0; i < samples; i++)
                     {
                         int o = start + i * bytesPer;
                         // 8-bit samples are unsigned around 128. 24-bit bytes are packed into the
@@ -134,7 +134,7 @@ namespace JujutsuCompany
                             _ => BitConverter.ToInt16(b, o) / 32768f
                         };
                     }
-                    AudioClip c = AudioClip.Create(name, frames / channels, channels, rate, false);
+                    AudioClip c = AudioClip.Create(name, samples / channels, channels, rate, false);
                     c.SetData(s, 0);
                     return c;
                 }

@@ -28,15 +28,15 @@ namespace JujutsuCompany
 
         public static void Set(int idx, bool on)
         {
-            var me = JJK.PlayerByIndex(idx);
+            var player = JJK.PlayerByIndex(idx);
             if (on)
             {
                 // A repeated "on" for the same player is ignored.
-                if (active.ContainsKey(idx) || me == null) return;
+                if (active.ContainsKey(idx) || player == null) return;
                 var go = new GameObject("JJK_Infinity");
-                go.transform.SetParent(me.transform, false);
+                go.transform.SetParent(player.transform, false);
                 go.transform.localPosition = Vector3.up * 1.0f;
-                bool local = me == JJK.Local;
+                bool local = player == JJK.Local;
                 // The sphere and particles are only built for other players. The local player gets
                 // a dimmer light, a quieter hum and a screen tint instead.
                 if (!local)
@@ -49,7 +49,7 @@ namespace JujutsuCompany
                 var s = SoundBank.Loop("infinity_loop", go.transform, (local ? 0.25f : 0.45f) * Cfg.InfinityHumVolume.Value, 14f, 1f);
                 if (s != null) hums[idx] = (s, local ? 0.25f : 0.45f);
                 active[idx] = go;
-                SoundBank.PlayAt("infinity_on", me.transform.position + Vector3.up, 1f, 30);
+                SoundBank.PlayAt("infinity_on", player.transform.position + Vector3.up, 1f, 30);
                 if (local)
                 {
                     PostFx.Flash(FX.Blue, 0.4f, 0.03f, 0.05f, 0.5f, 0.8f, 0f, 0.2f, 0f, 0f, 0f, null);
@@ -62,8 +62,8 @@ namespace JujutsuCompany
                 FX.Destroy(go);
                 active.Remove(idx);
                 hums.Remove(idx);
-                if (me != null) SoundBank.PlayAt("infinity_off", me.transform.position + Vector3.up, 0.8f, 25);
-                if (me == JJK.Local) PostFx.Release("infinity");
+                if (player != null) SoundBank.PlayAt("infinity_off", player.transform.position + Vector3.up, 0.8f, 25);
+                if (player == JJK.Local) PostFx.Release("infinity");
             }
         }
 

@@ -414,8 +414,8 @@ namespace JujutsuCompany
             // active. If both are up, Infinity below still takes the contact first.
             if (enemy is DressGirlAI && !Cfg.InfinityAffectsGhostGirl.Value)
             {
-                var g = Runner.Tech as BoogieTech;
-                if (g == null || !g.CounterActive) return true;
+                var boogie = Runner.Tech as BoogieTech;
+                if (boogie == null || !boogie.CounterActive) return true;
             }
 
             try

@@ -380,7 +380,7 @@ namespace JujutsuCompany
             sh.rotation = root.rotation;
 
             // Places a primitive in shrine-local space under sh.
-            void et(PrimitiveType t, Vector3 local, Vector3 scale, Material m, Vector3? euler = null)
+            void AddPart(PrimitiveType t, Vector3 local, Vector3 scale, Material m, Vector3? euler = null)
             {
                 GameObject o = FX.Prim(t, Vector3.zero, scale, m, sh);
                 o.transform.localPosition = local;
@@ -388,24 +388,24 @@ namespace JujutsuCompany
             }
 
             // low black dais
-            et(PrimitiveType.Cube, new Vector3(0, 0.3f, 0), new Vector3(7, 0.6f, 5), black);
+            AddPart(PrimitiveType.Cube, new Vector3(0, 0.3f, 0), new Vector3(7, 0.6f, 5), black);
             // four red stone pillars
             foreach (float sx in new[] { -2.6f, 2.6f })
                 foreach (float sz in new[] { -1.7f, 1.7f })
-                    et(PrimitiveType.Cylinder, new Vector3(sx, 3f, sz), new Vector3(0.45f, 2.2f, 0.45f), redStone);
+                    AddPart(PrimitiveType.Cylinder, new Vector3(sx, 3f, sz), new Vector3(0.45f, 2.2f, 0.45f), redStone);
             // horizontal black beam
-            et(PrimitiveType.Cube, new Vector3(0, 5.3f, 0), new Vector3(7.6f, 0.4f, 5.6f), black);
+            AddPart(PrimitiveType.Cube, new Vector3(0, 5.3f, 0), new Vector3(7.6f, 0.4f, 5.6f), black);
             // tilted black roof planes
-            et(PrimitiveType.Cube, new Vector3(-2.2f, 6.6f, 0), new Vector3(3.6f, 0.25f, 5.2f), black, new Vector3(0, 0, 18));
-            et(PrimitiveType.Cube, new Vector3(2.2f, 6.6f, 0), new Vector3(3.6f, 0.25f, 5.2f), black, new Vector3(0, 0, -18));
+            AddPart(PrimitiveType.Cube, new Vector3(-2.2f, 6.6f, 0), new Vector3(3.6f, 0.25f, 5.2f), black, new Vector3(0, 0, 18));
+            AddPart(PrimitiveType.Cube, new Vector3(2.2f, 6.6f, 0), new Vector3(3.6f, 0.25f, 5.2f), black, new Vector3(0, 0, -18));
             // dark offering niche
-            et(PrimitiveType.Sphere, new Vector3(0, 3f, 1.6f), new Vector3(2.2f, 1.3f, 0.4f), FX.Glow(FX.Black, 0));
+            AddPart(PrimitiveType.Sphere, new Vector3(0, 3f, 1.6f), new Vector3(2.2f, 1.3f, 0.4f), FX.Glow(FX.Black, 0));
             // scattered bone skulls
             for (int i = 0; i < 20; i++)
             {
                 float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 float d = UnityEngine.Random.Range(3.5f, 6.5f);
-                et(PrimitiveType.Sphere, new Vector3(Mathf.Cos(a) * d, 0.25f, Mathf.Sin(a) * d), Vector3.one * UnityEngine.Random.Range(0.35f, 0.6f), boneWhite);
+                AddPart(PrimitiveType.Sphere, new Vector3(Mathf.Cos(a) * d, 0.25f, Mathf.Sin(a) * d), Vector3.one * UnityEngine.Random.Range(0.35f, 0.6f), boneWhite);
             }
         }
 
