@@ -528,7 +528,7 @@ namespace JujutsuCompany
             {
                 // A one-frame black punch comes first, then the red flash layered after it.
                 PostFx.Flash(Color.black, 1f, 0f, 0.06f, 0.08f, 0f, 0f, 0f, 0f, 1f, 1f);
-                PostFx.Flash(FX.Red, 0.9f, 0.05f, 0.1f, 0.7f, 1f, 0.6f, -0.55f, 0f, 1f, 0.9f, default(Color?));
+                PostFx.Flash(FX.Red, 0.9f, 0.05f, 0.1f, 0.7f, 1f, 0.6f, -0.55f, 0f, 1f, 0.9f);
             }
         }
 
